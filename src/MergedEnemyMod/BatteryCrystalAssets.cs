@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Linq;
 using HarmonyLib;
+using Lorrato.MutantEnemies.Core;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Lorrato.MutantEnemies;
+using Lorrato.MutantEnemies.Core;
 using Lorrato.MutantEnemies.Mutations;
 using Photon.Pun;
 using REPOLib.Modules;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using Lorrato.MutantEnemies.Core;
 using UnityEngine;
 
 namespace Lorrato.MergedEnemyMod

@@ -771,11 +771,11 @@ internal static class MutationAttach
 
                 bool aftershockMutated = _shadow.MutatedIds.TryGetValue(instanceId, out bool wasAftershockMutated) && wasAftershockMutated;
                 bool aftershockEnabled = Plugin.IsMutationEnabled("Aftershock");
-                if (loom.GetComponent<AftershockFusion>() == null && aftershockEnabled)
+                if (loom.GetComponent<Lorrato.MutantEnemies.Mutations.Mirrorbound>() == null && aftershockEnabled)
                 {
                     if (aftershockMutated || ShouldMutate(__instance, aftershockChance, _shadow.Salt))
                     {
-                        loom.gameObject.AddComponent<AftershockFusion>();
+                        loom.gameObject.AddComponent<Lorrato.MutantEnemies.Mutations.Mirrorbound>();
                         SetMutationName(__instance, "Aftershock");
                         _shadow.MutatedIds[instanceId] = true;
                         Plugin.Log.LogInfo("[Aftershock] A Loom mutated into an Aftershock.");

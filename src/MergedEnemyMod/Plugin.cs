@@ -10,6 +10,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using Lorrato.MutantEnemies.Core;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -678,7 +679,7 @@ namespace Lorrato.MergedEnemyMod
                     }
                     else
                     {
-                        FusionShared.ExplodeAuthoritative(center, 0.7f, damage);
+                        FusionShared.ExplodeAuthoritative(center, 0.7f, damage, 0);
                         if (popEffect != null) UnityEngine.Object.Instantiate(popEffect, center, Quaternion.identity);
                     }
                     UnityEngine.Object.Destroy(b);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Lorrato.MutantEnemies.Core;
 using UnityEngine;
 
 namespace Lorrato.MergedEnemyMod

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using HarmonyLib;
+using Lorrato.MutantEnemies.Core;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;

@@ -41,7 +41,7 @@ namespace Lorrato.MutantEnemies
             if (drift.Count == 0) Log.Info($"{Name} {Version}: {Species.All.Count} native enemy controllers verified.");
             else Log.Warn($"{Name} {Version}: {drift.Count} native field(s) changed in this game build, affected mutations stay idle: " + string.Join("; ", drift));
             PatchEachClass(_harmony);
-            BatteryCrystalAssets.Install();
+            Core.BatteryCrystalAssets.Install();
             DeadeyeAssets.Install(); FaultlineArt.Install(); MutantAssetPrewarm.Install(); MeltdownDeathHeads.Install(); RobeActors.Install(); ClownSnare.Install(); SilkWeb.Install(); SilkHeadCocoon.Install();
             // MarkReady comes last so peers see the build only after every install has run.
             Lorrato.MergedEnemyMod.MutationHostSync.Install();

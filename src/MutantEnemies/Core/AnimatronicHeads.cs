@@ -1,4 +1,6 @@
-using Lorrato.MutantEnemies.Content;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
 using Object = UnityEngine.Object;
 
 namespace Lorrato.MutantEnemies.Core;

@@ -1,5 +1,6 @@
 using System.Collections;
 using HarmonyLib;
+using UnityEngine;
 
 namespace Lorrato.MutantEnemies.Core;
 

@@ -1,4 +1,6 @@
 using System.Collections;
+using System.Linq;
+using UnityEngine;
 using UnityEngine.SceneManagement;
 using REPOLib.Modules;
 using Object = UnityEngine.Object;

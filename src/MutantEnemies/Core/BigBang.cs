@@ -6,7 +6,6 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using Lorrato.MergedEnemyMod;
-using Lorrato.MergedEnemyMod.Patches;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -70,7 +69,7 @@ public sealed class BigBangBomb : MonoBehaviour
         // the same fuse.
         if (!World.Host || !World.Finite(position) || !World.Finite(velocity) || fuse is < 1f or > 5f)
             return null;
-        var item = Plugin.GetGrenadeItem();
+        var item = Lorrato.MergedEnemyMod.Plugin.GetGrenadeItem();
         if (item?.prefab?.Prefab == null)
         {
             Log.Once("bigbang:grenade", "Big Bang could not find the native grenade.");
@@ -258,7 +257,7 @@ public sealed class BigBangBomb : MonoBehaviour
         // time.
         if (_explosion is null)
         {
-            var preset = Plugin.GetGrenadeItem()?.prefab?.Prefab?.GetComponentInChildren<ParticleScriptExplosion>(true);
+            var preset = Lorrato.MergedEnemyMod.Plugin.GetGrenadeItem()?.prefab?.Prefab?.GetComponentInChildren<ParticleScriptExplosion>(true);
             var prefab = Resources.Load<GameObject>("Effects/Part Prefab Explosion");
             if (preset?.explosionPreset is null || prefab is null)
                 return null;

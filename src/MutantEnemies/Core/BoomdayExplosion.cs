@@ -33,7 +33,7 @@ internal static class BoomdayExplosion
         // spawns.
         if (_source == null)
         {
-            var native = Plugin.GetGrenadeItem()?.prefab?.Prefab?.GetComponentInChildren<ParticleScriptExplosion>(true);
+            var native = Lorrato.MergedEnemyMod.Plugin.GetGrenadeItem()?.prefab?.Prefab?.GetComponentInChildren<ParticleScriptExplosion>(true);
             var particle = Resources.Load<GameObject>("Effects/Part Prefab Explosion");
             if (native?.explosionPreset == null || particle == null || Prefab == null)
             {

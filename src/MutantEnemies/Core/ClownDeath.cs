@@ -243,6 +243,43 @@ namespace Lorrato.MutantEnemies.Core
             return volley >= 0 && volley < VolleyCountLimit && elapsed < BeamDuration;
         }
 
+        private static readonly RaycastHit[] BeamHits = new RaycastHit[16];
+
+        /// <summary>
+        /// The five rays stand 72 degrees apart around the facing. Each volley turns the star by
+        /// 37 degrees, so successive volleys rake new ground, and each ray sweeps 18 degrees
+        /// across its 0.16 s. Rays dip 6, 11 or 16 degrees so some reach the floor.
+        /// </summary>
+        internal static Vector3 BeamDirection(Vector3 forward, int volley, float elapsed, int ray)
+        {
+            float yaw = ray * (360f / RayCount) + volley * 37f + Mathf.Clamp01(elapsed / BeamDuration) * 18f;
+            float dip = 6f + ((volley + ray) % 3) * 5f;
+            return World.FlatLook(forward, Vector3.forward) * Quaternion.Euler(dip, yaw, 0f) * Vector3.forward;
+        }
+
+        /// <summary>
+        /// Where a ray stops: the first level surface within Range that is not the enemy's own,
+        /// or full Range in open air. Terrain and its normal tell the impact cap where to sit.
+        /// </summary>
+        internal Vector3 BeamEnd(Vector3 origin, int volley, float elapsed, int ray, out bool terrain, out Vector3 normal)
+        {
+            Vector3 direction = BeamDirection(_forward, volley, elapsed, ray);
+            int count = Physics.RaycastNonAlloc(origin, direction, BeamHits, Range, Layers.Default, QueryTriggerInteraction.Ignore);
+            Transform owner = CollisionOwner;
+            float best = Range;
+            terrain = false;
+            normal = -direction;
+            for (int i = 0; i < count; i++)
+            {
+                RaycastHit hit = BeamHits[i];
+                if (hit.collider == null || hit.distance >= best || hit.collider.transform.IsChildOf(owner)) continue;
+                best = hit.distance;
+                normal = hit.normal;
+                terrain = true;
+            }
+            return origin + direction * best;
+        }
+
         private void PoseBeams(Vector3 center, float age)
         {
             bool active = TryVolley(age, out int volley, out float elapsed);
@@ -455,6 +492,8 @@ namespace Lorrato.MutantEnemies.Core
         internal readonly Vector3 Normal;
         internal readonly PlayerAvatar Player;
         internal readonly PhysGrabObject Object;
+        /// <summary>Level geometry: a surface with a normal that is neither a player nor a pullable object.</summary>
+        internal bool Wall => Player == null && Object == null && Normal.sqrMagnitude > 0.5f;
 
         internal ClownContact(Vector3 point, Vector3 normal, PlayerAvatar player, PhysGrabObject obj)
         {

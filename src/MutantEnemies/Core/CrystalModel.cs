@@ -140,7 +140,7 @@ namespace Lorrato.MutantEnemies.Core
                 }
                 readable.SetPixels32(pixels);
                 // Mipmaps are built from the grey pixels, and the CPU copy is released afterwards.
-                readable.Apply(generateMipMaps: true, makeNoLongerReadable: true);
+                readable.Apply(updateMipmaps: true, makeNoLongerReadable: true);
                 return readable;
             }
             finally

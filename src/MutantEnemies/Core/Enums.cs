@@ -52,10 +52,13 @@ namespace Lorrato.MutantEnemies.Core {
 }
 
 namespace Lorrato.MutantEnemies.Mutations {
+    /// <summary>
+    /// State events carry 0..22 (Spawn..PhaseShift); Stunned is set on each client and never sent.
+    /// </summary>
     public enum BigBangAction {
-        Spawn, Patrol, Investigate, Pursue, Recover, Stunned, Airborne, Dead,
+        Spawn, Patrol, Investigate, Pursue, Recover, Airborne, Dead,
         Headbutt, HeadbuttTell, Roll, RollTell, Scatter, ScatterTell, NovaFire, NovaTell,
-        Volley, VolleyTell, BreachLeap, BreachTell, SlamTell, BigBangTell, Bombardment, PhaseShift,
+        Volley, VolleyTell, BreachLeap, BreachTell, SlamTell, BigBangTell, Bombardment, PhaseShift, Stunned,
         BombBarrage, GroundSlam, GunWalk, Ultimate, Attack, Idle, Retreat
     }
 }

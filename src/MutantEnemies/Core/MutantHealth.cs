@@ -24,7 +24,7 @@ public sealed class MutantHealth : MonoBehaviour
         marker = health.gameObject.AddComponent<MutantHealth>();
         // The base is whatever the health value holds at the first call.
         marker.OriginalMaxHealth = health.health;
-        var multiplier = Plugin.CurrentHealthMultiplier(marker.OriginalMaxHealth) * Mathf.Max(0.1f, extraMultiplier);
+        var multiplier = Lorrato.MergedEnemyMod.Plugin.CurrentHealthMultiplier(marker.OriginalMaxHealth) * Mathf.Max(0.1f, extraMultiplier);
         // The extra multiplier is floored at 0.1, and the result never drops below 1 HP.
         marker.MutantMaxHealth = Mathf.Max(1, Mathf.RoundToInt(marker.OriginalMaxHealth * multiplier));
 

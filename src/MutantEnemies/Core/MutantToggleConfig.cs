@@ -55,7 +55,7 @@ namespace Lorrato.MutantEnemies.Core {
             }
 
             _installed = true;
-            _disabledEntry = Plugin.MutationDisabledMutants;
+            _disabledEntry = Lorrato.MergedEnemyMod.Plugin.MutationDisabledMutants;
             EntryList.Clear();
             ByNormalized.Clear();
             CanonicalNames.Clear();
@@ -79,7 +79,7 @@ namespace Lorrato.MutantEnemies.Core {
                 CanonicalNames.Add(def.Name);
                 // Two definitions whose names normalize alike share one lookup slot, and the later
                 // one wins, though both stay in EntryList.
-                ByNormalized[Plugin.NormalizeMutantName(def.Name)] = tog;
+                ByNormalized[Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName(def.Name)] = tog;
             }
 
             // Boot reconciliation takes the union. A mutant disabled either in the saved text or
@@ -87,20 +87,20 @@ namespace Lorrato.MutantEnemies.Core {
             if (_disabledEntry != null) {
                 _syncing = true;
                 try {
-                    HashSet<string> beforeReconcile = MutantToggleRules.ParseDisabledSet(_disabledEntry.Value, Plugin.NormalizeMutantName);
+                    HashSet<string> beforeReconcile = MutantToggleRules.ParseDisabledSet(_disabledEntry.Value, Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName);
                     HashSet<string> reconciled = MutantToggleRules.ReconcileBootDisabled(
                         CanonicalNames,
                         name => {
                             MutantToggleEntry tog;
                             // Names with no toggle count as enabled, so only real off-toggles are
                             // added.
-                            return !ByNormalized.TryGetValue(Plugin.NormalizeMutantName(name), out tog) || tog.Entry.Value;
+                            return !ByNormalized.TryGetValue(Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName(name), out tog) || tog.Entry.Value;
                         },
                         _disabledEntry.Value,
-                        Plugin.NormalizeMutantName);
+                        Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName);
                     for (int i = 0; i < EntryList.Count; i++) {
                         MutantToggleEntry tog = EntryList[i];
-                        bool enabled = !reconciled.Contains(Plugin.NormalizeMutantName(tog.Definition.Name));
+                        bool enabled = !reconciled.Contains(Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName(tog.Definition.Name));
                         if (tog.Entry.Value != enabled) {
                             tog.Entry.Value = enabled;
                         }
@@ -113,7 +113,7 @@ namespace Lorrato.MutantEnemies.Core {
                             CanonicalNames,
                             IsEnabledLocal,
                             _disabledEntry.Value,
-                            Plugin.NormalizeMutantName);
+                            Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName);
                     }
                 } finally {
                     _syncing = false;
@@ -140,10 +140,10 @@ namespace Lorrato.MutantEnemies.Core {
 
             _syncing = true;
             try {
-                HashSet<string> disabled = MutantToggleRules.ParseDisabledSet(_disabledEntry.Value, Plugin.NormalizeMutantName);
+                HashSet<string> disabled = MutantToggleRules.ParseDisabledSet(_disabledEntry.Value, Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName);
                 for (int i = 0; i < EntryList.Count; i++) {
                     MutantToggleEntry tog = EntryList[i];
-                    bool enabled = !disabled.Contains(Plugin.NormalizeMutantName(tog.Definition.Name));
+                    bool enabled = !disabled.Contains(Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName(tog.Definition.Name));
                     // Assign only on a real change so no redundant SettingChanged is raised.
                     if (tog.Entry.Value != enabled) {
                         tog.Entry.Value = enabled;
@@ -171,7 +171,7 @@ namespace Lorrato.MutantEnemies.Core {
                     CanonicalNames,
                     IsEnabledLocal,
                     _disabledEntry.Value,
-                    Plugin.NormalizeMutantName);
+                    Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName);
                 if (!string.Equals(_disabledEntry.Value, formatted, StringComparison.Ordinal)) {
                     _disabledEntry.Value = formatted;
                 }
@@ -197,7 +197,7 @@ namespace Lorrato.MutantEnemies.Core {
             }
 
             MutantToggleEntry tog;
-            return ByNormalized.TryGetValue(Plugin.NormalizeMutantName(name), out tog) ? tog.Entry : null;
+            return ByNormalized.TryGetValue(Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName(name), out tog) ? tog.Entry : null;
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace Lorrato.MutantEnemies.Core {
                     CanonicalNames,
                     IsEnabledLocal,
                     _disabledEntry.Value,
-                    Plugin.NormalizeMutantName);
+                    Lorrato.MergedEnemyMod.Plugin.NormalizeMutantName);
                 if (!string.Equals(_disabledEntry.Value, formatted, StringComparison.Ordinal)) {
                     _disabledEntry.Value = formatted;
                     changed = true;

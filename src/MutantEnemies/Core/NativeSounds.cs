@@ -99,7 +99,7 @@ namespace Lorrato.MutantEnemies.Core
         /// source pitch of 1.2 with pitch 0.5 gives 0.6. A throwing or empty source is not cached,
         /// so find runs again on the next call.
         /// </summary>
-        internal static Sound Variant(string key, Func<Sound> find, float pitch = 1f, float volume = 1f)
+        internal static Sound Variant(string key, Func<Sound> find, float pitch = 1f, float jitter = 1f)
         {
             Sound cached;
             if (Cache.TryGetValue(key, out cached)) return cached;
@@ -110,7 +110,7 @@ namespace Lorrato.MutantEnemies.Core
             if (source?.Sounds == null || source.Sounds.Length == 0 || source.Sounds.All(c => c == null)) return null;
             Sound copy = Copy(source);
             copy.Pitch = source.Pitch * pitch;
-            copy.Volume = source.Volume * volume;
+            copy.Volume = source.Volume * jitter;
             Cache[key] = copy;
             return copy;
         }

@@ -23,7 +23,7 @@ internal static class SwitchbladeRules
         var safeSpeed = Math.Max(4f, speed);
         return Math.Max(.18f, Math.Min(.65f, safe / safeSpeed));
     }
-    internal static (float x, float z) ReflectFlatDirection(float inX, float inZ, float normX, float normZ)
+    internal static (float nx, float nz) ReflectFlatDirection(float inX, float inZ, float normX, float normZ)
     {
         // A zero normal reverses the input. A zero input returns the normal.
         var normLen = normX * normX + normZ * normZ; if (normLen < 1e-6f) return (-inX, -inZ);

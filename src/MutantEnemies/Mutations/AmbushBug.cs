@@ -145,8 +145,8 @@ public sealed class AmbushBug : Mutation
     protected override void Setup()
     {
         _bug = GetComponent<EnemyUpscream>();
-        _nav = Native.Read(Native.EnemyNavigation, Enemy);
-        _rig = Native.Read(Native.EnemyBody, Enemy);
+        _nav = Native.Read<EnemyNavMeshAgent>(Native.EnemyNavigation, Enemy);
+        _rig = Native.Read<EnemyRigidbody>(Native.EnemyBody, Enemy);
         _animator = _bug.upscreamAnim != null ? _bug.upscreamAnim.GetComponent<Animator>() : null;
         List<Renderer> renderers = new List<Renderer>();
         Transform graphics = _bug.upscreamAnim != null ? _bug.upscreamAnim.transform :
@@ -499,7 +499,7 @@ public sealed class AmbushBug : Mutation
         if (!Active || World.Now > _dazeUntil || _bug == null)
             return;
         PlayerAvatar prey = TargetRef(_bug);
-        PlayerTumble tumble = prey != null ? Native.Read(Native.AvatarTumble, prey) : null;
+        PlayerTumble tumble = prey != null ? Native.Read<PlayerTumble>(Native.AvatarTumble, prey) : null;
         if (tumble == null)
             return;
         // Clearing the window makes one hit give at most one daze.

@@ -871,14 +871,14 @@ public class BigBang : Mutation
             // In multiplayer the reward is a Photon room object, so it belongs to the room rather
             // than to the host's player.
             GameObject orb = SemiFunc.IsMultiplayer()
-                ? PhotonNetwork.InstantiateRoomObject("Valuables/" + prefab.name, position, Quaternion.identity, 0, MutantOrbReward.Data(16))
+                ? PhotonNetwork.InstantiateRoomObject("Valuables/" + prefab.name, position, Quaternion.identity, 0, Core.MutantOrbReward.Data(16))
                 : UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
             if (orb == null) { Log.Error("Big Bang could not create its native raid reward."); return; }
             delivered = true;
             // _life is captured when the death starts. A reward delivered after the boss has
             // respawned therefore does not set _orbDropped on the new life.
             if (life == _life) _orbDropped = true;
-            MutantOrbReward.Mark(orb, 16);
+            Core.MutantOrbReward.Mark(orb, 16);
         }
         // Without a death display the reward still arrives, 6.5 s later.
         IEnumerator Fallback()

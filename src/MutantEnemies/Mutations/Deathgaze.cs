@@ -130,7 +130,7 @@ namespace Lorrato.MutantEnemies.Mutations
                 if (++_gazeHits < GazeHitsToFire) return;
                 _lockedAim = AimPoint(player); _windingUp = true;
                 _fireAt = World.Now + WindupSeconds;
-                Broadcast(WarningEvent, EyeOrigin, _lockedAim);
+                Broadcast(WarningEvent, new[] { EyeOrigin, _lockedAim });
             });
         }
 
@@ -155,7 +155,7 @@ namespace Lorrato.MutantEnemies.Mutations
             }
             // This keeps GazeDamage ignoring ticks until the beam's 0.65s has passed.
             _hostBeamUntil = World.Now + BeamSeconds;
-            Broadcast(FireEvent, origin, end);
+            Broadcast(FireEvent, new[] { origin, end });
         }
 
         void CancelGaze()

@@ -156,7 +156,7 @@ namespace Lorrato.MutantEnemies.Mutations
                     // Velocity is recomputed at takeoff because the body may have moved during the
                     // 0.85 s windup; a blocked arc cancels the leap.
                     if (LeapVelocity(_landing, out _velocity))
-                        Broadcast(JumpEvent, new[] { _landing, _velocity }, ints: new[] { _leapKey }, values: new[] { _flight });
+                        Broadcast(JumpEvent, new[] { _landing, _velocity }, ids: new[] { _leapKey }, values: new[] { _flight });
                     else CancelLeap();
                 }
                 // No ground contact within 2.7 s of takeoff cancels the leap.
@@ -214,7 +214,7 @@ namespace Lorrato.MutantEnemies.Mutations
         private FaultlineWave Begin(Vector3 origin, Vector3 direction, int mode)
         {
             int key = ++_key;
-            Broadcast(BeginEvent, new[] { origin, direction }, ints: new[] { key, mode }, values: new[] { 12f });
+            Broadcast(BeginEvent, new[] { origin, direction }, ids: new[] { key, mode }, values: new[] { 12f });
             // Relies on Broadcast running OnEvent locally before it returns, since _waves is only
             // filled there. If the BeginEvent filter rejects the event (inactive, or a direction
             // with squared length under 0.5), this indexer throws.
@@ -241,7 +241,7 @@ namespace Lorrato.MutantEnemies.Mutations
                     ints[i + 1] = ((start + i) * 2) + (node.Wall ? 1 : 0);
                     values[i * 2] = node.Delay; values[i * 2 + 1] = node.Width;
                 }
-                Broadcast(NodesEvent, points, ints: ints, values: values);
+                Broadcast(NodesEvent, points, ids: ints, values: values);
             }
         }
 
@@ -279,7 +279,7 @@ namespace Lorrato.MutantEnemies.Mutations
 
         private void Fire(FaultlineWave wave)
         {
-            Broadcast(FireEvent, ints: new[] { wave.Key });
+            Broadcast(FireEvent, ids: new[] { wave.Key });
             _fireDue = -1;
         }
 
@@ -371,7 +371,7 @@ namespace Lorrato.MutantEnemies.Mutations
         private void FinishLanding()
         {
             _groundContact = false;
-            Broadcast(LandEvent, new[] { _contactFloor }, ints: new[] { _leapKey });
+            Broadcast(LandEvent, new[] { _contactFloor }, ids: new[] { _leapKey });
             var wave = Begin(_contactFloor, transform.forward, 2);
             Plan(wave, transform.forward, true);
             Fire(wave);
@@ -408,7 +408,7 @@ namespace Lorrato.MutantEnemies.Mutations
         internal void PlayerWaveHit(int key, int phase, PlayerAvatar player, Vector3 point, Vector3 force, int damage)
         {
             if (!Host) return;
-            Broadcast(HitEvent, new[] { point, force }, ints: new[] { key, phase, World.Id(player) }, values: new float[] { damage });
+            Broadcast(HitEvent, new[] { point, force }, ids: new[] { key, phase, World.Id(player) }, values: new float[] { damage });
         }
 
         internal void ApplyWaveHit(int key, int phase, PlayerAvatar player, Vector3 force, int damage)

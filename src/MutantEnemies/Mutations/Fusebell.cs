@@ -290,7 +290,7 @@ public sealed class Fusebell : Mutation
         {
             // Rush events are accepted from 0.2 s early to 1 s old.
             if (!Active || e.Ids.Length != 1 || e.Age is < -.2F or > 1) return;
-            Target.SetValue(_bella, Player(e.Ids[0]));
+            FusebellNative.Target.SetValue(_bella, Player(e.Ids[0]));
             AttackTime.SetValue(_bella, 0F);
             AttackLimit.SetValue(_bella, 3.2F);
             LastSeen.SetValue(_bella, 7F);
@@ -333,7 +333,7 @@ public sealed class Fusebell : Mutation
             if (charge.Visual != null) charge.Visual.Arm(charge.Warning, source, e.Time, e.Values[0], e.Points[5]);
             if (source == FusebellIgnition.Bell) Ring.Invoke(_bella);
             Play(Variant(source == FusebellIgnition.Chain ? "fusebell.chain" : "fusebell.hiss",
-                static () => Plugin.GetGrenadeItem()?.prefab?.Prefab?.GetComponent<ItemGrenade>()?.soundTick,
+                static () => Lorrato.MergedEnemyMod.Plugin.GetGrenadeItem()?.prefab?.Prefab?.GetComponent<ItemGrenade>()?.soundTick,
                 source == FusebellIgnition.Chain ? 1.23F : .88F, .71F), e.Points[0]);
             return;
         }

@@ -123,13 +123,13 @@ public sealed class Gravekeeper : Mutation
         _grabber = GetComponent<EnemyHeadGrabber>();
         _parent = GetComponentInParent<EnemyParent>()
                   ?? throw new InvalidOperationException("Missing EnemyParent on Gravekeeper");
-        _rig = Native.Read(Native.EnemyBody, Enemy)
+        _rig = Native.Read<EnemyRigidbody>(Native.EnemyBody, Enemy)
                ?? throw new InvalidOperationException("Missing EnemyRigidbody on Gravekeeper");
-        _body = Native.Read(Native.RigBody, _rig)
+        _body = Native.Read<Rigidbody>(Native.RigBody, _rig)
                 ?? throw new InvalidOperationException("Missing Rigidbody on Gravekeeper");
-        _nav = Native.Read(Native.EnemyNavigation, Enemy)
+        _nav = Native.Read<EnemyNavMeshAgent>(Native.EnemyNavigation, Enemy)
                ?? throw new InvalidOperationException("Missing EnemyNavMeshAgent on Gravekeeper");
-        _agent = Native.Read(Native.NavigationAgent, _nav)
+        _agent = Native.Read<NavMeshAgent>(Native.NavigationAgent, _nav)
                  ?? throw new InvalidOperationException("Missing NavMeshAgent on Gravekeeper");
         // Copies the agent's type and area mask so every SamplePosition and CalculatePath below
         // only accepts ground this agent can walk.
@@ -591,7 +591,7 @@ public sealed class Gravekeeper : Mutation
             if (respawned != null)
             {
                 respawned.EnemyTeleported(spot);
-                Native.Read(Native.EnemyNavigation, respawned)?.Warp(spot, true);
+                Native.Read<EnemyNavMeshAgent>(Native.EnemyNavigation, respawned)?.Warp(spot, true);
             }
             // Stun is disabled for 2.5 s and the buff runs 18 s.
             source.GetComponentInChildren<EnemyStateStunned>(true)?.OverrideDisable(2.5f);
@@ -697,7 +697,7 @@ public sealed class Gravekeeper : Mutation
             _revealUntil = Math.Max(_revealUntil, now + .6);
             SmokeEscapes++;
             Native.TriggerGrabReleaseShake(_rig);
-            Native.Read(Native.RigPhysGrabObject, _rig)?.OverrideGrabDisable(1.2f);
+            Native.Read<PhysGrabObject>(Native.RigPhysGrabObject, _rig)?.OverrideGrabDisable(1.2f);
             Health?.OverrideDamageResistance(.45f, 1.2f);
             Broadcast(SmokeEvent, new[] { BodyPos });
         }
@@ -864,7 +864,7 @@ public sealed class Gravekeeper : Mutation
 
     private static Vector3 PlayerLookForward(PlayerAvatar player)
     {
-        PlayerAvatarVisuals visuals = Native.Read(Native.AvatarVisuals, player);
+        PlayerAvatarVisuals visuals = Native.Read<PlayerAvatarVisuals>(Native.AvatarVisuals, player);
         if (visuals?.headLookAtTransform != null)
             return visuals.headLookAtTransform.forward;
         if (player.PlayerVisionTarget?.VisionTransform != null)
@@ -879,7 +879,7 @@ public sealed class Gravekeeper : Mutation
             return;
         Mode = mode;
         if (Host)
-            Broadcast(StateEvent, ints: new[] { (int)mode });
+            Broadcast(StateEvent, ids: new[] { (int)mode });
     }
 
     protected override void OnEvent(in MutationEvent e)
@@ -947,9 +947,9 @@ public sealed class Gravekeeper : Mutation
                     {
                         World.Hurt(victim, e.Ids[1], Enemy);
                         // Knock the victim over instead of disabling them outright.
-                        PlayerTumble tumble = Native.Read(Native.AvatarTumble, victim);
+                        PlayerTumble tumble = Native.Read<PlayerTumble>(Native.AvatarTumble, victim);
                         Rigidbody tumbleBody = tumble != null
-                            ? Native.Read(Native.TumbleBody, tumble)
+                            ? Native.Read<Rigidbody>(Native.TumbleBody, tumble)
                             : null;
                         if (tumble != null && tumbleBody != null)
                         {

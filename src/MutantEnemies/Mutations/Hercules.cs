@@ -197,7 +197,7 @@ public sealed class Hercules : Mutation
         bool windup = (_throwWindupUntil > World.Now && _native != null && _native.currentState == EnemyValuableThrower.State.TargetPlayer)
                       || _leapStage == 1;
         bool airborne = _leapStage == 2;
-        _rigArt?.Animate(dt, carrying: carrying, windup: windup, airborne: airborne);
+        _rigArt?.Animate(dt, carrying: carrying, windup: windup, leaping: airborne);
 
         // Clients only animate and draw the telegraph; all decisions are made on the host.
         if (!Host)
@@ -263,7 +263,7 @@ public sealed class Hercules : Mutation
                 Vector3 cur = _body.linearVelocity;
                 Vector3 toward = chest - _body.position;
                 HerculesRules.SteerLeapVelocity(cur.x, cur.z, toward.x, toward.z, life, Time.fixedDeltaTime,
-                    maxTrack: 11f, maxDelta: 13.5f, canTrack: clear, out float nx, out float nz);
+                    11f, 13.5f, clear, out float nx, out float nz);
                 _body.linearVelocity = new Vector3(nx, cur.y, nz);
                 // The landing point keeps following the player only for the first 65% of the
                 // flight. After that it is fixed, which matches the "locked" ring flag sent in
@@ -366,7 +366,7 @@ public sealed class Hercules : Mutation
         // Hercules, is never picked.
         bool otherCarrier = HerculesThrownMonster.IsClaimed(monster)
             || (monster.GetComponentInChildren<Hercules>(true) is { } other && other.BusyCarryingOrLeaping);
-        bool mindwardAttached = monster.GetComponentInChildren<Mindward>(true) is { } mw && mw.Mode != VeilMode.Dormant;
+        bool mindwardAttached = monster.GetComponentInChildren<Mindward>(true) is { } mw && mw.Mode != MindwardBarrierMode.Dormant;
         bool ambushBusy = monster.GetComponentInChildren<AmbushBug>(true) is { } ab
             && ab.Mode is AmbushMode.StartToShow or AmbushMode.RunToPlayer;
         bool robeEcho = parent.GetComponent<RobeEcho>() != null;
@@ -498,7 +498,7 @@ public sealed class Hercules : Mutation
         float dist = Vector3.Distance(Center, World.Chest(target));
         // A leap sets the body's velocity directly, so it needs a body that is not kinematic.
         bool leapOk = World.Now >= _nextLeapAllowedAt && _body != null && !_body.isKinematic;
-        switch (HerculesRules.ChooseAttackMode(best != null, true, dist, leapPossible: leapOk))
+        switch (HerculesRules.ChooseAttackMode(best != null, true, dist, leapReady: leapOk))
         {
             case HerculesAttackMode.ThrowMonster:
                 _monsterTarget = best;
@@ -672,7 +672,7 @@ public sealed class Hercules : Mutation
             float verticalLift = vel.y > 0f ? (vel.y * vel.y) / (2f * 9.81f) : 0.2f;
             apex.y = Mathf.Max(mc.y, pred.y) + Mathf.Clamp(verticalLift, 0.2f, 2.2f);
             float remaining = Mathf.Max(0f, (float)(_throwWindupUntil - World.Now));
-            Broadcast(ThrowAimEvent, points: new[] { mc, apex, pred }, floats: new[] { remaining });
+            Broadcast(ThrowAimEvent, points: new[] { mc, apex, pred }, values: new[] { remaining });
         }
         if (World.Now >= _throwWindupUntil)
         {
@@ -794,7 +794,7 @@ public sealed class Hercules : Mutation
         _leapTargetGround = RaycastFloorBelow(World.Chest(target));
         _nextTrackSyncAt = 0;
         _nav?.Stop(0.25f);
-        Broadcast(LeapWindupEvent, points: new[] { _leapTargetGround }, floats: new[] { 0.58f });
+        Broadcast(LeapWindupEvent, points: new[] { _leapTargetGround }, values: new[] { 0.58f });
     }
 
     // Host-only leap tick (wind-up + airborne). Clients follow the broadcast events in OnEvent.
@@ -819,7 +819,7 @@ public sealed class Hercules : Mutation
                 // The remaining windup is re-sent every 0.08 s so client ring progress stays in
                 // step.
                 Broadcast(LeapWindupEvent, points: new[] { _leapTargetGround },
-                    floats: new[] { Mathf.Max(0f, (float)(_leapWindupUntil - World.Now)) });
+                    values: new[] { Mathf.Max(0f, (float)(_leapWindupUntil - World.Now)) });
             }
             if (World.Now >= _leapWindupUntil) LaunchLeap();
         }
@@ -831,7 +831,7 @@ public sealed class Hercules : Mutation
             {
                 _nextTrackSyncAt = World.Now + 0.07;
                 Broadcast(LeapTrackEvent, points: new[] { _leapTargetGround },
-                    ids: new[] { progress > 0.65f ? 1 : 0 }, floats: new[] { progress });
+                    ids: new[] { progress > 0.65f ? 1 : 0 }, values: new[] { progress });
             }
             bool feetDown = _grounded != null && Native.Get(Native.EnemyFeetOnGround, _grounded, false);
             // This fallback landing check covers the case where no collision callback arrives. It
@@ -903,7 +903,7 @@ public sealed class Hercules : Mutation
         _leapDeadline = World.Now + _leapPlannedFlight + 0.65;
         _groundContact = false;
         LeapsLaunchedCount++;
-        Broadcast(LeapLaunchEvent, points: new[] { from, to }, floats: new[] { _leapPlannedFlight });
+        Broadcast(LeapLaunchEvent, points: new[] { from, to }, values: new[] { _leapPlannedFlight });
     }
 
     internal void ContactGround(Collision collision)

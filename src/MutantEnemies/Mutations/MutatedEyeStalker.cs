@@ -101,7 +101,7 @@ namespace Lorrato.MutantEnemies.Mutations
             if (stalker == null || stalker.Faulted || stalker.Dead) return true;
             // Skipping the zero timer keeps the enemy alive during final extraction or while the
             // stalker is out of idle watching.
-            if (EyeStalker.IsFinalExtractionActive() || stalker.Mode != StalkerMode.IdleWatch)
+            if (EyeStalker.IsFinalExtractionActive() || stalker.Mode != EyeStalkerMode.Stalking)
                 return false;
             return true;
         }

@@ -594,7 +594,7 @@ namespace Lorrato.MutantEnemies.Mutations
                     if (e.Ids[1] != 0 && World.Player((int)e.Ids[1]) is { } target)
                     {
                         World.Hurt(target, SpitDamage, Enemy);
-                        SilkStatus.Apply(target, e.Time + 3);
+                        SilkStatus.Apply(target, e.Time + 3, false);
                         if (Host) HeardWeb(target);
                     }
                     var splat = SilkArt.Cocoon(transform);

@@ -114,9 +114,9 @@ namespace Lorrato.MutantEnemies.Mutations
                 throw new InvalidOperationException("Native Spewer API is unavailable for Skullblaster.");
             }
 
-            _rig = Native.Read(Native.EnemyBody, Enemy);
-            _navigation = Native.Read(Native.EnemyNavigation, Enemy);
-            _agent = Native.Read(Native.NavigationAgent, _navigation);
+            _rig = Native.Read<EnemyRigidbody>(Native.EnemyBody, Enemy);
+            _navigation = Native.Read<EnemyNavMeshAgent>(Native.EnemyNavigation, Enemy);
+            _agent = Native.Read<NavMeshAgent>(Native.NavigationAgent, _navigation);
             if (_rig == null || Body == null || _navigation == null || _agent == null)
             {
                 throw new InvalidOperationException("Native Spewer navigation or rigidbody is missing.");

@@ -2,6 +2,7 @@ namespace Lorrato.MutantEnemies.Mutations;
 
 using HarmonyLib;
 using System.Collections;
+using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using Lorrato.MutantEnemies.Core;

@@ -85,7 +85,7 @@ public class Singularity : Mutation
             Broadcast(4, [Center, BodyForward],
                 null,
                 [freeze, Mathf.Clamp(a.deathTime, .2f, 3),
-                 Mathf.Clamp(Plugin.SingularityPullRadius.Value, .5f, 40),
+                 Mathf.Clamp(Lorrato.MergedEnemyMod.Plugin.SingularityPullRadius.Value, .5f, 40),
                  Mathf.Clamp(a.deathZapSpeed.y, 1, 20)]);
         });
     }
@@ -120,11 +120,11 @@ public class Singularity : Mutation
     {
         Broadcast(mode, null, null,
             [
-                Mathf.Clamp(Plugin.SingularityPullRadius.Value, 0.5f, 40),
-                Mathf.Clamp(Plugin.SingularityPullForce.Value, 0, 100),
-                Mathf.Clamp(Plugin.SingularityOrbitForce.Value, 0, 100),
-                Mathf.Clamp(Plugin.SingularityLaunchForce.Value, 1, 100),
-                Mathf.Clamp(Plugin.SingularityImpactMultiplier.Value, 1, 30)
+                Mathf.Clamp(Lorrato.MergedEnemyMod.Plugin.SingularityPullRadius.Value, 0.5f, 40),
+                Mathf.Clamp(Lorrato.MergedEnemyMod.Plugin.SingularityPullForce.Value, 0, 100),
+                Mathf.Clamp(Lorrato.MergedEnemyMod.Plugin.SingularityOrbitForce.Value, 0, 100),
+                Mathf.Clamp(Lorrato.MergedEnemyMod.Plugin.SingularityLaunchForce.Value, 1, 100),
+                Mathf.Clamp(Lorrato.MergedEnemyMod.Plugin.SingularityImpactMultiplier.Value, 1, 30)
             ]);
     }
     protected override void OnEvent(in MutationEvent e)
