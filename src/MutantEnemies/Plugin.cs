@@ -51,9 +51,9 @@ namespace Lorrato.MutantEnemies
         static void PatchEachClass(Harmony harmony)
         {
             // Matches by namespace prefix, so Lorrato.MergedEnemyMod types are not patched by this
-            // loop.
+            // loop; only [HarmonyPatch] classes, so a plain class's own Prepare or Cleanup is not run as a hook.
             foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
-                if (type.Namespace?.StartsWith("Lorrato.MutantEnemies", StringComparison.Ordinal) == true)
+                if (type.Namespace?.StartsWith("Lorrato.MutantEnemies", StringComparison.Ordinal) == true && type.IsDefined(typeof(HarmonyPatch), false))
                     PatchClass(harmony, type);
         }
         internal static void PatchClass(Harmony harmony, Type type)
