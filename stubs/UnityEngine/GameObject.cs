@@ -54,7 +54,8 @@ namespace UnityEngine
 		void Attach(Component c)
 		{
 			c.go = this;
-			components.Add(c);
+			if (c is Transform) components.Insert(0, c); // the transform is always the first component
+			else components.Add(c);
 		}
 
 		public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -72,6 +73,8 @@ namespace UnityEngine
 				transformRef = t;
 			}
 			Attach(c);
+			// A particle system brings its renderer along, as in the engine.
+			if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>();
 			if (c is MonoBehaviour mb) mb.Refresh();
 			return c;
 		}

@@ -86,7 +86,7 @@ namespace UnityEngine
         bool _shapeEnabled = true;
         ParticleSystemShapeType _shapeType = ParticleSystemShapeType.Cone;
         float _shapeRadius = 1f, _shapeAngle = 25f;
-        Vector3 _shapeRotation, _shapePosition, _shapeScale = Vector3.one;
+        Vector3 _shapeRotation;
         bool _colorOverLifetimeEnabled, _sizeOverLifetimeEnabled, _collisionEnabled, _triggerEnabled, _lightsEnabled;
         MinMaxGradient _colorOverLifetime = Color.white;
         MinMaxCurve _sizeOverLifetime = 1f;

@@ -238,14 +238,12 @@ namespace UnityEngine
         readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
-        readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
-        public void Clear() { colors.Clear(); floats.Clear(); vectors.Clear(); textures.Clear(); }
+        public void Clear() { colors.Clear(); floats.Clear(); vectors.Clear(); }
         internal void CopyFrom(MaterialPropertyBlock o)
         {
             foreach (var p in o.colors) colors[p.Key] = p.Value;
             foreach (var p in o.floats) floats[p.Key] = p.Value;
             foreach (var p in o.vectors) vectors[p.Key] = p.Value;
-            foreach (var p in o.textures) textures[p.Key] = p.Value;
         }
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
@@ -253,7 +251,6 @@ namespace UnityEngine
         public bool HasColor(int nameID) => colors.ContainsKey(nameID);
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
         public void SetVector(int nameID, Vector4 value) => vectors[nameID] = value;
-        public void SetTexture(int nameID, Texture value) => textures[nameID] = value;
     }
 
     public class Texture : Object
