@@ -36,11 +36,13 @@ static class Host
 
         foreach (EnemyParent parent in EnemyDirector.instance.enemiesSpawned)
         {
-            Mutation mutation = parent.GetComponentInChildren<Mutation>(true);
+            // A catalogue mutant is a Mutation; the legacy ones (Blast Crew, Ronin) are MergedEnemyMod fusions.
+            MonoBehaviour mutation = (MonoBehaviour)parent.GetComponentInChildren<Mutation>(true)
+                ?? parent.GetComponentsInChildren<MonoBehaviour>(true).FirstOrDefault(c => c.GetType().Name.EndsWith("Fusion"));
             EnemyHealth health = parent.GetComponentInChildren<EnemyHealth>(true);
             string shown = parent.enemyNameLocalized != null ? parent.enemyNameLocalized.GetLocalizedString() : parent.enemyName;
             Console.WriteLine(parent.gameObject.name + ": " + (mutation == null ? "not mutated" : "became " + mutation.GetType().Name
-                + (mutation.Faulted ? " (faulted)" : "")) + ", shown as \"" + shown + "\", health " + health.health);
+                + (mutation is Mutation { Faulted: true } ? " (faulted)" : "")) + ", shown as \"" + shown + "\", health " + health.health);
         }
     }
 }

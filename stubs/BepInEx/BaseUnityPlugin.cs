@@ -17,7 +17,7 @@ namespace BepInEx
 			var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin))
 				?? throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute.");
 			Logger = new ManualLogSource(metadata.Name);
-			Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
+			Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
 		}
 
 		protected ManualLogSource Logger { get; }

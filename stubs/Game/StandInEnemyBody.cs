@@ -3,7 +3,7 @@
 // child with the shared parts (Enemy, health, senses, body, pathing, states) and the controller; the
 // controller's own parts (animation parts, lasers, hurt colliders, transforms) are blank children.
 // The level's EnemyDirector (and a pack enemy's director) is created if absent, as the enemy's setup
-// brings it.
+// brings it. Given a holder, the body is a template (the catalogue's prefab) and stays inactive there.
 using System;
 using System.Reflection;
 using Photon.Pun;
@@ -12,7 +12,7 @@ using UnityEngine.AI;
 
 public static class StandInEnemyBody
 {
-	public static GameObject Build(Type controllerType, string enemyName)
+	public static GameObject Build(Type controllerType, string enemyName, Transform holder = null)
 	{
 		if (EnemyDirector.instance == null) new GameObject("Enemy Director").AddComponent<EnemyDirector>();
 		if (controllerType == typeof(EnemyBang) && EnemyBangDirector.instance == null) new GameObject("Bang Director").AddComponent<EnemyBangDirector>();
@@ -47,9 +47,11 @@ public static class StandInEnemyBody
 		enemy.CenterTransform = center;
 		Component controller = body.AddComponent(controllerType);
 		AddParts(controller);
+		AddNamedParts(controller);
 
 		parent.EnableObject = body;
 		body.SetActive(false);
+		if (holder != null) root.transform.SetParent(holder, false);
 		root.SetActive(true);
 		return root;
 	}
@@ -72,5 +74,61 @@ public static class StandInEnemyBody
 			if (type.Name.EndsWith("Anim")) child.AddComponent<Animator>();
 			field.SetValue(controller, child.AddComponent(type));
 		}
+	}
+
+	static GameObject gasPuff;
+
+	// Parts the mod finds by name, or that the prefab links as other kinds (blank art, named as looked up).
+	static void AddNamedParts(Component controller)
+	{
+		switch (controller)
+		{
+			case EnemyCeilingEye:
+				GameObject line = Part(controller.transform, "Ceiling Eye Line");
+				line.AddComponent<LineRenderer>().sharedMaterial = StandInCatalogue.BlankMaterial();
+				line.AddComponent<CeilingEyeLine>();
+				break;
+			case EnemyTumbler chef:
+				// Each cleaver mesh sits in its arm sleeve under the animated model.
+				Cleaver(chef.enemyTumblerAnim.transform, "L");
+				Cleaver(chef.enemyTumblerAnim.transform, "R");
+				break;
+			case EnemyBombThrower thrower:
+				// The head is thrown: a physics object of its own.
+				GameObject head = thrower.head.gameObject;
+				head.AddComponent<PhotonView>();
+				head.AddComponent<Rigidbody>();
+				head.AddComponent<PhysGrabObject>();
+				break;
+			case EnemyHeartHugger hugger:
+				// The gas puff is a prefab the enemy spawns; the bite is a trigger with its hurt collider.
+				if (gasPuff == null)
+				{
+					gasPuff = StandInCatalogue.Asset("Heart Hugger Gas Checker");
+					gasPuff.AddComponent<EnemyHeartHuggerGasChecker>();
+				}
+				hugger.gasChecker = gasPuff;
+				hugger.gasParticles = Part(controller.transform, "Gas Particles").AddComponent<ParticleSystem>();
+				GameObject bite = Part(controller.transform, "Bite Hurt Collider");
+				BoxCollider trigger = bite.AddComponent<BoxCollider>();
+				trigger.isTrigger = true;
+				bite.AddComponent<HurtCollider>();
+				hugger.biteHurtCollider = trigger;
+				break;
+		}
+	}
+
+	static void Cleaver(Transform model, string side)
+	{
+		Transform sleeve = Part(model, "arm_sleeve_" + side).transform;
+		StandInCatalogue.BlankMesh(sleeve.gameObject, "arm_sleeve_" + side);
+		StandInCatalogue.BlankMesh(Part(sleeve, "cleaver_" + side + "_TELL"), "cleaver_" + side + "_TELL");
+	}
+
+	static GameObject Part(Transform parent, string name)
+	{
+		GameObject part = new GameObject(name);
+		part.transform.SetParent(parent, false);
+		return part;
 	}
 }

@@ -24,6 +24,7 @@ public static class StandInLevel
 		Need<MenuManager>(managers);
 		Need<PostProcessing>(managers);
 		LevelGenerator generator = Need<LevelGenerator>(managers);
+		StandInCatalogue.Fill();
 
 		Level level = ScriptableObject.CreateInstance<Level>();
 		level.name = "Level - Stand-in";

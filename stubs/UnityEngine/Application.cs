@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine.Application, Resources and the script attributes the code uses (the engine is
-// not available here). Nothing is shipped with this build, so Resources.Load finds nothing.
+// not available here). Resources.Load finds what the game's Resources folders hold, by path: the game
+// stand-in lists its blank content there.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -12,7 +14,9 @@ namespace UnityEngine
 
 	public static class Resources
 	{
-		public static T Load<T>(string path) where T : Object => null;
+		internal static readonly Dictionary<string, Object> Assets = new Dictionary<string, Object>();
+
+		public static T Load<T>(string path) where T : Object => Assets.TryGetValue(path, out Object asset) && !asset.destroyed ? asset as T : null;
 		public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().Where(o => !o.destroyed).ToArray();
 	}
 
