@@ -2,7 +2,8 @@
 // available here; their art is blank). Fill builds, once, an inactive template of each enemy of the game
 // and of the items and effects the mod looks for, and lists each where the game has it: enemy setups in
 // REPOLib's Enemies.AllEnemies, items in Items.AllItems, every prefab in Photon's prefab pool and under
-// its Resources path. Prefab names follow the game's component names ("Enemy Slow Walker", "Item Mine Stun").
+// its Resources path. Names are made from the components the mod finds them by ("Enemy Slow Walker", "Item
+// Mine Stun"), matching the paths the mod loads ("Enemies/Enemy Robe", "Items/Item Mine Stun", "Larva/Larva").
 using System;
 using System.Reflection;
 using System.Text.RegularExpressions;

@@ -139,6 +139,7 @@ public static class StandInLevel
 		orb.AddComponent<PhysGrabObject>();
 		orb.AddComponent<PhysGrabObjectImpactDetector>();
 		orb.AddComponent<ValuableObject>().volumeType = size;
+		orb.AddComponent<EnemyValuable>();
 		return orb;
 	}
 

@@ -7,6 +7,9 @@ namespace Lorrato.MutantEnemies.Tests {
     public class AnimatronicHeadsTests {
         [Fact]
         public void HeadIsLiftedFromALevelModuleAndBuiltToSize() {
+            // The heads are lifted once per process; earlier tests may have tried without this level.
+            EngineLoop.Reset();
+            HarmonyLib.Traverse.Create(typeof(AnimatronicHeads)).Field("_tried").SetValue(false);
             var level = ScriptableObject.CreateInstance<Level>();
             var module = new GameObject("Park Entrance Plaza");
             var man = new GameObject("Animatronic Man 2").transform;

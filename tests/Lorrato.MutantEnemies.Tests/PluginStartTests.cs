@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -9,21 +8,21 @@ using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Lorrato.MutantEnemies.Tests {
+    [Collection("plugin")]
     public class PluginStartTests {
-        // As the start example does: the mod loader adds the plug-in, the game loads a level and spawns an enemy.
+        private readonly Plugin plugin;
+        public PluginStartTests(PluginFixture fixture) { plugin = fixture.Plugin; }
+
+        // As the start example does: the mod loader adds the plug-in (the fixture), the game loads a level and spawns an enemy.
         [Fact]
         public void StartsAndASurgeLevelTurnsASpawnedEnemyIntoItsMutant() {
             EngineLoop.Reset();
-            BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "mutant-start-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-            var plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
             string cfg = File.ReadAllText(plugin.Config.ConfigFilePath);
             foreach (string section in new[] { "[Mutation]", "[Mutants]", "[PowerLeech]" }) Assert.Contains(section, cfg);
             Assert.Empty(Species.Load());
             Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.DeclaringType == typeof(EnemyParent) && m.Name == "SpawnRPC");
 
-            Lorrato.MergedEnemyMod.Plugin.MutationSurgeInterval.Value = 1;
             SceneManager.LoadScene("Level");
             StandInLevel.Start(0);
             StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck");

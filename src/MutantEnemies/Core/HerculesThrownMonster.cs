@@ -259,6 +259,9 @@ internal static class HerculesThrownHealthPatch
 /// </summary>
 [HarmonyPatch("LightImpact")][HarmonyPatch("MediumImpact")][HarmonyPatch("HeavyImpact")][HarmonyPrefix]
 private static bool ImpactPrefix(EnemyHealth __instance)=>!HerculesThrownMonster.IsThrowProtected(__instance!=null?__instance.GetComponent<Enemy>():null);
+// Harmony takes only the last of the stacked targets above, so the lighter impacts get their own prefix.
+[HarmonyPatch("LightImpact")][HarmonyPrefix] private static bool LightImpactPrefix(EnemyHealth __instance)=>ImpactPrefix(__instance);
+[HarmonyPatch("MediumImpact")][HarmonyPrefix] private static bool MediumImpactPrefix(EnemyHealth __instance)=>ImpactPrefix(__instance);
 }
 [HarmonyPatch(typeof(HurtCollider),"EnemyHurt")]
 internal static class HerculesDeathPitReleasePatch

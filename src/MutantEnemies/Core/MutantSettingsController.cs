@@ -609,6 +609,13 @@ namespace Lorrato.MutantEnemies.Core
             __instance?.GetComponent<MutantSettingsController>()?.ClosePanel(silent: true);
         }
 
+        // Harmony takes only the last of the stacked targets above, so the other sub pages get their own postfix.
+        [HarmonyPatch("ButtonEventGameplay"), HarmonyPostfix] private static void GameplayPostfix(MenuPageSettings __instance) => SubPageOpenedPostfix(__instance);
+        [HarmonyPatch("ButtonEventGraphics"), HarmonyPostfix] private static void GraphicsPostfix(MenuPageSettings __instance) => SubPageOpenedPostfix(__instance);
+        [HarmonyPatch("ButtonEventAudio"), HarmonyPostfix] private static void AudioPostfix(MenuPageSettings __instance) => SubPageOpenedPostfix(__instance);
+        [HarmonyPatch("ButtonEventControls"), HarmonyPostfix] private static void ControlsPostfix(MenuPageSettings __instance) => SubPageOpenedPostfix(__instance);
+        [HarmonyPatch("ButtonEventGamepad"), HarmonyPostfix] private static void GamepadPostfix(MenuPageSettings __instance) => SubPageOpenedPostfix(__instance);
+
         /// <summary>
         /// Returning false skips the original back handler. With the panel open, the Back key only
         /// closes the panel, with a sound. Any other back call closes it silently and then leaves

@@ -1,0 +1,25 @@
+using System;
+using System.Linq;
+using Lorrato.MutantEnemies.Core;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Lorrato.MutantEnemies.Tests {
+    internal static class MutantBodies {
+        // A fresh world with the stand-in level and its one local player.
+        internal static void Level() {
+            EngineLoop.Reset();
+            SceneManager.LoadScene("Level");
+            StandInLevel.Start(0);
+        }
+
+        // A native enemy carrying mutant T, put on its controller as the host's choice does (a surge spawn may have done it already).
+        internal static T Build<T>(Type controller) where T : Component {
+            EnemyParent parent = StandInEnemyBody.Build(controller, controller.Name).GetComponent<EnemyParent>();
+            T existing = parent.GetComponentInChildren<T>(true);
+            if (existing != null) return existing;
+            MutationDefinition definition = MutationCatalog.Definitions.Single(d => typeof(T).IsAssignableFrom(d.MutationType));
+            return (T)definition.On(parent).gameObject.AddComponent(definition.MutationType);
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using HarmonyLib;
+using Lorrato.MutantEnemies.Core;
+using Lorrato.MutantEnemies.Mutations;
+using UnityEngine;
+using Xunit;
+
+namespace Lorrato.MutantEnemies.Tests {
+    // The plug-in must have started: a mutation reads its enemy through the species it verified.
+    [Collection("plugin")]
+    public class RingmasterDeathShowTests {
+        public RingmasterDeathShowTests(PluginFixture fixture) { }
+
+        [Fact]
+        public void APlayerInTheBeamsIsHitAtMostEveryOtherVolleyAndTheShowSettles() {
+            MutantBodies.Level();
+            Ringmaster clown = MutantBodies.Build<Ringmaster>(typeof(EnemyBeamer));
+            PlayerAvatar player = World.Players[0];
+            Traverse.Create(player.playerHealth).Field("health").SetValue(10000);   // lives through every beam
+            EngineLoop.Run(2);
+
+            // The star of beams starts where the player stands, so every lit volley reaches them.
+            ClownDeath show = ClownDeath.Create(clown, clown.GetComponent<EnemyBeamer>().anim.transform, ClownPhysics.PlayerPoint(player), Vector3.forward, World.Now);
+            EngineLoop.Run(200);
+
+            Assert.Equal(ClownDeath.VolleyCountLimit, show.VolleyCount);
+            Assert.InRange(show.DamageHits, 1, 7);   // the 0.35 s cooldown outlasts the 0.19 s between volleys
+            Assert.True(show.Settled);
+        }
+    }
+}
