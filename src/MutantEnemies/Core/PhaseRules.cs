@@ -28,7 +28,7 @@ namespace Lorrato.MutantEnemies.Core {
             ["EnemyValuableThrower"] = Map(("GetValuable", Phase.Hunting), ("PickUpTarget", Phase.Hunting), ("TargetPlayer", Phase.Hunting)),
             ["EnemyRobe"] = Map(("TargetPlayer", Phase.Hunting)),
             ["EnemyBirthdayBoy"] = Map(("GoToBalloonPlacement", Phase.Dormant), ("PlaceBalloon", Phase.Dormant), ("CreepyStare", Phase.Noticed), ("StandUp", Phase.Hunting)),
-            ["EnemyBowtie"] = Map(("YellEnd", Phase.Hunting)),
+            ["EnemyBowtie"] = Map(("YellEnd", Phase.Hunting), ("Land", Phase.Hunting)),
             ["EnemyHunter"] = Map(("ShootEnd", Phase.Hunting)),
             ["EnemyDuck"] = Map(("DeTransform", Phase.Dormant)),
             ["EnemyElsa"] = Map(("PetSmall", Phase.Dormant), ("TransformBigToSmall", Phase.Dormant)),
