@@ -38,6 +38,15 @@ public class EnemyHunter : MonoBehaviour
 		if (currentState == State.Spawn && stateTimer <= 0f) UpdateState(State.Idle);
 		if (enemy != null && enemy.IsStunned()) UpdateState(State.Stun);
 		else if (currentState == State.Stun) UpdateState(State.Idle);
+		// It aims at what it heard, the master fires the shot to everyone, then it rests.
+		else if (currentState == State.Aim && stateTimer <= 0f) UpdateState(State.Shoot);
+		else if (currentState == State.Shoot && SemiFunc.IsMasterClientOrSingleplayer())
+		{
+			GetComponent<PhotonView>().RPC("ShootRPC", RpcTarget.All, investigatePoint);
+			UpdateState(State.ShootEnd);
+			stateTimer = 1f;
+		}
+		else if (currentState == State.ShootEnd && stateTimer <= 0f) UpdateState(State.Idle);
 	}
 
 	void UpdateState(State _state)
@@ -59,6 +68,7 @@ public class EnemyHunter : MonoBehaviour
 		if (currentState != State.Idle && currentState != State.Roam && currentState != State.Investigate) return;
 		investigatePoint = enemy.StateInvestigate.onInvestigateTriggeredPosition;
 		UpdateState(State.Aim);
+		stateTimer = 1f;
 	}
 
 	public void OnDeath()

@@ -56,11 +56,11 @@ public class EnemySnatcher : MonoBehaviour
 
 	private Transform TongueOriginTransform() { return mouthTransform; }
 
-	// Seen when nothing stands between the mouth and the player.
+	// Seen when nothing that blocks sight (not the player's own body, not a room's trigger) stands between the mouth and the player.
 	private bool PlayerVisible(PlayerAvatar _player)
 	{
 		if (_player == null) return false;
-		return !Physics.Linecast(TongueOriginTransform().position, _player.transform.position);
+		return !Physics.Linecast(TongueOriginTransform().position, _player.transform.position, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

@@ -172,6 +172,7 @@ public static class StandInCatalogue
 		prefab.AddComponent<PhotonView>();
 		prefab.AddComponent<Rigidbody>();
 		prefab.AddComponent<PhysGrabObject>();
+		prefab.AddComponent<PhysGrabObjectImpactDetector>();
 	}
 
 	static GameObject Child(GameObject parent, string name)

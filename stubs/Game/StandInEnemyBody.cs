@@ -67,12 +67,17 @@ public static class StandInEnemyBody
 				|| typeof(MonoBehaviour).IsAssignableFrom(type) && type.Namespace == null && type.Assembly == typeof(Enemy).Assembly
 					&& (type.Name.EndsWith("Anim") || type.Name.EndsWith("AnimationSystem") || type.Name.StartsWith("Semi")
 						|| type == typeof(HurtCollider) || type == typeof(EnemyBombThrowerHead) || type == typeof(EnemyHunterAlwaysActive) || type == typeof(EnemyCeilingEyeBeam));
-			if (!part) continue;
+			// Linked objects and effects (a hit light, a shot line, particles) are blank children too.
+			bool linked = type == typeof(GameObject) || type == typeof(LineRenderer) || type == typeof(ParticleSystem);
+			if (!part && !linked) continue;
 			GameObject child = new GameObject(field.Name);
 			child.transform.SetParent(controller.transform, false);
 			if (type == typeof(Transform)) { field.SetValue(controller, child.transform); continue; }
+			if (type == typeof(GameObject)) { field.SetValue(controller, child); continue; }
 			if (type.Name.EndsWith("Anim")) child.AddComponent<Animator>();
-			field.SetValue(controller, child.AddComponent(type));
+			Component added = child.AddComponent(type);
+			field.SetValue(controller, added);
+			if (part) AddParts(added);
 		}
 	}
 
@@ -92,6 +97,10 @@ public static class StandInEnemyBody
 				// Each cleaver mesh sits in its arm sleeve under the animated model.
 				Cleaver(chef.enemyTumblerAnim.transform, "L");
 				Cleaver(chef.enemyTumblerAnim.transform, "R");
+				break;
+			case EnemyShadow shadow:
+				// The model's mesh (blank art), which the mod copies for the mirror's reflection.
+				StandInCatalogue.BlankMesh(Part(shadow.anim.transform, "Shadow Mesh"), "shadow");
 				break;
 			case EnemyBombThrower thrower:
 				// The head is thrown: a physics object of its own.

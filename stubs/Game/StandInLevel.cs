@@ -1,6 +1,7 @@
 // Not a game class: the start example's way to start a level, as the game's run and level generator do.
 // It creates the managers that are missing, lays out a small level (a start room with the truck, a few
-// rooms and an extraction room, each with level points linked to their neighbours) and one local player.
+// rooms and an extraction room, each with a floor, ceiling and walls and with level points linked to their
+// neighbours) and one local player.
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -58,6 +59,7 @@ public static class StandInLevel
 			RoomVolume room = volumeObject.AddComponent<RoomVolume>();
 			room.Truck = start;
 			room.Extraction = extraction;
+			Shell(module.transform, start, extraction);
 
 			if (r > 0)
 			{
@@ -113,6 +115,33 @@ public static class StandInLevel
 		GameDirector.instance.currentState = GameDirector.gameState.Main;
 	}
 
+	const float CeilingHeight = 5.5f, DoorWidth = 6f;
+
+	// The room's floor (its top at the room's origin), ceiling and walls: boxes on the Default layer, where the
+	// mod looks for level geometry. The wall towards the previous room has a doorway at the module connection.
+	static void Shell(Transform module, bool first, bool last)
+	{
+		float half = RoomSpacing / 2f, up = CeilingHeight / 2f;
+		Solid(module, "Floor", new Vector3(0f, -0.1f, 0f), new Vector3(RoomSpacing, 0.2f, RoomSpacing));
+		Solid(module, "Ceiling", new Vector3(0f, CeilingHeight + 0.1f, 0f), new Vector3(RoomSpacing, 0.2f, RoomSpacing));
+		foreach (float side in new[] { -1f, 1f })
+		{
+			Solid(module, "Wall", new Vector3(0f, up, side * (half + 0.1f)), new Vector3(RoomSpacing, CeilingHeight, 0.2f));
+			if (!first) Solid(module, "Doorway Wall", new Vector3(-half, up, side * (half + DoorWidth / 2f) / 2f), new Vector3(0.2f, CeilingHeight, half - DoorWidth / 2f));
+		}
+		if (first) Solid(module, "Wall", new Vector3(-half - 0.1f, up, 0f), new Vector3(0.2f, CeilingHeight, RoomSpacing));
+		if (last) Solid(module, "Wall", new Vector3(half + 0.1f, up, 0f), new Vector3(0.2f, CeilingHeight, RoomSpacing));
+	}
+
+	static void Solid(Transform module, string name, Vector3 localPosition, Vector3 size)
+	{
+		GameObject solid = new GameObject(name);
+		solid.layer = LayerMask.NameToLayer("Default");
+		solid.transform.SetParent(module, false);
+		solid.transform.localPosition = localPosition;
+		solid.AddComponent<BoxCollider>().size = size;
+	}
+
 	static T Need<T>(GameObject host) where T : MonoBehaviour
 	{
 		T found = Object.FindFirstObjectByType<T>();
@@ -147,12 +176,15 @@ public static class StandInLevel
 	static void SpawnLocalPlayer(Vector3 position)
 	{
 		GameObject controllerObject = new GameObject("Player Controller");
+		controllerObject.layer = LayerMask.NameToLayer("Player");
 		controllerObject.transform.position = position;
 		Rigidbody body = controllerObject.AddComponent<Rigidbody>();
 		body.position = position;
 		PlayerController controller = controllerObject.AddComponent<PlayerController>();
 		controller.rb = body;
-		controller.col = controllerObject.AddComponent<CapsuleCollider>();
+		CapsuleCollider capsule = controllerObject.AddComponent<CapsuleCollider>();
+		capsule.center = Vector3.up; // its bottom, the foot, on the floor
+		controller.col = capsule;
 		controller.CollisionController = controllerObject.AddComponent<PlayerCollisionController>();
 		controller.CollisionGrounded = controllerObject.AddComponent<PlayerCollisionGrounded>();
 

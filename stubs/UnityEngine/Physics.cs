@@ -1,6 +1,7 @@
 // Stand-in for the engine's physics (UnityEngine.Physics, Collider and its shapes, Rigidbody, joints, hits,
 // collisions and contact modification; the engine is not available here). Nothing is simulated: bodies and
-// colliders keep what the code sets, forces change velocity directly, and every query reports no hit.
+// colliders keep what the code sets and forces change velocity directly; the queries test the live colliders'
+// shapes (box, sphere, capsule; any other by its bounds) in world space.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -20,6 +21,9 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Every collider made, so a query need not walk every object.
+        internal static readonly List<Collider> Made = new List<Collider>();
+        public Collider() { Made.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public bool hasModifiableContacts { get; set; }
@@ -38,9 +42,18 @@ namespace UnityEngine
             }
         }
         internal virtual Bounds LocalBounds() => new Bounds(Vector3.zero, Vector3.zero);
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        // No shapes are hit here.
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
+        // The shape in world space; one without a shape of its own (a mesh, say) is its bounds.
+        internal virtual PhysicsShape Shape() { Bounds b = bounds; return new PhysicsShape(b.center, Quaternion.identity, b.extents, 0f); }
+        public Vector3 ClosestPoint(Vector3 position) => Shape().Closest(position);
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (!enabled || !gameObject.activeInHierarchy || !Shape().Ray(ray.origin, ray.direction, maxDistance, out float t, out Vector3 normal)) return false;
+            hitInfo = new RaycastHit { point = ray.origin + ray.direction * t, normal = normal, distance = t, collider = this };
+            return true;
+        }
+        // The transform's scale without its sign.
+        internal Vector3 Scale { get { Vector3 s = transform.lossyScale; return new Vector3(Mathf.Abs(s.x), Mathf.Abs(s.y), Mathf.Abs(s.z)); } }
     }
 
     public class BoxCollider : Collider
@@ -48,6 +61,7 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds LocalBounds() => new Bounds(center, size);
+        internal override PhysicsShape Shape() => new PhysicsShape(transform.TransformPoint(center), transform.rotation, Vector3.Scale(size, Scale) * 0.5f, 0f);
     }
 
     public class SphereCollider : Collider
@@ -55,6 +69,11 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         internal override Bounds LocalBounds() => new Bounds(center, Vector3.one * (radius * 2f));
+        internal override PhysicsShape Shape()
+        {
+            Vector3 s = Scale;
+            return new PhysicsShape(transform.TransformPoint(center), transform.rotation, Vector3.zero, radius * Mathf.Max(s.x, Mathf.Max(s.y, s.z)));
+        }
     }
 
     public class CapsuleCollider : Collider
@@ -68,6 +87,14 @@ namespace UnityEngine
             Vector3 size = Vector3.one * (radius * 2f);
             size[direction] = Mathf.Max(height, radius * 2f);
             return new Bounds(center, size);
+        }
+        // The radius scales with the larger of the two cross axes, the length with the axis itself.
+        internal override PhysicsShape Shape()
+        {
+            Vector3 s = Scale, half = Vector3.zero;
+            float r = radius * Mathf.Max(s[(direction + 1) % 3], s[(direction + 2) % 3]);
+            half[direction] = Mathf.Max(0f, height * 0.5f * s[direction] - r);
+            return new PhysicsShape(transform.TransformPoint(center), transform.rotation, half, r);
         }
     }
 
@@ -112,7 +139,17 @@ namespace UnityEngine
             AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
         }
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public RaycastHit[] SweepTestAll(Vector3 direction, float maxDistance = Mathf.Infinity, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
+        // Each of the body's colliders swept along direction; what it ignores (its own, IgnoreCollision) is not hit.
+        public RaycastHit[] SweepTestAll(Vector3 direction, float maxDistance = Mathf.Infinity, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (Collider own in gameObject.GetComponentsInChildren<Collider>())
+                if (own.enabled && own.attachedRigidbody == this)
+                    hits.AddRange(Physics.Sweep(own.Shape(), direction, maxDistance, -1, q, true,
+                        c => c.attachedRigidbody != this && !Physics.GetIgnoreCollision(own, c)));
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
     }
 
     public class HingeJoint : Component
@@ -129,6 +166,113 @@ namespace UnityEngine
         public Collider collider { get; set; }
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Transform transform => rigidbody != null ? rigidbody.transform : collider != null ? collider.transform : null;
+    }
+
+    // A shape in world space: the points within r of a box (centre c, rotation q, half extents h). A box has
+    // r = 0, a sphere h = 0, a capsule h along its axis only.
+    internal struct PhysicsShape
+    {
+        public Vector3 c, h;
+        public Quaternion q;
+        public float r;
+        public PhysicsShape(Vector3 c, Quaternion q, Vector3 h, float r)
+        {
+            this.c = c; this.h = h; this.r = r;
+            this.q = Quaternion.Dot(q, q) < 1e-6f ? Quaternion.identity : Quaternion.Normalize(q); // a default(Quaternion) means none
+        }
+        public bool Empty => h == Vector3.zero && r <= 0f;
+        Vector3 Local(Vector3 p) => Quaternion.Inverse(q) * (p - c);
+        Vector3 Clamp(Vector3 l) => new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z));
+        // The closest point of the inner box.
+        public Vector3 Core(Vector3 p) => c + q * Clamp(Local(p));
+        public bool Contains(Vector3 p) { Vector3 l = Local(p); return (l - Clamp(l)).sqrMagnitude <= r * r; }
+        public Vector3 Closest(Vector3 p)
+        {
+            Vector3 k = Core(p), d = p - k;
+            float m = d.magnitude;
+            return m <= r ? p : k + d * (r / m);
+        }
+
+        // This shape grown by another: a ray from the other's centre meets it where the two first touch when
+        // the other moves along the ray. Exact for a sphere; a box part is grown along this shape's own axes,
+        // which is exact for aligned boxes and a little wide elsewhere.
+        public PhysicsShape Grown(PhysicsShape by)
+        {
+            if (h == Vector3.zero) return new PhysicsShape(c, by.q, by.h, r + by.r);
+            Quaternion rel = Quaternion.Inverse(q) * by.q;
+            Vector3 x = rel * new Vector3(by.h.x, 0f, 0f), y = rel * new Vector3(0f, by.h.y, 0f), z = rel * new Vector3(0f, 0f, by.h.z);
+            Vector3 grow = new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
+            return new PhysicsShape(c, q, h + grow, r + by.r);
+        }
+
+        // The first entry of a ray (unit direction) within max distance; a ray that starts inside does not hit,
+        // as in the engine. A capsule or sphere is met exactly; a box with a radius (grown by a cast) is met as
+        // the box with the radius added to its half extents, corners square (an approximation).
+        public bool Ray(Vector3 origin, Vector3 direction, float max, out float t, out Vector3 normal)
+        {
+            t = 0f; normal = Vector3.zero;
+            if (Contains(origin)) return false;
+            Quaternion back = Quaternion.Inverse(q);
+            Vector3 o = back * (origin - c), d = back * direction;
+            int axes = (h.x > 1e-4f ? 1 : 0) + (h.y > 1e-4f ? 1 : 0) + (h.z > 1e-4f ? 1 : 0); // rounding may leave a trace on the others
+            if (r > 0f && axes <= 1)
+            {
+                t = Mathf.Infinity;
+                RayCylinder(o, d, -h, h, r, ref t);
+                RaySphere(o, d, -h, r, ref t);
+                RaySphere(o, d, h, r, ref t);
+                if (t == Mathf.Infinity || t > max) return false;
+                normal = q * (o + d * t - Clamp(o + d * t)).normalized;
+                return true;
+            }
+            Vector3 e = h + Vector3.one * r;
+            float enter = float.NegativeInfinity, exit = Mathf.Infinity;
+            int axis = -1;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Mathf.Abs(d[i]) < 1e-9f) { if (Mathf.Abs(o[i]) > e[i]) return false; continue; }
+                float t1 = (-e[i] - o[i]) / d[i], t2 = (e[i] - o[i]) / d[i];
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > enter) { enter = t1; axis = i; }
+                exit = Mathf.Min(exit, t2);
+            }
+            if (axis < 0 || enter > exit || enter < 0f || enter > max) return false;
+            Vector3 n = Vector3.zero;
+            n[axis] = d[axis] > 0f ? -1f : 1f;
+            t = enter; normal = q * n;
+            return true;
+        }
+        // The side of the capsule between its end centres a and b.
+        static void RayCylinder(Vector3 o, Vector3 d, Vector3 a, Vector3 b, float r, ref float t)
+        {
+            Vector3 ba = b - a, oa = o - a;
+            float baba = Vector3.Dot(ba, ba), bard = Vector3.Dot(ba, d), baoa = Vector3.Dot(ba, oa);
+            float A = baba - bard * bard;
+            if (A <= 1e-6f * baba) return; // along the axis only the ends can be met
+            float B = baba * Vector3.Dot(oa, d) - baoa * bard, C = baba * Vector3.Dot(oa, oa) - baoa * baoa - r * r * baba, disc = B * B - A * C;
+            if (disc < 0f) return;
+            float s = (-B - Mathf.Sqrt(disc)) / A, y = baoa + s * bard;
+            if (s >= 0f && y > 0f && y < baba && s < t) t = s;
+        }
+        static void RaySphere(Vector3 o, Vector3 d, Vector3 center, float r, ref float t)
+        {
+            Vector3 oc = o - center;
+            float b = Vector3.Dot(oc, d), disc = b * b - (Vector3.Dot(oc, oc) - r * r);
+            if (disc < 0f) return;
+            float s = -b - Mathf.Sqrt(disc);
+            if (s >= 0f && s < t) t = s;
+        }
+
+        // Whether two shapes meet: their inner boxes' closest points, found by projecting from one to the other
+        // and back (which closes in on them for convex shapes; a few rounds are near enough), lie within the sum
+        // of the radii.
+        public static bool Overlap(PhysicsShape a, PhysicsShape b)
+        {
+            float reach = a.r + b.r + 1e-4f;
+            Vector3 pa = a.c, pb = b.Core(pa);
+            for (int i = 0; i < 16 && (pa - pb).sqrMagnitude > reach * reach; i++) { pa = a.Core(pb); pb = b.Core(pa); }
+            return (pa - pb).sqrMagnitude <= reach * reach;
+        }
     }
 
     public struct ContactPoint
@@ -193,23 +337,83 @@ namespace UnityEngine
         const float Inf = Mathf.Infinity;
         const QueryTriggerInteraction G = QueryTriggerInteraction.UseGlobal;
 
-        // --- queries: no shapes exist to hit ---
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) { hitInfo = default; return false; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => new RaycastHit[0];
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => 0;
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => false;
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) { hitInfo = default; return false; }
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => 0;
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => 0;
-        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => 0;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = G) => new Collider[0];
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction q = G) => 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = -1, QueryTriggerInteraction q = G) => new Collider[0];
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = -1, QueryTriggerInteraction q = G) => 0;
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction q = G) => 0;
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => false;
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => false;
+        // --- queries: against the live, enabled colliders on the mask's layers ---
+        static IEnumerable<(Collider collider, PhysicsShape shape)> Live(int layerMask, QueryTriggerInteraction q)
+        {
+            Collider.Made.RemoveAll(c => c.destroyed);
+            foreach (Collider c in Collider.Made.ToArray())
+            {
+                // UseGlobal hits triggers, as the engine's queriesHitTriggers is on by default.
+                if (!c.enabled || c.gameObject == null || !c.gameObject.activeInHierarchy || (layerMask & (1 << c.gameObject.layer)) == 0
+                    || c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
+                PhysicsShape shape = c.Shape();
+                if (!shape.Empty) yield return (c, shape);
+            }
+        }
+        static PhysicsShape Point(Vector3 p) => new PhysicsShape(p, Quaternion.identity, Vector3.zero, 0f);
+        static PhysicsShape Capsule(Vector3 a, Vector3 b, float radius)
+            => new PhysicsShape((a + b) * 0.5f, Quaternion.FromToRotation(Vector3.up, b - a), new Vector3(0f, (b - a).magnitude * 0.5f, 0f), radius);
+
+        // Every collider that the shape meets moving along direction up to max, nearest first. For a shape
+        // (not a ray) touching one at the start, startHits gives a hit at distance 0 (point zero, normal against
+        // the motion), as the engine's Cast*All/NonAlloc do; otherwise that collider is not hit.
+        internal static List<RaycastHit> Sweep(PhysicsShape query, Vector3 direction, float max, int layerMask, QueryTriggerInteraction q, bool startHits, Func<Collider, bool> allow = null)
+        {
+            var hits = new List<RaycastHit>();
+            Vector3 dir = direction.normalized;
+            if (dir == Vector3.zero) return hits;
+            bool ray = query.Empty;
+            foreach (var (c, shape) in Live(layerMask, q))
+            {
+                if (allow != null && !allow(c)) continue;
+                if (!ray && startHits && PhysicsShape.Overlap(query, shape))
+                    hits.Add(new RaycastHit { point = Vector3.zero, normal = -dir, distance = 0f, collider = c });
+                else if (shape.Grown(query).Ray(query.c, dir, max, out float t, out Vector3 normal))
+                    hits.Add(new RaycastHit { point = ray ? query.c + dir * t : shape.Closest(query.c + dir * t), normal = normal, distance = t, collider = c });
+            }
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits;
+        }
+        static bool First(List<RaycastHit> hits, out RaycastHit hitInfo) { hitInfo = hits.Count > 0 ? hits[0] : default; return hits.Count > 0; }
+        static int Fill<T>(List<T> found, T[] results) { int n = Mathf.Min(found.Count, results.Length); found.CopyTo(0, results, 0, n); return n; }
+        static List<Collider> Overlap(PhysicsShape query, int layerMask, QueryTriggerInteraction q)
+        {
+            var found = new List<Collider>();
+            foreach (var (c, shape) in Live(layerMask, q)) if (PhysicsShape.Overlap(query, shape)) found.Add(c);
+            return found;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => Raycast(origin, direction, out _, maxDistance, layerMask, q);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => First(Sweep(Point(origin), direction, maxDistance, layerMask, q, false), out hitInfo);
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => Sweep(Point(origin), direction, maxDistance, layerMask, q, false).ToArray();
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => Fill(Sweep(Point(origin), direction, maxDistance, layerMask, q, false), results);
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G) => Raycast(start, end - start, (end - start).magnitude, layerMask, q);
+        // The casts below sweep a ray against each shape grown by the cast's (see PhysicsShape.Grown): near, not exact.
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => First(Sweep(new PhysicsShape(origin, Quaternion.identity, Vector3.zero, radius), direction, maxDistance, layerMask, q, false), out hitInfo);
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => Fill(Sweep(new PhysicsShape(origin, Quaternion.identity, Vector3.zero, radius), direction, maxDistance, layerMask, q, true), results);
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => Fill(Sweep(Capsule(point1, point2, radius), direction, maxDistance, layerMask, q, true), results);
+        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance = Inf, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => Fill(Sweep(new PhysicsShape(center, orientation, halfExtents, 0f), direction, maxDistance, layerMask, q, true), results);
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = G)
+            => Overlap(new PhysicsShape(position, Quaternion.identity, Vector3.zero, radius), layerMask, q).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction q = G)
+            => Fill(Overlap(new PhysicsShape(position, Quaternion.identity, Vector3.zero, radius), layerMask, q), results);
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = -1, QueryTriggerInteraction q = G)
+            => Overlap(new PhysicsShape(center, orientation, halfExtents, 0f), layerMask, q).ToArray();
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = -1, QueryTriggerInteraction q = G)
+            => Fill(Overlap(new PhysicsShape(center, orientation, halfExtents, 0f), layerMask, q), results);
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = -1, QueryTriggerInteraction q = G)
+            => Fill(Overlap(Capsule(point0, point1, radius), layerMask, q), results);
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => Overlap(new PhysicsShape(position, Quaternion.identity, Vector3.zero, radius), layerMask, q).Count > 0;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
+            => Overlap(Capsule(start, end, radius), layerMask, q).Count > 0;
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         { direction = Vector3.zero; distance = 0f; return false; }
     }

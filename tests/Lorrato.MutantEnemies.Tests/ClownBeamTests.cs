@@ -6,6 +6,7 @@ namespace Lorrato.MutantEnemies.Tests {
     public class ClownBeamTests {
         [Fact]
         public void DeathBeamsFanOutDipAndTurnEachVolley() {
+            EngineLoop.Reset();                                              // an empty world: no walls
             var death = new GameObject("death show").AddComponent<ClownDeath>();
             var origin = new Vector3(0f, 2f, 0f);
             for (int ray = 0; ray < ClownDeath.RayCount; ray++) {
