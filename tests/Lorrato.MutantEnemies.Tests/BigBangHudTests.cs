@@ -15,5 +15,17 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.False(BigBangHud.MeltdownNear(floor));
             Assert.Equal("Big Bang  1200 / 5000  Phase 2", BigBangHud.Status(1200, 5000, 1));
         }
+
+        [Fact]
+        public void AFloorWarningFillsUntilTheHitLandsThenRemovesItself() {
+            EngineLoop.Reset();
+            var marker = new GameObject("danger model").AddComponent<BigBangMarker>();
+            marker.Configure(new Vector3(1f, 0f, 2f), 3f, World.Now, 1f, Vector3.forward, skyDrop: true);
+            Assert.Equal(16 + 3, marker.transform.childCount);           // the ring, the fill disc, an arrow, a sky beam
+            EngineLoop.Run(30);                                           // half of its second
+            Assert.InRange(marker.Progress, 0.4f, 0.6f);
+            EngineLoop.Run(40);
+            Assert.True(marker == null);
+        }
     }
 }
