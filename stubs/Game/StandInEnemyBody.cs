@@ -48,6 +48,8 @@ public static class StandInEnemyBody
 		Component controller = body.AddComponent(controllerType);
 		AddParts(controller);
 		AddNamedParts(controller);
+		// The enemy's visible model (blank art), which mutations copy, tint or hide.
+		StandInCatalogue.BlankMesh(Part(body.transform, "Model"), "enemy model");
 
 		parent.EnableObject = body;
 		body.SetActive(false);

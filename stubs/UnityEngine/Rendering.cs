@@ -159,10 +159,11 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        // Any name is found (no shader library exists here to say otherwise); the same name gives the same shader.
+        // Any name is found (no shader library exists here to say otherwise); the same name gives the same shader,
+        // made again if EngineLoop.Reset destroyed it (the engine's own shaders outlive every scene).
         public static Shader Find(string name)
         {
-            if (!found.TryGetValue(name, out Shader s)) found[name] = s = new Shader { name = name };
+            if (!found.TryGetValue(name, out Shader s) || s == null) found[name] = s = new Shader { name = name };
             return s;
         }
         public static int PropertyToID(string name)
