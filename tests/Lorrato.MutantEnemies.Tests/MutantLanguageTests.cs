@@ -27,7 +27,7 @@ namespace Lorrato.MutantEnemies.Tests {
         [InlineData("ja_JP", true)]
         [InlineData("jam", false)]
         [InlineData(null, false)]
-        public void OnlyJapaneseLocaleCodesCount(string code, bool japanese) {
+        public void OnlyJapaneseLocaleCodesCount(string? code, bool japanese) {
             Assert.Equal(japanese, MutantLanguage.IsJapaneseCode(code));
         }
 
