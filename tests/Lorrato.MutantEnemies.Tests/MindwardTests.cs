@@ -1,4 +1,6 @@
 using Lorrato.MutantEnemies.Core;
+using Lorrato.MutantEnemies.Mutations;
+using UnityEngine;
 using Xunit;
 using Mode = Lorrato.MutantEnemies.Core.MindwardBarrierMode;
 
@@ -87,5 +89,29 @@ namespace Lorrato.MutantEnemies.Tests {
 
         private static bool Enters(float ox, float oy, float oz, float ex, float ey, float ez) =>
             MindwardRules.TrySegmentSphereEntry(ox, oy, oz, ex, ey, ez, 0f, 0f, 0f, 2f, out _, out _, out _, out _, out _, out _, out _);
+    }
+
+    [Collection("plugin")]
+    public class MindwardWardTests {
+        public MindwardWardTests(PluginFixture fixture) { }
+
+        // M11: a roaming floater's personal ward refuses a hit; once stunned the ward has collapsed and it lands.
+        [Fact]
+        public void AStunnedMindwardTakesTheHitItsWardRefusedWhileRoaming() {
+            MutantBodies.Level();
+            Mindward ward = MutantBodies.Build<Mindward>(typeof(EnemyFloater));
+            EngineLoop.Run(120);
+            EnemyParent parent = ward.GetComponentInParent<EnemyParent>();
+            EnemyFloater floater = parent.GetComponentInChildren<EnemyFloater>(true);
+            EnemyHealth health = parent.GetComponentInChildren<EnemyHealth>(true);
+            HarmonyLib.Traverse<int> current = HarmonyLib.Traverse.Create(health).Field<int>("healthCurrent");
+            floater.currentState = EnemyFloater.State.Roam; EngineLoop.Run(5);
+            int before = current.Value;
+            health.Hurt(10, Vector3.forward);
+            Assert.Equal(before, current.Value);
+            floater.currentState = EnemyFloater.State.Stunned; EngineLoop.Run(3);
+            health.Hurt(10, Vector3.forward);
+            Assert.Equal(before - 10, current.Value);
+        }
     }
 }

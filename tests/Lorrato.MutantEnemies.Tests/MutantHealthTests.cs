@@ -14,6 +14,8 @@ namespace Lorrato.MutantEnemies.Tests {
             Settings.MutationHealthMultiplier.Value = 1.5f;
             Settings.MutationHealthBonusPerLevel.Value = 0f;
             Settings.MutationMaxHealthMultiplier.Value = 1.5f;
+            Settings.MutationAuraRange.Value = 6f;
+            Settings.MutationAuraIntensity.Value = 12f;
         }
 
         private static EnemyHealth Body(int health) {
@@ -24,6 +26,8 @@ namespace Lorrato.MutantEnemies.Tests {
 
         [Fact]
         public void AMutantGetsScaledHealthOnceAndItsColouredAura() {
+            Settings.MutationAuraRange.Value = 9f;
+            Settings.MutationAuraIntensity.Value = 20f;
             GameObject duck = StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck");
             GameObject body = duck.GetComponentInChildren<Enemy>(true).gameObject;
             body.SetActive(true);
@@ -36,6 +40,7 @@ namespace Lorrato.MutantEnemies.Tests {
             Light light = body.GetComponentInChildren<Aura>(true).GetComponent<Light>();
             Assert.Equal((Color)Quackback.Tint, light.color);
             Assert.Equal(LightType.Point, light.type);
+            Assert.Equal((9f, 20f), (light.range, light.intensity));   // the .cfg's aura entries
         }
 
         [Fact]

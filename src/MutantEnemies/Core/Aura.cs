@@ -35,8 +35,8 @@ public sealed class Aura : MonoBehaviour
         lantern.type = LightType.Point;
         lantern.shadows = LightShadows.None;
         lantern.renderMode = LightRenderMode.ForcePixel;
-        lantern.range = Range;
-        lantern.intensity = Intensity;
+        lantern.range = Lorrato.MergedEnemyMod.Plugin.MutationAuraRange.Value;
+        lantern.intensity = Lorrato.MergedEnemyMod.Plugin.MutationAuraIntensity.Value;
         lantern.color = color;
         aura._light = lantern;
         return aura;

@@ -33,7 +33,7 @@ namespace Lorrato.MutantEnemies.Core {
     /// </summary>
     public enum MimicState { Blend, Fetch, Carry, Wait, Stalk, Tell, Attack }
 
-    public enum MindwardBarrierMode { Personal, Expanded, Collapsed, Neutralized, Dormant }
+    public enum MindwardBarrierMode { Personal, Expanded, Collapsed, Neutralized = Collapsed, Dormant }
 
     public enum RailgunScavengeKind { Weapon, Valuable, DetachedDoor, CartOrVehicle }
 
