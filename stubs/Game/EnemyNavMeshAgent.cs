@@ -1,6 +1,6 @@
 // Stand-in for the game's EnemyNavMeshAgent component (the game is not available here): the enemy's
-// pathing. It keeps the destination, its normal speed and timed overrides, stops and disables; no
-// navigation mesh exists here, so the agent itself does not walk.
+// pathing. It keeps the destination, its normal speed and timed overrides, stops and disables, and hands
+// the destination, path resets and warps to the engine's agent, which walks.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AI;
@@ -58,12 +58,13 @@ public class EnemyNavMeshAgent : MonoBehaviour
 	{
 		if (StopTimer > 0f || DisableTimer > 0f) return;
 		Destination = position;
-		HasPath = true;
+		HasPath = Agent.SetDestination(position);
 	}
 
 	public void ResetPath()
 	{
 		HasPath = false;
+		Agent.ResetPath();
 	}
 
 	public void Stop(float time)
@@ -88,7 +89,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
 	public void Warp(Vector3 position, bool force = false)
 	{
 		if (DisableTimer > 0f && !force) return;
-		transform.position = position;
+		Agent.Warp(position);
 		ResetPath();
 	}
 }

@@ -70,6 +70,7 @@ namespace UnityEngine
 			}
 
 			Each("Update", true);
+			foreach (AI.NavMeshAgent agent in Object.All.OfType<AI.NavMeshAgent>().ToArray()) agent.Walk();
 			StepCoroutines(false);
 			Each("LateUpdate", true);
 

@@ -34,6 +34,7 @@ namespace Lorrato.MutantEnemies.Tests {
             Console.SetOut(log);
             try {
                 StandInLevel.Start(0);
+                MutantBodies.PlayerModel(GameDirector.instance.PlayerList[0]);
                 GameObject body = StandInEnemyBody.Build(definition.Controller, definition.Controller.Name);
                 int nativeHealth = body.GetComponentInChildren<EnemyHealth>(true).health;
                 EngineLoop.Run(300);

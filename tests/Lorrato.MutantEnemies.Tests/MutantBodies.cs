@@ -13,6 +13,17 @@ namespace Lorrato.MutantEnemies.Tests {
             StandInLevel.Start(0);
         }
 
+        // The player's visible model as the game's player prefab has it (blank art): an animated rig with one mesh,
+        // which a counterfeit player copies.
+        internal static void PlayerModel(PlayerAvatar player) {
+            GameObject visuals = player.playerAvatarVisuals.gameObject;
+            visuals.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
+            GameObject body = new GameObject("Body");
+            body.transform.SetParent(visuals.transform, false);
+            body.AddComponent<MeshFilter>().sharedMesh = new Mesh();
+            body.AddComponent<MeshRenderer>();
+        }
+
         // A native enemy carrying mutant T, put on its controller as the host's choice does (a surge spawn may have done it already).
         internal static T Build<T>(Type controller) where T : Component {
             EnemyParent parent = StandInEnemyBody.Build(controller, controller.Name).GetComponent<EnemyParent>();
