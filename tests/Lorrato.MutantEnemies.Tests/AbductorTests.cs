@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Lorrato.MutantEnemies.Core;
+using UnityEngine;
 using Xunit;
 
 namespace Lorrato.MutantEnemies.Tests {
@@ -30,6 +31,15 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.Equal(CarryGoal.Isolation, DeathlightRules.WithoutEnemy(2, 0.1));
             Assert.Equal(CarryGoal.Pit, DeathlightRules.WithoutEnemy(1, 0.49));
             Assert.Equal(CarryGoal.Truck, DeathlightRules.WithoutEnemy(1, 0.5));
+        }
+
+        [Fact]
+        public void ACarryRunsThroughTheDoorwaysToARoomTwoOn() {
+            MutantBodies.Level();
+            Transform self = new GameObject("Abductor").transform;
+            CarryPlan plan = DeathlightRoute.Path(new Vector3(0f, 0f, 0f), new Vector3(32f, 0f, 0f), self, CarryGoal.Truck);
+            Assert.NotNull(plan);
+            Assert.Equal(32f, plan.Length, 2);
         }
     }
 }

@@ -14,5 +14,13 @@ namespace Lorrato.MutantEnemies.Tests {
             var wall = new FaultlineNode(Vector3.zero, Vector3.left, Vector3.forward, 0.3f, 1f, true);
             Assert.True(FaultlineWave.Reaches(wall, new Vector3(0f, 1.4f, 0f), reach));   // a wall spike stands higher
         }
+
+        [Fact]
+        public void ALeapLandsOnTheFloorUnderThePlayer() {
+            MutantBodies.Level();
+            Transform walker = new GameObject("walker").transform;
+            Assert.True(FaultlinePaths.Landing(new Vector3(20f, 0f, 3f), 0, walker, out Vector3 floor));
+            Assert.Equal(new Vector3(20f, 0f, 3f), floor);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using Lorrato.MutantEnemies.Core;
+using UnityEngine;
 using Xunit;
 
 namespace Lorrato.MutantEnemies.Tests {
@@ -17,6 +18,15 @@ namespace Lorrato.MutantEnemies.Tests {
             for (int count = 1; count <= 9; count++)
                 for (int winner = 0; winner < count; winner++)
                     Assert.Equal(winner, HouseEdgeWheel.IndexAt(HouseEdgeWheel.StopAt(winner, count), count));
+        }
+
+        [Fact]
+        public void TheSummonFindsASafeSpawnOnTheFloorBesideGambit() {
+            MutantBodies.Level();
+            Vector3 gambit = new Vector3(3f, 0f, 0f);
+            Assert.True(HouseEdgeSummon.TryPosition(gambit, Vector3.left, out Vector3 spawn));
+            Assert.Equal(0f, spawn.y, 3);
+            Assert.InRange(Vector3.Distance(spawn, gambit), 1.45f, 4.8f);
         }
     }
 }

@@ -46,5 +46,16 @@ namespace Lorrato.MutantEnemies.Tests {
             body.AddComponent<T>();
             return body.AddComponent<PhysGrabObject>();
         }
+
+        [Fact]
+        public void TheThrowerFindsAStandingPointBesideLootItCanWalkTo() {
+            MutantBodies.Level();
+            PhysGrabObject vase = Body<ValuableObject>("vase");
+            vase.gameObject.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+            vase.transform.position = new Vector3(6f, 0.25f, 1f);
+            Assert.True(RailgunPhysics.Approach(new Vector3(2f, 0f, 0f), vase, out Vector3 stand));
+            Assert.Equal(0f, stand.y, 3);
+            Assert.InRange(Vector3.Distance(new Vector3(stand.x, 0.25f, stand.z), vase.transform.position), 0.5f, 1.2f);
+        }
     }
 }

@@ -60,5 +60,14 @@ namespace Lorrato.MutantEnemies.Tests {
             doll.AddComponent<PhysGrabObjectImpactDetector>();
             return doll.AddComponent<RobeDoll>();
         }
+
+        [Fact]
+        public void AnEchoRisesOnTheFloorBesideItsWraith() {
+            Transform wraith = Level();
+            wraith.position = Open;
+            Assert.True(RobePlacement.TryEchoNear(Open, wraith, null, out Vector3 floor));
+            Assert.Equal(0f, floor.y, 3);
+            Assert.InRange(Vector3.Distance(floor, Open), 1.2f, 2f);
+        }
     }
 }
