@@ -23,5 +23,14 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.Equal(0.62f, status.SlowAt(now + 1.5));
             Assert.Equal(1f, status.SlowAt(now + 3.0));
         }
+
+        [Fact]
+        public void AWebSiteInTheNextRoomIsReachedOnTheFloor() {
+            MutantBodies.Level();
+            var weaver = new GameObject("Silkweaver");
+            var sites = new SilkSites(weaver.AddComponent<UnityEngine.AI.NavMeshAgent>(), weaver.transform);
+            Assert.True(sites.Route(new Vector3(2f, 0f, 0f), new Vector3(21f, 0.5f, 5f), out Vector3 floor));
+            Assert.Equal(new Vector3(21f, 0f, 5f), floor);
+        }
     }
 }

@@ -36,5 +36,12 @@ namespace Lorrato.MutantEnemies.Tests {
             cart.colliders.Add(box.transform);
             return box;
         }
+
+        [Fact]
+        public void ADropPointBehindADoorwayWallIsAsFarAsTheWalkRoundIt() {
+            MutantBodies.Level();
+            float walk = SnatcherRoute.Distance(new Vector3(0f, 0f, 6f), new Vector3(16f, 0f, 6f));
+            Assert.InRange(walk, 16.5f, 18f);   // in to the doorway and out again, not through the wall
+        }
     }
 }
