@@ -5,7 +5,10 @@ using UnityEngine;
 using Xunit;
 
 namespace Lorrato.MutantEnemies.Tests {
+    [Collection("plugin")]   // a mutant's aura reads the plug-in's settings
     public class HooliganTests {
+        public HooliganTests(PluginFixture fixture) { }
+
         [Fact]
         public void LootReservedByOneHooliganIsLeftToIt() {
             Species.Load();
