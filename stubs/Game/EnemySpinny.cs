@@ -99,7 +99,8 @@ public class EnemySpinny : MonoBehaviour
 		}
 	}
 
-	public bool RouletteGoingOn() { return currentState == State.Spin; }
+	// The round runs from the spin until the wheel teleports away (House Edge summons only then).
+	public bool RouletteGoingOn() { return currentState == State.Spin || currentState == State.CloseMouth; }
 
 	// Picks where the wheel stops and how many extra turns it makes first.
 	[MethodImpl(MethodImplOptions.NoInlining)]
