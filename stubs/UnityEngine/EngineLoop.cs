@@ -64,6 +64,7 @@ namespace UnityEngine
 				try
 				{
 					Each("FixedUpdate", true);
+					Physics.Simulate(Time.fixedDeltaTime);
 					StepCoroutines(true);
 				}
 				finally { Time.inFixedTimeStep = false; }

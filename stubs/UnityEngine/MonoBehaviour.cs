@@ -77,21 +77,24 @@ namespace UnityEngine
 
 		internal static bool Has(MonoBehaviour mb, string message) => Find(mb.GetType(), message) != null;
 
-		static MethodInfo Find(Type type, string message)
+		static MethodInfo Find(Type type, string message, Type argument = null)
 		{
-			if (cache.TryGetValue((type, message), out MethodInfo m)) return m;
+			if (cache.TryGetValue((type, message + argument), out MethodInfo m)) return m;
+			Type[] parameters = argument == null ? Type.EmptyTypes : new[] { argument };
 			for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-				m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-			return cache[(type, message)] = m;
+				m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, parameters, null);
+			return cache[(type, message + argument)] = m;
 		}
 
-		internal static void Send(MonoBehaviour mb, string message)
+		// A message with an argument (a collision, say) goes to the method that takes it, else to one that takes none.
+		internal static void Send(MonoBehaviour mb, string message, object argument = null)
 		{
-			MethodInfo m = Find(mb.GetType(), message);
+			MethodInfo m = argument != null ? Find(mb.GetType(), message, argument.GetType()) : null;
+			if (m == null) { m = Find(mb.GetType(), message); argument = null; }
 			if (m == null) return;
 			try
 			{
-				object result = m.Invoke(mb, null);
+				object result = m.Invoke(mb, argument == null ? null : new[] { argument });
 				// Start (and the others) may be written as coroutines.
 				if (result is IEnumerator routine && !mb.destroyed) mb.StartCoroutine(routine);
 			}

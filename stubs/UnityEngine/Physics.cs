@@ -1,7 +1,10 @@
 // Stand-in for the engine's physics (UnityEngine.Physics, Collider and its shapes, Rigidbody, joints, hits,
-// collisions and contact modification; the engine is not available here). Nothing is simulated: bodies and
-// colliders keep what the code sets and forces change velocity directly; the queries test the live colliders'
-// shapes (box, sphere, capsule; any other by its bounds) in world space.
+// collisions and contact modification; the engine is not available here). The queries test the live colliders'
+// shapes (box, sphere, capsule; any other by its bounds) in world space. Forces change velocity directly; each
+// fixed step a non-kinematic body moves by its velocity under gravity (no turning), stops against the solid
+// colliders it meets (a body without a collider of its own, as the stand-ins' prefabs are, is a 0.1 m ball
+// resting on its origin), is pushed out of what it overlaps, and it and what it touches get OnCollisionEnter,
+// then OnCollisionStay (no OnCollisionExit, no trigger messages, no joints).
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -106,7 +109,10 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        // Nothing moves a body but the code, so its pose is its transform's.
+        // Every body made, so a fixed step need not walk every object.
+        internal static readonly List<Rigidbody> Made = new List<Rigidbody>();
+        public Rigidbody() { Made.Add(this); }
+        // The body's pose is its transform's.
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 linearVelocity { get; set; }
@@ -181,6 +187,9 @@ namespace UnityEngine
             this.q = Quaternion.Dot(q, q) < 1e-6f ? Quaternion.identity : Quaternion.Normalize(q); // a default(Quaternion) means none
         }
         public bool Empty => h == Vector3.zero && r <= 0f;
+        // Half the shape's width along a unit axis.
+        public float Extent(Vector3 n)
+            => h.x * Mathf.Abs(Vector3.Dot(q * Vector3.right, n)) + h.y * Mathf.Abs(Vector3.Dot(q * Vector3.up, n)) + h.z * Mathf.Abs(Vector3.Dot(q * Vector3.forward, n)) + r;
         Vector3 Local(Vector3 p) => Quaternion.Inverse(q) * (p - c);
         Vector3 Clamp(Vector3 l) => new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z));
         // The closest point of the inner box.
@@ -272,6 +281,27 @@ namespace UnityEngine
             Vector3 pa = a.c, pb = b.Core(pa);
             for (int i = 0; i < 16 && (pa - pb).sqrMagnitude > reach * reach; i++) { pa = a.Core(pb); pb = b.Core(pa); }
             return (pa - pb).sqrMagnitude <= reach * reach;
+        }
+
+        // How far a must move, and along which unit direction, to stop overlapping b: the least overlap of the two
+        // shapes' widths along the line between their inner boxes' closest points and along either box's axes
+        // (exact for spheres, capsules and aligned boxes, near elsewhere).
+        public static bool Penetration(PhysicsShape a, PhysicsShape b, out Vector3 direction, out float distance)
+        {
+            direction = Vector3.zero; distance = Mathf.Infinity;
+            if (!Overlap(a, b)) return false;
+            Vector3 pa = a.c, pb = b.Core(pa);
+            for (int i = 0; i < 16; i++) { pa = a.Core(pb); pb = b.Core(pa); }
+            Vector3[] axes = { pa - pb, b.q * Vector3.right, b.q * Vector3.up, b.q * Vector3.forward, a.q * Vector3.right, a.q * Vector3.up, a.q * Vector3.forward };
+            foreach (Vector3 axis in axes)
+            {
+                if (axis.sqrMagnitude < 1e-10f) continue;
+                Vector3 n = axis.normalized;
+                float s = Vector3.Dot(a.c - b.c, n), depth = a.Extent(n) + b.Extent(n) - Mathf.Abs(s);
+                if (depth < distance) { distance = depth; direction = s >= 0f ? n : -n; }
+            }
+            distance = Mathf.Max(0f, distance);
+            return true;
         }
     }
 
@@ -415,7 +445,113 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = G)
             => Overlap(Capsule(start, end, radius), layerMask, q).Count > 0;
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
-        { direction = Vector3.zero; distance = 0f; return false; }
+        {
+            bool overlap = PhysicsShape.Penetration(Posed(colliderA, positionA, rotationA), Posed(colliderB, positionB, rotationB), out direction, out distance);
+            if (!overlap) distance = 0f;
+            return overlap;
+        }
+        // The collider's shape with its transform moved to the given pose.
+        static PhysicsShape Posed(Collider collider, Vector3 position, Quaternion rotation)
+        {
+            PhysicsShape shape = collider.Shape();
+            Quaternion back = Quaternion.Inverse(collider.transform.rotation);
+            return new PhysicsShape(position + rotation * (back * (shape.c - collider.transform.position)), rotation * back * shape.q, shape.h, shape.r);
+        }
+
+        // --- the fixed step (EngineLoop runs it after FixedUpdate) ---
+        const float Friction = 0.6f;
+        // The pairs (collider, or a body without one, and the collider it touches) that touched at the last step.
+        static HashSet<(int, int)> touching = new HashSet<(int, int)>();
+
+        internal static void Simulate(float dt)
+        {
+            var contacts = new Dictionary<(int, int), (Rigidbody body, Collider own, Collider other, ContactPoint contact, Vector3 velocity)>();
+            Rigidbody.Made.RemoveAll(b => b.destroyed);
+            foreach (Rigidbody body in Rigidbody.Made.ToArray())
+                if (!body.destroyed && !body.isKinematic && body.gameObject.activeInHierarchy) Move(body, dt, contacts);
+            var now = new HashSet<(int, int)>();
+            foreach (var pair in contacts)
+            {
+                now.Add(pair.Key);
+                var (body, own, other, contact, velocity) = pair.Value;
+                string message = touching.Contains(pair.Key) ? "OnCollisionStay" : "OnCollisionEnter";
+                Rigidbody otherBody = other.attachedRigidbody;
+                Vector3 relative = (otherBody != null ? otherBody.linearVelocity : Vector3.zero) - velocity;
+                Tell(message, body.gameObject, own?.gameObject, new Collision { collider = other, relativeVelocity = relative, contacts = new[] { contact } });
+                // A body without a collider has none for the other side to be told of.
+                if (own != null) Tell(message, other.gameObject, otherBody?.gameObject, new Collision
+                {
+                    collider = own, relativeVelocity = -relative,
+                    contacts = new[] { new ContactPoint { point = contact.point, normal = -contact.normal, separation = contact.separation } }
+                });
+            }
+            touching = now;
+        }
+
+        // The body's solid colliders, or a small ball resting on its origin when it has none.
+        const float Ball = 0.1f;
+        static List<(Collider own, PhysicsShape shape)> Shapes(Rigidbody body)
+        {
+            var shapes = new List<(Collider, PhysicsShape)>();
+            foreach (Collider own in body.gameObject.GetComponentsInChildren<Collider>())
+                if (own.enabled && !own.isTrigger && own.attachedRigidbody == body) shapes.Add((own, own.Shape()));
+            if (shapes.Count == 0) shapes.Add((null, new PhysicsShape(body.position + Vector3.up * Ball, Quaternion.identity, Vector3.zero, Ball)));
+            return shapes;
+        }
+
+        // One body's step: gravity, out of what it overlaps as it stands, then along its velocity to the first solid
+        // collider on its way; each touch takes away the velocity into the surface and, by friction, some along it.
+        static void Move(Rigidbody body, float dt, Dictionary<(int, int), (Rigidbody, Collider, Collider, ContactPoint, Vector3)> contacts)
+        {
+            Vector3 before = body.linearVelocity, v = before, start = body.position;
+            if (body.useGravity) v += gravity * dt;
+            v = Free(v, body.constraints);
+            var shapes = Shapes(body);
+            Func<Collider, bool> solid = c => c.attachedRigidbody != body && !shapes.Exists(s => s.own != null && GetIgnoreCollision(s.own, c));
+            void Touch(Collider own, Collider other, Vector3 point, Vector3 normal, float separation)
+            {
+                v = Stop(v, normal);
+                int key = own != null ? own.GetInstanceID() : body.GetInstanceID(), otherKey = other.GetInstanceID();
+                if (!contacts.ContainsKey((otherKey, key)))
+                    contacts[(key, otherKey)] = (body, own, other, new ContactPoint { point = point, normal = normal, separation = separation }, before);
+            }
+            PhysicsShape Now(PhysicsShape at) { at.c += body.position - start; return at; }
+
+            foreach (var (own, at) in shapes)
+                foreach (var (other, otherShape) in Live(-1, QueryTriggerInteraction.Ignore))
+                    if (solid(other) && PhysicsShape.Penetration(Now(at), otherShape, out Vector3 normal, out float depth))
+                    {
+                        body.position += Free(normal * depth, body.constraints);
+                        Touch(own, other, otherShape.Closest(Now(at).c), normal, -depth);
+                    }
+
+            Vector3 move = v * dt;
+            float travel = move.magnitude;
+            foreach (var (own, at) in shapes)
+                foreach (RaycastHit hit in Sweep(Now(at), move, travel, -1, QueryTriggerInteraction.Ignore, false, solid))
+                    if (hit.distance < travel) { travel = hit.distance; Touch(own, hit.collider, hit.point, hit.normal, 0f); }
+            if (travel > 0f) body.position += move.normalized * travel;
+            body.linearVelocity = v;
+        }
+
+        static Vector3 Stop(Vector3 v, Vector3 normal)
+        {
+            float into = -Vector3.Dot(v, normal);
+            if (into <= 0f) return v;
+            Vector3 along = v + normal * into;
+            return along - along.normalized * Mathf.Min(along.magnitude, Friction * into);
+        }
+
+        static Vector3 Free(Vector3 v, RigidbodyConstraints frozen)
+            => new Vector3((frozen & RigidbodyConstraints.FreezePositionX) != 0 ? 0f : v.x, (frozen & RigidbodyConstraints.FreezePositionY) != 0 ? 0f : v.y, (frozen & RigidbodyConstraints.FreezePositionZ) != 0 ? 0f : v.z);
+
+        // A collision message goes to the scripts on the body's (or collider's) object and on its own collider's.
+        static void Tell(string message, GameObject first, GameObject second, Collision collision)
+        {
+            foreach (GameObject target in second == null || second == first ? new[] { first } : new[] { first, second })
+                foreach (MonoBehaviour mb in target.GetComponents<MonoBehaviour>())
+                    if (mb.live && !mb.destroyed) Messages.Send(mb, message, collision);
+        }
     }
 }
 
