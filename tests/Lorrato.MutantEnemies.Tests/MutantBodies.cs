@@ -13,6 +13,17 @@ namespace Lorrato.MutantEnemies.Tests {
             StandInLevel.Start(0);
         }
 
+        // A stand-in level where the native enemy spawns as the named catalogue mutant: the host turns the enemy's
+        // other mutants, and those named in alsoOff, off in the lobby (a test that calls this turns them on again).
+        internal static EnemyParent Mutant(string name, string alsoOff = "") {
+            MutationDefinition definition = MutationCatalog.Definitions.Single(d => d.Name == name);
+            string others = string.Join(", ", MutationCatalog.Definitions.Where(d => d.Controller == definition.Controller && d != definition).Select(d => d.Name));
+            MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, others + ", " + alsoOff);
+            SceneManager.LoadScene("Level");
+            StandInLevel.Start(0);
+            return StandInEnemyBody.Build(definition.Controller, definition.Controller.Name).GetComponent<EnemyParent>();
+        }
+
         // A native enemy carrying mutant T, put on its controller as the host's choice does (a surge spawn may have done it already).
         internal static T Build<T>(Type controller) where T : Component {
             EnemyParent parent = StandInEnemyBody.Build(controller, controller.Name).GetComponent<EnemyParent>();
