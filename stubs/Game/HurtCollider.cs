@@ -68,10 +68,10 @@ public class HurtCollider : MonoBehaviour
 	{
 		while (true)
 		{
-			if (Collider != null && Collider.enabled)
+			// A switched-off hurt collider hurts nothing.
+			if (enabled && Collider != null && Collider.enabled)
 			{
-				Bounds bounds = Collider.bounds;
-				foreach (Collider other in Physics.OverlapBox(bounds.center, bounds.extents, transform.rotation, -1, QueryTriggerInteraction.Collide))
+				foreach (Collider other in Overlapping())
 				{
 					if (other == null || other == Collider) continue;
 					PlayerAvatar player = other.GetComponentInParent<PlayerAvatar>();
@@ -82,6 +82,15 @@ public class HurtCollider : MonoBehaviour
 			}
 			yield return null;
 		}
+	}
+
+	// What the collider's volume touches: a box as it is placed and turned, any other shape by its bounds.
+	private Collider[] Overlapping()
+	{
+		if (Collider is BoxCollider box)
+			return Physics.OverlapBox(transform.TransformPoint(box.center), Vector3.Scale(box.size, transform.lossyScale) * 0.5f, transform.rotation, -1, QueryTriggerInteraction.Collide);
+		Bounds bounds = Collider.bounds;
+		return Physics.OverlapBox(bounds.center, bounds.extents, Quaternion.identity, -1, QueryTriggerInteraction.Collide);
 	}
 
 	// True when the object may be hurt now; starts its cooldown.
@@ -104,7 +113,8 @@ public class HurtCollider : MonoBehaviour
 	{
 		if (!playerLogic || _player == null) return;
 		if (ignoreLocalPlayer && PlayerController.instance != null && PlayerController.instance.playerAvatarScript == _player) return;
-		if (!CanHit(_player.gameObject, playerDamageCooldown, playerRayCast, _player.transform.position, HitType.Player)) return;
+		// A ray checks the line to the player's head, not to the feet on the floor.
+		if (!CanHit(_player.gameObject, playerDamageCooldown, playerRayCast, _player.PlayerVisionTarget.VisionTransform.position, HitType.Player)) return;
 		int enemyIndex = SemiFunc.EnemyGetIndex(enemyHost);
 		if (_player.playerHealth != null)
 		{

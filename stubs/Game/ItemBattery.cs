@@ -13,7 +13,7 @@ public class ItemBattery : MonoBehaviour
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void Update()
 	{
-		if (autoDrain && SemiFunc.IsMasterClientOrSingleplayer()) DrainContinuous(batteryDrainRate, 1f);
+		if (autoDrain && SemiFunc.IsMasterClientOrSingleplayer()) DrainContinuous(batteryDrainRate * Time.deltaTime, 1f);
 	}
 
 	public void SetBatteryLife(int _batteryLife) { batteryLife = Mathf.Clamp(_batteryLife, 0, 100); }
@@ -29,9 +29,10 @@ public class ItemBattery : MonoBehaviour
 
 	private bool CanTransferChargeTo(ItemBattery _target) => _target != null && _target != this && !_target.isUnchargable && _target.batteryLife < 100f && batteryLife > 0f;
 
+	// Takes the amount for this call (its callers scale it by the frame's time).
 	private void DrainContinuous(float _rate, float _multiplier)
 	{
-		batteryLife = Mathf.Max(0f, batteryLife - _rate * _multiplier * Time.deltaTime);
+		batteryLife = Mathf.Max(0f, batteryLife - _rate * _multiplier);
 	}
 
 	// Moves charge from this battery to the target; returns what the target took in.

@@ -4,6 +4,7 @@
 // REPOLib's Enemies.AllEnemies, items in Items.AllItems, every prefab in Photon's prefab pool and under
 // its Resources path. Names are made from the components the mod finds them by ("Enemy Slow Walker", "Item
 // Mine Stun"), matching the paths the mod loads ("Enemies/Enemy Robe", "Items/Item Mine Stun", "Larva/Larva").
+// A grenade's detonation spawns its explosion, as the game's prefabs link it.
 using System;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -34,15 +35,6 @@ public static class StandInCatalogue
 		Items.AllItems.RemoveAll(item => item == null);
 		foreach (Type type in enemyTypes) Enemy(type);
 
-		GameObject explosion = Prefab("Effects", "Part Prefab Explosion");
-		ParticlePrefabExplosion blast = explosion.AddComponent<ParticlePrefabExplosion>();
-		GameObject hurt = Child(explosion, "Hurt Collider");
-		hurt.AddComponent<SphereCollider>().isTrigger = true;
-		blast.HurtCollider = hurt.AddComponent<HurtCollider>();
-		blast.light = Child(explosion, "Light").AddComponent<Light>();
-		blast.particleFire = Child(explosion, "Particle Fire").AddComponent<ParticleSystem>();
-		blast.particleSmoke = Child(explosion, "Particle Smoke").AddComponent<ParticleSystem>();
-
 		GameObject larva = Prefab("Larva", "Larva");
 		Physical(larva);
 		larva.AddComponent<Larva>();
@@ -58,15 +50,18 @@ public static class StandInCatalogue
 		GameObject crystal = Item("Item Power Crystal");
 		BlankMesh(Child(crystal, "Power Crystal Mesh"), "power crystal");
 
-		foreach (var (name, kind) in new[] { ("Item Grenade Explosive", (Type)null),
-			("Item Grenade Duct Taped", typeof(ItemGrenadeDuctTaped)), ("Item Grenade Human", typeof(ItemGrenadeHuman)) })
+		// Each grenade's detonation spawns its explosion; the duct-taped one also throws out the small (human) ones.
+		foreach (var (name, kind, size, damage) in new[] { ("Item Grenade Explosive", (Type)null, 1f, 60),
+			("Item Grenade Duct Taped", typeof(ItemGrenadeDuctTaped), 1f, 60), ("Item Grenade Human", typeof(ItemGrenadeHuman), 0.5f, 30) })
 		{
-			GameObject grenade = Item(name, typeof(ItemToggle), typeof(ItemGrenade), typeof(ParticleScriptExplosion));
+			GameObject grenade = Item(name, typeof(ItemToggle), typeof(ItemGrenade));
+			Explosive(grenade);
+			GrenadeBlast blast = grenade.AddComponent<GrenadeBlast>();
+			blast.size = size;
+			blast.damage = damage;
 			if (kind != null) grenade.AddComponent(kind);
-			ParticleScriptExplosion script = grenade.GetComponent<ParticleScriptExplosion>();
-			script.explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
-			ExplosionPrefab.SetValue(script, explosion);
 		}
+		Resources.Load<GameObject>("Items/Item Grenade Duct Taped").GetComponent<ItemGrenadeDuctTaped>().smallGrenade = Resources.Load<GameObject>("Items/Item Grenade Human");
 
 		GameObject shotgun = Item("Item Gun Shotgun", typeof(ItemGun));
 		shotgun.GetComponent<ItemGun>().gunMuzzle = Child(shotgun, "Muzzle").transform;
@@ -100,6 +95,40 @@ public static class StandInCatalogue
 	}
 
 	static readonly FieldInfo ExplosionPrefab = typeof(ParticleScriptExplosion).GetField("explosionPrefab", BindingFlags.Instance | BindingFlags.NonPublic);
+	static GameObject explosion;
+
+	// Gives the object the game's explosion script, which spawns the explosion prefab (made once per world).
+	internal static void Explosive(GameObject host)
+	{
+		if (explosion == null)
+		{
+			explosion = Prefab("Effects", "Part Prefab Explosion");
+			ParticlePrefabExplosion blast = explosion.AddComponent<ParticlePrefabExplosion>();
+			// The hurt volume waits, switched off, until the explosion has its damage (ParticlePrefabExplosion.Start).
+			GameObject hurt = Child(explosion, "Hurt Collider");
+			hurt.SetActive(false);
+			hurt.AddComponent<SphereCollider>().isTrigger = true;
+			blast.HurtCollider = hurt.AddComponent<HurtCollider>();
+			blast.light = Child(explosion, "Light").AddComponent<Light>();
+			blast.particleFire = Child(explosion, "Particle Fire").AddComponent<ParticleSystem>();
+			blast.particleSmoke = Child(explosion, "Particle Smoke").AddComponent<ParticleSystem>();
+		}
+		ParticleScriptExplosion script = host.AddComponent<ParticleScriptExplosion>();
+		script.explosionPreset = ScriptableObject.CreateInstance<ExplosionPreset>();
+		ExplosionPrefab.SetValue(script, explosion);
+	}
+
+	// The grenade prefab's link from ItemGrenade.onDetonate to its explosion. The engine carries such a link
+	// over to each copy; the stand-in's events are not copied, so each copy joins it as it wakes.
+	public sealed class GrenadeBlast : MonoBehaviour
+	{
+		public float size = 1f;
+		public int damage = 60;
+
+		private void Awake() { GetComponent<ItemGrenade>().onDetonate.AddListener(Explode); }
+
+		private void Explode() { GetComponent<ParticleScriptExplosion>().Spawn(transform.position, size, damage, damage * 2); }
+	}
 
 	// Prefab assets are active themselves, but under this inactive holder, so they run nothing until copied.
 	static Transform Holder

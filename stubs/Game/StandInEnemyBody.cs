@@ -30,8 +30,13 @@ public static class StandInEnemyBody
 		Transform center = new GameObject("Center").transform;
 		center.SetParent(body.transform, false);
 		center.localPosition = Vector3.up;
+		body.layer = LayerMask.NameToLayer("Enemy");
 		body.AddComponent<PhotonView>();
 		body.AddComponent<Rigidbody>();
+		// The body's collider, on its rigidbody, with its foot on the floor: weapons and blasts find the enemy by it.
+		BoxCollider box = body.AddComponent<BoxCollider>();
+		box.center = Vector3.up;
+		box.size = new Vector3(1f, 2f, 1f);
 		body.AddComponent<PhysGrabObject>();
 		body.AddComponent<NavMeshAgent>();
 		body.AddComponent<EnemyNavMeshAgent>();
@@ -111,6 +116,13 @@ public static class StandInEnemyBody
 				head.AddComponent<Rigidbody>();
 				head.AddComponent<PhysGrabObject>();
 				break;
+			case EnemyBeamer clown:
+				// The laser's hurt volume, switched on along the beam while it fires.
+				GameObject beam = Part(clown.laser.transform, "Laser Hurt Collider");
+				beam.SetActive(false);
+				beam.AddComponent<BoxCollider>().isTrigger = true;
+				beam.AddComponent<HurtCollider>().enemyHost = clown.GetComponent<Enemy>();
+				break;
 			case EnemyHeartHugger hugger:
 				// The gas puff is a prefab the enemy spawns; the bite is a trigger with its hurt collider.
 				if (gasPuff == null)
@@ -123,7 +135,7 @@ public static class StandInEnemyBody
 				GameObject bite = Part(controller.transform, "Bite Hurt Collider");
 				BoxCollider trigger = bite.AddComponent<BoxCollider>();
 				trigger.isTrigger = true;
-				bite.AddComponent<HurtCollider>();
+				bite.AddComponent<HurtCollider>().enemyHost = hugger.GetComponent<Enemy>();
 				hugger.biteHurtCollider = trigger;
 				break;
 		}

@@ -198,6 +198,11 @@ public static class StandInLevel
 		while (PhotonView.Find(id) != null) id++;
 		view.ViewID = id;
 		PlayerAvatar avatar = avatarObject.AddComponent<PlayerAvatar>();
+		// The avatar's own body volume (a trigger beside the controller's solid capsule): what hurts a player finds it.
+		CapsuleCollider bodyVolume = avatarObject.AddComponent<CapsuleCollider>();
+		bodyVolume.isTrigger = true;
+		bodyVolume.center = Vector3.up;
+		bodyVolume.radius = 0.4f;
 		avatarObject.AddComponent<PlayerHealth>();
 		avatarObject.AddComponent<PlayerVoiceChat>();
 		avatar.RoomVolumeCheck = avatarObject.AddComponent<RoomVolumeCheck>();

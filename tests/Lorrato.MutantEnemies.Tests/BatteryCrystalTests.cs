@@ -1,6 +1,8 @@
 using System.Linq;
 using Lorrato.MutantEnemies.Core;
+using Lorrato.MutantEnemies.Mutations;
 using REPOLib.Modules;
+using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -23,6 +25,46 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.False(prefab.GetComponent<ItemBattery>().autoDrain);
             Assert.True(crystal.disabled);
             Assert.Equal(0, crystal.maxAmountInShop);
+        }
+
+        // BatteryPercentPerSecond (10) is the leech's pull; a lone battery gives half of it each second.
+        [Fact]
+        public void APowerLeechDrainsABatteryInReachAtItsConfiguredRate() {
+            MutantBodies.Level();
+            PowerLeech leech = MutantBodies.Build<PowerLeech>(typeof(EnemyTick));
+            EngineLoop.Run(60);
+            leech.transform.position = new Vector3(2f, 0f, 0f);
+            ItemBattery battery = Battery(new Vector3(3f, 1f, 1f), 80f);
+            EngineLoop.Run(60);
+            Assert.InRange(80f - battery.batteryLife, 4.5f, 5.5f);
+        }
+
+        // The game's recharge logic moves charge from a held crystal into a flat tool; the crystal gives half of it.
+        [Fact]
+        public void ACrystalRechargingAToolLosesHalfOfWhatTheToolTakes() {
+            MutantBodies.Level();
+            ItemBattery crystal = Battery(Vector3.up, 50f);
+            crystal.gameObject.AddComponent<ItemAttributes>();
+            crystal.gameObject.AddComponent<BatteryCrystal>();
+            ItemBattery tool = Battery(Vector3.right, 20f);
+            EngineLoop.Run(2);
+            float taken = 0f;
+            for (int i = 0; i < 60; i++) { taken += crystal.TransferCharge(tool, 10f); EngineLoop.Step(); }
+            Assert.Equal(20f + taken, tool.batteryLife, 3);
+            Assert.Equal(50f - taken / 2f, crystal.batteryLife, 3);
+        }
+
+        private static ItemBattery Battery(Vector3 at, float life) {
+            var item = new GameObject("battery tool");
+            item.layer = LayerMask.NameToLayer("PhysGrabObject");
+            item.transform.position = at;
+            item.AddComponent<Rigidbody>();
+            item.AddComponent<BoxCollider>().size = Vector3.one * 0.3f;
+            item.AddComponent<PhysGrabObject>();
+            ItemBattery battery = item.AddComponent<ItemBattery>();
+            battery.batteryLife = life;
+            battery.autoDrain = false;
+            return battery;
         }
 
         [Fact]

@@ -1,0 +1,60 @@
+using System.Linq;
+using HarmonyLib;
+using Lorrato.MutantEnemies.Core;
+using Lorrato.MutantEnemies.Mutations;
+using UnityEngine;
+using Xunit;
+
+namespace Lorrato.MutantEnemies.Tests {
+    // Mutant jobs played on the stand-in level as the game joins them: what hits the player, what the mutant spawns.
+    [Collection("plugin")]
+    public class MutantJobsTests {
+        public MutantJobsTests(PluginFixture fixture) { }
+
+        private static int Hp(PlayerAvatar player) => Traverse.Create(player.playerHealth).Field("health").GetValue<int>();
+
+        private static void Send(Mutation mutation, int kind, Vector3[] points, int[] ids = null, float[] values = null)
+            => Traverse.Create(mutation).Method("Broadcast", new[] { typeof(int), typeof(Vector3[]), typeof(int[]), typeof(float[]) }).GetValue(kind, points, ids, values);
+
+        [Fact]
+        public void DeathgazesLockedBeamHurtsThePlayerInIt() {
+            MutantBodies.Level();
+            Deathgaze gaze = MutantBodies.Build<Deathgaze>(typeof(EnemyCeilingEye));
+            EngineLoop.Run(2);
+            gaze.GetComponent<EnemyCeilingEye>().currentState = EnemyCeilingEye.State.Idle;   // settled, its own gaze off
+            PlayerAvatar player = World.Players[0];
+            int hp0 = Hp(player);
+            Vector3 chest = World.Chest(player);
+            Send(gaze, 2, new[] { chest + new Vector3(4f, 3f, 0f), chest - new Vector3(1f, 0.75f, 0f) });   // the fire event, through the chest
+            EngineLoop.Run(30);
+            Assert.True(Hp(player) < hp0);
+        }
+
+        // The native grenade is looked up once per process; a reset world has destroyed the one found before.
+        private static void NativeGrenade() => Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_grenadeSearched").SetValue(false);
+
+        [Fact]
+        public void BoomdaysBlastHurtsAPlayerBesideItOnce() {
+            NativeGrenade();
+            MutantBodies.Level();
+            PlayerAvatar player = World.Players[0];
+            int hp0 = Hp(player);
+            BoomdayExplosion.Spawn(player.transform.position + new Vector3(0.5f, 0.5f, 0f));
+            EngineLoop.Run(120);
+            Assert.Equal(hp0 - BoomdayExplosion.Damage, Hp(player));
+        }
+
+        [Fact]
+        public void BigBangsBombDetonatesAtItsFuseAndHurtsAPlayerBesideIt() {
+            NativeGrenade();
+            MutantBodies.Level();
+            PlayerAvatar player = World.Players[0];
+            int hp0 = Hp(player);
+            Transform thrower = new GameObject("thrower").transform;
+            Assert.NotNull(BigBangBomb.Launch(player.transform.position + new Vector3(0.5f, 0.3f, 0f), Vector3.zero, thrower, 1f));
+            EngineLoop.Run(150);
+            Assert.True(Hp(player) < hp0);
+        }
+
+    }
+}
