@@ -1,6 +1,6 @@
 // Stand-in for the game's EnemyBeamer controller (the game is not available here): the laser enemy.
 // It keeps its state, target, aim and melee fields; the senses set its target and state, and the
-// attack states fire its laser at the target.
+// attack states fire its laser at the target; a melee kick winds up, kicks and returns to idle.
 using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
@@ -47,6 +47,8 @@ public class EnemyBeamer : MonoBehaviour
 			case State.AttackStart: StateAttackStart(); break;
 			case State.Attack: StateAttack(); break;
 			case State.AttackEnd: StateAttackEnd(); break;
+			case State.MeleeStart: StateMeleeStart(); break;
+			case State.Melee: StateMelee(); break;
 		}
 		RotationLogic();
 	}
@@ -84,6 +86,21 @@ public class EnemyBeamer : MonoBehaviour
 	void StateAttackEnd()
 	{
 		if (stateImpulse) { stateImpulse = false; stateTimer = 1f; }
+		if (stateTimer <= 0f) UpdateState(State.Idle);
+	}
+
+	// The kick's wind-up, then the kick, then back to idle.
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	void StateMeleeStart()
+	{
+		if (stateImpulse) { stateImpulse = false; stateTimer = 0.5f; }
+		if (stateTimer <= 0f) UpdateState(State.Melee);
+	}
+
+	[MethodImpl(MethodImplOptions.NoInlining)]
+	void StateMelee()
+	{
+		if (stateImpulse) { stateImpulse = false; stateTimer = 0.5f; }
 		if (stateTimer <= 0f) UpdateState(State.Idle);
 	}
 

@@ -7,7 +7,7 @@ public class EnemyDuck : MonoBehaviour
 	public enum State
 	{
 		Spawn, Idle, IdleBreak, Roam, Investigate, Notice, GoToPlayer, GoToPlayerOver, GoToPlayerUnder, MoveBackToNavmesh,
-		AttackStart, Transform, ChaseInitiate, Chase, ChaseTurn, ChaseTurnAttack, ChaseCharge, ChaseChargeExit,
+		AttackStart, Transform, ChaseInitiate, Chase, ChaseNavmesh, ChaseTowards, ChaseMoveBack, ChaseTurn, ChaseTurnAttack, ChaseCharge, ChaseChargeExit,
 		ChaseAttack, ChaseAttackHit, ChaseAttackMiss, LeapAttack, DeTransform, Leave, Stun, Despawn
 	}
 
@@ -31,7 +31,8 @@ public class EnemyDuck : MonoBehaviour
 		if (stateTimer > 0f) stateTimer -= Time.deltaTime;
 		// A fresh spawn settles for a moment, then idles.
 		if (currentState == State.Spawn && stateTimer <= 0f) UpdateState(State.Idle);
-		if (idleBreakerTimer > 0f) idleBreakerTimer -= Time.deltaTime;
+		// An idle break quacks once its timer runs out.
+		if (idleBreakerTimer > 0f && (idleBreakerTimer -= Time.deltaTime) <= 0f && anim != null) anim.Quack();
 		if (enemy != null && enemy.IsStunned()) UpdateState(State.Stun);
 		else if (currentState == State.Stun) UpdateState(State.Idle);
 	}
@@ -43,12 +44,10 @@ public class EnemyDuck : MonoBehaviour
 		stateTimer = 0f;
 	}
 
-	// Starts an idle break: the duck quacks.
+	// Restarts the idle breaker: the duck quacks when it runs out, not in this call.
 	public void IdleBreakerSet()
 	{
 		idleBreakerTimer = 2f;
-		UpdateState(State.IdleBreak);
-		if (anim != null) anim.Quack();
 	}
 
 	public void OnSpawn()

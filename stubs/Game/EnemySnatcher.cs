@@ -56,11 +56,12 @@ public class EnemySnatcher : MonoBehaviour
 
 	private Transform TongueOriginTransform() { return mouthTransform; }
 
-	// Seen when nothing that blocks sight (not the player's own body, not a room's trigger) stands between the mouth and the player.
+	// Seen when nothing that blocks sight (not the player's own body, not a room's trigger) stands between the mouth and
+	// the player's head (the feet lie on the floor, which would block the line).
 	private bool PlayerVisible(PlayerAvatar _player)
 	{
 		if (_player == null) return false;
-		return !Physics.Linecast(TongueOriginTransform().position, _player.transform.position, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+		return !Physics.Linecast(TongueOriginTransform().position, _player.PlayerVisionTarget.VisionTransform.position, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,7 +1,7 @@
 // Not a game class: the start example's way to start a level, as the game's run and level generator do.
 // It creates the managers that are missing, lays out a small level (a start room with the truck, a few
 // rooms and an extraction room, each with a floor, ceiling and walls and with level points linked to their
-// neighbours) and one local player.
+// neighbours) and one local player (with a blank model and its animation controller).
 using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
@@ -219,6 +219,9 @@ public static class StandInLevel
 		GameObject visualsObject = Child(avatarObject.transform, "Visuals", Vector3.zero).gameObject;
 		PlayerAvatarVisuals visuals = visualsObject.AddComponent<PlayerAvatarVisuals>();
 		visuals.headLookAtTransform = Child(visualsObject.transform, "Head Look At", Vector3.up * 1.5f);
+		// The player model (blank art) and its animator, with the controller and the parameters the game's has.
+		StandInCatalogue.BlankMesh(Child(visualsObject.transform, "Player Model", Vector3.up).gameObject, "player model");
+		visualsObject.AddComponent<Animator>().runtimeAnimatorController = PlayerAnimation();
 		avatar.playerAvatarVisuals = visuals;
 
 		GameObject tumbleObject = Child(avatarObject.transform, "Tumble", Vector3.up * 0.8f).gameObject;
@@ -230,6 +233,17 @@ public static class StandInLevel
 		controller.playerAvatarScript = avatar;
 		// The director lists the player now, as the game does before enemies spawn.
 		if (!GameDirector.instance.PlayerList.Contains(avatar)) GameDirector.instance.PlayerList.Add(avatar);
+	}
+
+	static RuntimeAnimatorController PlayerAnimation()
+	{
+		var controller = new RuntimeAnimatorController { name = "Player Avatar Controller" };
+		var parameters = new List<AnimatorControllerParameter>();
+		foreach (string flag in new[] { "Moving", "Grabbing", "Crouching", "Crawling", "Tumbling", "TumblingMove", "Sprinting", "Sliding", "Jumping", "Falling", "Turning" })
+			parameters.Add(new AnimatorControllerParameter { name = flag, type = AnimatorControllerParameterType.Bool });
+		parameters.Add(new AnimatorControllerParameter { name = "SprintingImpulse", type = AnimatorControllerParameterType.Trigger });
+		controller.declaredParameters = parameters.ToArray();
+		return controller;
 	}
 
 	static Transform Child(Transform parent, string name, Vector3 localPosition)

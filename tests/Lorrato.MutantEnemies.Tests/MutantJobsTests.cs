@@ -30,6 +30,48 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.True(Hp(player) < hp0);
         }
 
+        [Fact]
+        public void QuackbackSparesTheFollowedPlayerAndRoarsInAChase() {
+            MutantBodies.Level();
+            Quackback quackback = MutantBodies.Build<Quackback>(typeof(EnemyDuck));
+            EngineLoop.Run(60);
+            EnemyDuck duck = quackback.GetComponent<EnemyDuck>();
+            PlayerAvatar player = World.Players[0];
+            duck.transform.position = new Vector3(2f, 0f, 0f);
+            Traverse.Create(duck).Field("playerTarget").SetValue(player);
+            int followed = -1;
+            for (int i = 0; i < 300 && followed < 0; i++) {
+                duck.currentState = EnemyDuck.State.GoToPlayer;   // the game's AI keeps following
+                EngineLoop.Step();
+                Component quack = Waves("Quackback quack").FirstOrDefault();
+                if (quack != null) followed = Traverse.Create(quack).Field("_followed").GetValue<int>();
+            }
+            Assert.Equal(World.Id(player), followed);
+            duck.currentState = EnemyDuck.State.ChaseNavmesh;
+            EngineLoop.Run(2);
+            Assert.NotEmpty(Waves("Quackback predator roar"));
+        }
+
+        private static Component[] Waves(string name) => Object.FindObjectsByType<QuackbackWave>(FindObjectsSortMode.None).Where(w => w.gameObject.name == name).ToArray<Component>();
+
+        [Fact]
+        public void WranglersVolleyReachesAPlayerStandingOnTheFloor() {
+            MutantBodies.Level();
+            Wrangler wrangler = MutantBodies.Build<Wrangler>(typeof(EnemySnatcher));
+            EngineLoop.Run(120);
+            EnemySnatcher pony = wrangler.GetComponent<EnemySnatcher>();
+            PlayerAvatar player = World.Players[0];   // on the floor at x = -2
+            pony.transform.position = new Vector3(5f, 0f, 0f);
+            pony.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            pony.mouthTransform.localPosition = new Vector3(0f, 1.2f, 0.4f);
+            EngineLoop.Run(2);
+            int hp0 = Hp(player);
+            Traverse.Create(pony).Field("playerTarget").SetValue(player);
+            pony.currentState = EnemySnatcher.State.Chase;
+            EngineLoop.Run(60);
+            Assert.True(Hp(player) < hp0);
+        }
+
         // The native grenade is looked up once per process; a reset world has destroyed the one found before.
         private static void NativeGrenade() => Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_grenadeSearched").SetValue(false);
 
@@ -54,6 +96,17 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.NotNull(BigBangBomb.Launch(player.transform.position + new Vector3(0.5f, 0.3f, 0f), Vector3.zero, thrower, 1f));
             EngineLoop.Run(150);
             Assert.True(Hp(player) < hp0);
+        }
+
+        [Fact]
+        public void NecromancersCounterfeitWearsThePlayersModel() {
+            MutantBodies.Level();
+            Necromancer necromancer = MutantBodies.Build<Necromancer>(typeof(EnemyHeadGrabber));
+            EngineLoop.Run(60);
+            PlayerAvatar player = World.Players[0];
+            Send(necromancer, 2, new[] { new Vector3(3f, 0f, 2f), Vector3.forward }, new[] { 1, World.Id(player) }, new[] { 0f });   // a birth
+            Assert.False(necromancer.Faulted);
+            Assert.NotNull(Assert.Single(necromancer.Fakes.Values).Model);
         }
 
     }

@@ -26,5 +26,18 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.InRange(show.DamageHits, 1, 7);   // the 0.35 s cooldown outlasts the 0.19 s between volleys
             Assert.True(show.Settled);
         }
+
+        // The game's kick winds up, lands and is over, so the Clown's own acts go on.
+        [Fact]
+        public void AfterItsKickTheClownActsAgain() {
+            MutantBodies.Level();
+            Ringmaster clown = MutantBodies.Build<Ringmaster>(typeof(EnemyBeamer));
+            EngineLoop.Run(2);
+            EnemyBeamer beamer = clown.GetComponent<EnemyBeamer>();
+            ClownNative.Kick(beamer, World.Players[0]);
+            EngineLoop.Run(90);
+            Assert.NotEqual(EnemyBeamer.State.MeleeStart, beamer.currentState);
+            Assert.NotEqual(EnemyBeamer.State.Melee, beamer.currentState);
+        }
     }
 }
