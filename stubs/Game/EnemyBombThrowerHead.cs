@@ -12,6 +12,7 @@ public class EnemyBombThrowerHead : MonoBehaviour
 
 	internal State currentState;
 	internal float stateTimer;
+	internal bool stateImpulse;
 
 	void Update()
 	{
@@ -23,15 +24,17 @@ public class EnemyBombThrowerHead : MonoBehaviour
 	{
 		if (currentState == _state) return;
 		currentState = _state;
+		stateImpulse = true;
 		stateTimer = 0f;
 	}
 
-	// Launched from the body's head spawn point; then it develops.
+	// Launched from the body's head spawn point, where it stays for its short spawn time; then it develops.
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	void StateSpawn()
 	{
+		if (stateImpulse) { stateImpulse = false; stateTimer = 0.5f; }
 		if (controller != null && controller.headSpawnTransform != null) transform.position = controller.headSpawnTransform.position;
-		UpdateState(State.Develop);
+		if (stateTimer <= 0f) UpdateState(State.Develop);
 	}
 
 	[PunRPC]

@@ -1,6 +1,7 @@
 // Stand-in for the game's EnemyParent component (the game is not available here): the root of one
-// enemy. It waits for the level, spawns the enemy (the master picks the place, then every client runs
-// SpawnRPC), counts its time alive and despawned, and on despawn drops the orb of a dead enemy.
+// enemy. Its setup hides the body, waits for the level and spawns the enemy (the master picks the place,
+// then every client runs SpawnRPC); it counts its time alive and despawned, and on despawn drops the orb
+// of a dead enemy.
 using System.Collections;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
@@ -40,6 +41,8 @@ public class EnemyParent : MonoBehaviour
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	IEnumerator Setup()
 	{
+		// The body, awake since the enemy was made, is hidden until it spawns.
+		EnableObject.SetActive(false);
 		while (LevelGenerator.Instance == null || !LevelGenerator.Instance.Generated) yield return new WaitForSeconds(0.1f);
 		if (EnemyDirector.instance != null && !EnemyDirector.instance.enemiesSpawned.Contains(this))
 			EnemyDirector.instance.enemiesSpawned.Add(this);

@@ -17,7 +17,6 @@ public class EnemySlowWalkerAnim : MonoBehaviour
 	private void Awake()
 	{
 		if (controller == null) controller = GetComponentInParent<EnemySlowWalker>();
-		if (slowWalkerAttack == null) slowWalkerAttack = GetComponentInChildren<SlowWalkerAttack>(true) ?? gameObject.AddComponent<SlowWalkerAttack>();
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

@@ -18,7 +18,8 @@ public static class StandInEnemyBody
 		if (controllerType == typeof(EnemyBang) && EnemyBangDirector.instance == null) new GameObject("Bang Director").AddComponent<EnemyBangDirector>();
 		if (controllerType == typeof(EnemyGnome) && EnemyGnomeDirector.instance == null) new GameObject("Gnome Director").AddComponent<EnemyGnomeDirector>();
 
-		// Built inactive, so every part's Awake runs only once the whole body is there.
+		// Built under an inactive root, so every part's Awake runs only once the whole body is there. The body
+		// wakes with its root; the parent's setup hides it until the enemy spawns.
 		GameObject root = new GameObject(enemyName);
 		root.SetActive(false);
 		root.AddComponent<PhotonView>();
@@ -57,7 +58,6 @@ public static class StandInEnemyBody
 		StandInCatalogue.BlankMesh(Part(body.transform, "Model"), "enemy model");
 
 		parent.EnableObject = body;
-		body.SetActive(false);
 		if (holder != null) root.transform.SetParent(holder, false);
 		root.SetActive(true);
 		return root;
@@ -115,6 +115,15 @@ public static class StandInEnemyBody
 				head.AddComponent<PhotonView>();
 				head.AddComponent<Rigidbody>();
 				head.AddComponent<PhysGrabObject>();
+				// It explodes with the game's explosion script.
+				StandInCatalogue.Explosive(head);
+				break;
+			case EnemySlowWalker walker:
+				// The attack part under the animated model, with its impact effect (dust).
+				SlowWalkerAttack attack = Part(walker.animator.transform, "Slow Walker Attack").AddComponent<SlowWalkerAttack>();
+				attack.attackImpact = Part(attack.transform, "Attack Impact");
+				Part(attack.attackImpact.transform, "Dust Particles").AddComponent<ParticleSystem>();
+				walker.animator.slowWalkerAttack = attack;
 				break;
 			case EnemyBeamer clown:
 				// The laser's hurt volume, switched on along the beam while it fires.

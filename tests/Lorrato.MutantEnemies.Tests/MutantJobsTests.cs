@@ -72,6 +72,27 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.True(Hp(player) < hp0);
         }
 
+        [Fact]
+        public void RupturesWaveHurtsThePlayerOnItsLine() {
+            MutantBodies.Level();
+            Faultline rupture = MutantBodies.Build<Faultline>(typeof(EnemySlowWalker));
+            EngineLoop.Run(120);
+            EnemySlowWalker walker = rupture.GetComponent<EnemySlowWalker>();
+            PlayerAvatar player = World.Players[0];   // at x = -2, 4 m down the line
+            walker.transform.position = new Vector3(2f, 0f, 0f);
+            walker.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            walker.GetComponent<EnemyRigidbody>().transform.position = new Vector3(2f, 1f, 0f);
+            Traverse.Create(walker).Field("targetPlayer").SetValue(player);
+            EngineLoop.Run(2);
+            int hp0 = Hp(player);
+            Traverse.Create(walker).Method("UpdateState", EnemySlowWalker.State.Attack).GetValue();
+            EngineLoop.Run(3);
+            Traverse.Create(walker.animator).Method("AttackStart").GetValue();   // the attack animation's event
+            EngineLoop.Run(260);
+            Assert.False(rupture.Faulted);
+            Assert.True(Hp(player) < hp0);
+        }
+
         // The native grenade is looked up once per process; a reset world has destroyed the one found before.
         private static void NativeGrenade() => Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_grenadeSearched").SetValue(false);
 
@@ -99,6 +120,23 @@ namespace Lorrato.MutantEnemies.Tests {
         }
 
         [Fact]
+        public void BlastCrewLaunchesTwoExtraHeadsPerVolleyAndTheyExplode() {
+            // The extra head prefab is made once per process; a reset world has destroyed any earlier one.
+            Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_meltdownHeadBuilt").SetValue(false);
+            Traverse.Create(typeof(REPOLib.Modules.NetworkPrefabs)).Field("prefabs").Method("Remove", "Lorrato/MeltdownExtraHead").GetValue();
+            MutantBodies.Level();
+            EnemyBombThrower crew = StandInEnemyBody.Build(typeof(EnemyBombThrower), "EnemyBombThrower").GetComponentInChildren<EnemyBombThrower>(true);
+            EngineLoop.Run(5);
+            if (crew.GetComponent<Lorrato.MergedEnemyMod.CleanupCrewFusion>() == null) crew.gameObject.AddComponent<Lorrato.MergedEnemyMod.CleanupCrewFusion>();
+            EngineLoop.Run(2);
+            crew.head.UpdateState(EnemyBombThrowerHead.State.Spawn);   // the body launches its head
+            EngineLoop.Run(10);
+            Assert.Equal(2, Object.FindObjectsByType<Lorrato.MergedEnemyMod.MeltdownExtraHead>(FindObjectsSortMode.None).Length);
+            EngineLoop.Run((int)(Lorrato.MergedEnemyMod.Plugin.MeltdownHeadFlightSeconds.Value * 60f) + 30);
+            Assert.Equal(2, Object.FindObjectsByType<ParticlePrefabExplosion>(FindObjectsSortMode.None).Length);
+        }
+
+        [Fact]
         public void NecromancersCounterfeitWearsThePlayersModel() {
             MutantBodies.Level();
             Necromancer necromancer = MutantBodies.Build<Necromancer>(typeof(EnemyHeadGrabber));
@@ -109,5 +147,21 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.NotNull(Assert.Single(necromancer.Fakes.Values).Model);
         }
 
+        [Fact]
+        public void ThreadwraithsEchoStartsItsNativeBody() {
+            // The echo's template is made once per process; a reset world has destroyed any earlier one.
+            foreach (string id in new[] { RobeActors.EchoId, RobeActors.DollId }) {
+                Traverse.Create(typeof(RobeActors)).Field(id == RobeActors.EchoId ? "_echo" : "_doll").SetValue(null);
+                Traverse.Create(typeof(REPOLib.Modules.NetworkPrefabs)).Field("prefabs").Method("Remove", id).GetValue();
+            }
+            MutantBodies.Level();
+            Threadwraith wraith = MutantBodies.Build<Threadwraith>(typeof(EnemyRobe));
+            EngineLoop.Run(5);
+            RobeHaunt haunt = wraith.GetComponentInParent<EnemyParent>().GetComponent<RobeHaunt>();
+            RobeEcho echo = RobeActors.Summon(haunt, new Vector3(20f, 0f, 0f), Quaternion.identity, World.Players[0], null);
+            EngineLoop.Run(5);
+            Assert.False(echo.Retired);
+            Assert.True(echo.GetComponent<EnemyParent>().EnableObject.activeInHierarchy);
+        }
     }
 }
