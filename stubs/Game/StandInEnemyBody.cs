@@ -133,7 +133,8 @@ public static class StandInEnemyBody
 				beam.AddComponent<HurtCollider>().enemyHost = clown.GetComponent<Enemy>();
 				break;
 			case EnemyHeartHugger hugger:
-				// The gas puff is a prefab the enemy spawns; the bite is a trigger with its hurt collider.
+				// The gas puff is a prefab the enemy spawns; the bite is a trigger with its hurt collider, switched on only
+				// while the enemy chomps (which this stand-in does not play).
 				if (gasPuff == null)
 				{
 					gasPuff = StandInCatalogue.Asset("Heart Hugger Gas Checker");
@@ -142,6 +143,7 @@ public static class StandInEnemyBody
 				hugger.gasChecker = gasPuff;
 				hugger.gasParticles = Part(controller.transform, "Gas Particles").AddComponent<ParticleSystem>();
 				GameObject bite = Part(controller.transform, "Bite Hurt Collider");
+				bite.SetActive(false);
 				BoxCollider trigger = bite.AddComponent<BoxCollider>();
 				trigger.isTrigger = true;
 				bite.AddComponent<HurtCollider>().enemyHost = hugger.GetComponent<Enemy>();
