@@ -18,7 +18,8 @@ public static class StandInEnemyBody
 		if (controllerType == typeof(EnemyBang) && EnemyBangDirector.instance == null) new GameObject("Bang Director").AddComponent<EnemyBangDirector>();
 		if (controllerType == typeof(EnemyGnome) && EnemyGnomeDirector.instance == null) new GameObject("Gnome Director").AddComponent<EnemyGnomeDirector>();
 
-		// Built inactive, so every part's Awake runs only once the whole body is there.
+		// Built under an inactive root, so every part's Awake runs only once the whole body is there. The body
+		// wakes with its root; the parent's setup hides it until the enemy spawns.
 		GameObject root = new GameObject(enemyName);
 		root.SetActive(false);
 		root.AddComponent<PhotonView>();
@@ -30,8 +31,13 @@ public static class StandInEnemyBody
 		Transform center = new GameObject("Center").transform;
 		center.SetParent(body.transform, false);
 		center.localPosition = Vector3.up;
+		body.layer = LayerMask.NameToLayer("Enemy");
 		body.AddComponent<PhotonView>();
 		body.AddComponent<Rigidbody>();
+		// The body's collider, on its rigidbody, with its foot on the floor: weapons and blasts find the enemy by it.
+		BoxCollider box = body.AddComponent<BoxCollider>();
+		box.center = Vector3.up;
+		box.size = new Vector3(1f, 2f, 1f);
 		body.AddComponent<PhysGrabObject>();
 		body.AddComponent<NavMeshAgent>();
 		body.AddComponent<EnemyNavMeshAgent>();
@@ -52,7 +58,6 @@ public static class StandInEnemyBody
 		StandInCatalogue.BlankMesh(Part(body.transform, "Model"), "enemy model");
 
 		parent.EnableObject = body;
-		body.SetActive(false);
 		if (holder != null) root.transform.SetParent(holder, false);
 		root.SetActive(true);
 		return root;
@@ -110,9 +115,26 @@ public static class StandInEnemyBody
 				head.AddComponent<PhotonView>();
 				head.AddComponent<Rigidbody>();
 				head.AddComponent<PhysGrabObject>();
+				// It explodes with the game's explosion script.
+				StandInCatalogue.Explosive(head);
+				break;
+			case EnemySlowWalker walker:
+				// The attack part under the animated model, with its impact effect (dust).
+				SlowWalkerAttack attack = Part(walker.animator.transform, "Slow Walker Attack").AddComponent<SlowWalkerAttack>();
+				attack.attackImpact = Part(attack.transform, "Attack Impact");
+				Part(attack.attackImpact.transform, "Dust Particles").AddComponent<ParticleSystem>();
+				walker.animator.slowWalkerAttack = attack;
+				break;
+			case EnemyBeamer clown:
+				// The laser's hurt volume, switched on along the beam while it fires.
+				GameObject beam = Part(clown.laser.transform, "Laser Hurt Collider");
+				beam.SetActive(false);
+				beam.AddComponent<BoxCollider>().isTrigger = true;
+				beam.AddComponent<HurtCollider>().enemyHost = clown.GetComponent<Enemy>();
 				break;
 			case EnemyHeartHugger hugger:
-				// The gas puff is a prefab the enemy spawns; the bite is a trigger with its hurt collider.
+				// The gas puff is a prefab the enemy spawns; the bite is a trigger with its hurt collider, switched on only
+				// while the enemy chomps (which this stand-in does not play).
 				if (gasPuff == null)
 				{
 					gasPuff = StandInCatalogue.Asset("Heart Hugger Gas Checker");
@@ -121,9 +143,10 @@ public static class StandInEnemyBody
 				hugger.gasChecker = gasPuff;
 				hugger.gasParticles = Part(controller.transform, "Gas Particles").AddComponent<ParticleSystem>();
 				GameObject bite = Part(controller.transform, "Bite Hurt Collider");
+				bite.SetActive(false);
 				BoxCollider trigger = bite.AddComponent<BoxCollider>();
 				trigger.isTrigger = true;
-				bite.AddComponent<HurtCollider>();
+				bite.AddComponent<HurtCollider>().enemyHost = hugger.GetComponent<Enemy>();
 				hugger.biteHurtCollider = trigger;
 				break;
 		}

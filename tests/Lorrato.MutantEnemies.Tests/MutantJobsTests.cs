@@ -1,0 +1,167 @@
+using System.Linq;
+using HarmonyLib;
+using Lorrato.MutantEnemies.Core;
+using Lorrato.MutantEnemies.Mutations;
+using UnityEngine;
+using Xunit;
+
+namespace Lorrato.MutantEnemies.Tests {
+    // Mutant jobs played on the stand-in level as the game joins them: what hits the player, what the mutant spawns.
+    [Collection("plugin")]
+    public class MutantJobsTests {
+        public MutantJobsTests(PluginFixture fixture) { }
+
+        private static int Hp(PlayerAvatar player) => Traverse.Create(player.playerHealth).Field("health").GetValue<int>();
+
+        private static void Send(Mutation mutation, int kind, Vector3[] points, int[] ids = null, float[] values = null)
+            => Traverse.Create(mutation).Method("Broadcast", new[] { typeof(int), typeof(Vector3[]), typeof(int[]), typeof(float[]) }).GetValue(kind, points, ids, values);
+
+        [Fact]
+        public void DeathgazesLockedBeamHurtsThePlayerInIt() {
+            MutantBodies.Level();
+            Deathgaze gaze = MutantBodies.Build<Deathgaze>(typeof(EnemyCeilingEye));
+            EngineLoop.Run(2);
+            gaze.GetComponent<EnemyCeilingEye>().currentState = EnemyCeilingEye.State.Idle;   // settled, its own gaze off
+            PlayerAvatar player = World.Players[0];
+            int hp0 = Hp(player);
+            Vector3 chest = World.Chest(player);
+            Send(gaze, 2, new[] { chest + new Vector3(4f, 3f, 0f), chest - new Vector3(1f, 0.75f, 0f) });   // the fire event, through the chest
+            EngineLoop.Run(30);
+            Assert.True(Hp(player) < hp0);
+        }
+
+        [Fact]
+        public void QuackbackSparesTheFollowedPlayerAndRoarsInAChase() {
+            MutantBodies.Level();
+            Quackback quackback = MutantBodies.Build<Quackback>(typeof(EnemyDuck));
+            EngineLoop.Run(60);
+            EnemyDuck duck = quackback.GetComponent<EnemyDuck>();
+            PlayerAvatar player = World.Players[0];
+            duck.transform.position = new Vector3(2f, 0f, 0f);
+            Traverse.Create(duck).Field("playerTarget").SetValue(player);
+            int followed = -1;
+            for (int i = 0; i < 300 && followed < 0; i++) {
+                duck.currentState = EnemyDuck.State.GoToPlayer;   // the game's AI keeps following
+                EngineLoop.Step();
+                Component quack = Waves("Quackback quack").FirstOrDefault();
+                if (quack != null) followed = Traverse.Create(quack).Field("_followed").GetValue<int>();
+            }
+            Assert.Equal(World.Id(player), followed);
+            duck.currentState = EnemyDuck.State.ChaseNavmesh;
+            EngineLoop.Run(2);
+            Assert.NotEmpty(Waves("Quackback predator roar"));
+        }
+
+        private static Component[] Waves(string name) => Object.FindObjectsByType<QuackbackWave>(FindObjectsSortMode.None).Where(w => w.gameObject.name == name).ToArray<Component>();
+
+        [Fact]
+        public void WranglersVolleyReachesAPlayerStandingOnTheFloor() {
+            MutantBodies.Level();
+            Wrangler wrangler = MutantBodies.Build<Wrangler>(typeof(EnemySnatcher));
+            EngineLoop.Run(120);
+            EnemySnatcher pony = wrangler.GetComponent<EnemySnatcher>();
+            PlayerAvatar player = World.Players[0];   // on the floor at x = -2
+            pony.transform.position = new Vector3(5f, 0f, 0f);
+            pony.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            pony.mouthTransform.localPosition = new Vector3(0f, 1.2f, 0.4f);
+            EngineLoop.Run(2);
+            int hp0 = Hp(player);
+            Traverse.Create(pony).Field("playerTarget").SetValue(player);
+            pony.currentState = EnemySnatcher.State.Chase;
+            EngineLoop.Run(60);
+            Assert.True(Hp(player) < hp0);
+        }
+
+        [Fact]
+        public void RupturesWaveHurtsThePlayerOnItsLine() {
+            MutantBodies.Level();
+            Faultline rupture = MutantBodies.Build<Faultline>(typeof(EnemySlowWalker));
+            EngineLoop.Run(120);
+            EnemySlowWalker walker = rupture.GetComponent<EnemySlowWalker>();
+            PlayerAvatar player = World.Players[0];   // at x = -2, 4 m down the line
+            walker.transform.position = new Vector3(2f, 0f, 0f);
+            walker.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            walker.GetComponent<EnemyRigidbody>().transform.position = new Vector3(2f, 1f, 0f);
+            Traverse.Create(walker).Field("targetPlayer").SetValue(player);
+            EngineLoop.Run(2);
+            int hp0 = Hp(player);
+            Traverse.Create(walker).Method("UpdateState", EnemySlowWalker.State.Attack).GetValue();
+            EngineLoop.Run(3);
+            Traverse.Create(walker.animator).Method("AttackStart").GetValue();   // the attack animation's event
+            EngineLoop.Run(260);
+            Assert.False(rupture.Faulted);
+            Assert.True(Hp(player) < hp0);
+        }
+
+        // The native grenade is looked up once per process; a reset world has destroyed the one found before.
+        private static void NativeGrenade() => Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_grenadeSearched").SetValue(false);
+
+        [Fact]
+        public void BoomdaysBlastHurtsAPlayerBesideItOnce() {
+            NativeGrenade();
+            MutantBodies.Level();
+            PlayerAvatar player = World.Players[0];
+            int hp0 = Hp(player);
+            BoomdayExplosion.Spawn(player.transform.position + new Vector3(0.5f, 0.5f, 0f));
+            EngineLoop.Run(120);
+            Assert.Equal(hp0 - BoomdayExplosion.Damage, Hp(player));
+        }
+
+        [Fact]
+        public void BigBangsBombDetonatesAtItsFuseAndHurtsAPlayerBesideIt() {
+            NativeGrenade();
+            MutantBodies.Level();
+            PlayerAvatar player = World.Players[0];
+            int hp0 = Hp(player);
+            Transform thrower = new GameObject("thrower").transform;
+            Assert.NotNull(BigBangBomb.Launch(player.transform.position + new Vector3(0.5f, 0.3f, 0f), Vector3.zero, thrower, 1f));
+            EngineLoop.Run(150);
+            Assert.True(Hp(player) < hp0);
+        }
+
+        [Fact]
+        public void BlastCrewLaunchesTwoExtraHeadsPerVolleyAndTheyExplode() {
+            // The extra head prefab is made once per process; a reset world has destroyed any earlier one.
+            Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_meltdownHeadBuilt").SetValue(false);
+            Traverse.Create(typeof(REPOLib.Modules.NetworkPrefabs)).Field("prefabs").Method("Remove", "Lorrato/MeltdownExtraHead").GetValue();
+            MutantBodies.Level();
+            EnemyBombThrower crew = StandInEnemyBody.Build(typeof(EnemyBombThrower), "EnemyBombThrower").GetComponentInChildren<EnemyBombThrower>(true);
+            EngineLoop.Run(5);
+            if (crew.GetComponent<Lorrato.MergedEnemyMod.CleanupCrewFusion>() == null) crew.gameObject.AddComponent<Lorrato.MergedEnemyMod.CleanupCrewFusion>();
+            EngineLoop.Run(2);
+            crew.head.UpdateState(EnemyBombThrowerHead.State.Spawn);   // the body launches its head
+            EngineLoop.Run(10);
+            Assert.Equal(2, Object.FindObjectsByType<Lorrato.MergedEnemyMod.MeltdownExtraHead>(FindObjectsSortMode.None).Length);
+            EngineLoop.Run((int)(Lorrato.MergedEnemyMod.Plugin.MeltdownHeadFlightSeconds.Value * 60f) + 30);
+            Assert.Equal(2, Object.FindObjectsByType<ParticlePrefabExplosion>(FindObjectsSortMode.None).Length);
+        }
+
+        [Fact]
+        public void NecromancersCounterfeitWearsThePlayersModel() {
+            MutantBodies.Level();
+            Necromancer necromancer = MutantBodies.Build<Necromancer>(typeof(EnemyHeadGrabber));
+            EngineLoop.Run(60);
+            PlayerAvatar player = World.Players[0];
+            Send(necromancer, 2, new[] { new Vector3(3f, 0f, 2f), Vector3.forward }, new[] { 1, World.Id(player) }, new[] { 0f });   // a birth
+            Assert.False(necromancer.Faulted);
+            Assert.NotNull(Assert.Single(necromancer.Fakes.Values).Model);
+        }
+
+        [Fact]
+        public void ThreadwraithsEchoStartsItsNativeBody() {
+            // The echo's template is made once per process; a reset world has destroyed any earlier one.
+            foreach (string id in new[] { RobeActors.EchoId, RobeActors.DollId }) {
+                Traverse.Create(typeof(RobeActors)).Field(id == RobeActors.EchoId ? "_echo" : "_doll").SetValue(null);
+                Traverse.Create(typeof(REPOLib.Modules.NetworkPrefabs)).Field("prefabs").Method("Remove", id).GetValue();
+            }
+            MutantBodies.Level();
+            Threadwraith wraith = MutantBodies.Build<Threadwraith>(typeof(EnemyRobe));
+            EngineLoop.Run(5);
+            RobeHaunt haunt = wraith.GetComponentInParent<EnemyParent>().GetComponent<RobeHaunt>();
+            RobeEcho echo = RobeActors.Summon(haunt, new Vector3(20f, 0f, 0f), Quaternion.identity, World.Players[0], null);
+            EngineLoop.Run(5);
+            Assert.False(echo.Retired);
+            Assert.True(echo.GetComponent<EnemyParent>().EnableObject.activeInHierarchy);
+        }
+    }
+}
