@@ -41,7 +41,8 @@ public static class StandInEnemyBody
 		body.AddComponent<PhysGrabObject>();
 		body.AddComponent<NavMeshAgent>();
 		body.AddComponent<EnemyNavMeshAgent>();
-		body.AddComponent<EnemyRigidbody>();
+		// The ceiling eye and the floater hang in the air: their prefabs' bodies have no gravity.
+		body.AddComponent<EnemyRigidbody>().gravity = controllerType != typeof(EnemyCeilingEye) && controllerType != typeof(EnemyFloater);
 		body.AddComponent<EnemyVision>();
 		body.AddComponent<EnemyHealth>();
 		body.AddComponent<EnemyStateInvestigate>();
