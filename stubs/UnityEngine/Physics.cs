@@ -3,7 +3,8 @@
 // shapes (box, sphere, capsule; any other by its bounds) in world space. Forces change velocity directly; each
 // fixed step a non-kinematic body moves by its velocity under gravity (no turning), stops against the solid
 // colliders it meets (a body without a collider of its own, as the stand-ins' prefabs are, is a 0.1 m ball
-// resting on its origin), is pushed out of what it overlaps, and it and what it touches get OnCollisionEnter,
+// resting on its origin), is pushed out of what it overlaps, and slides with friction 0.6 (or what the handlers of
+// ContactModifyEvent set, where a collider asks for modifiable contacts); it and what it touches get OnCollisionEnter,
 // then OnCollisionStay (no OnCollisionExit, no trigger messages, no joints).
 using System;
 using System.Collections.Generic;
@@ -336,6 +337,7 @@ namespace UnityEngine
             this.colliderInstanceID = colliderInstanceID; this.otherColliderInstanceID = otherColliderInstanceID;
             this.bodyInstanceID = bodyInstanceID; this.otherBodyInstanceID = otherBodyInstanceID;
             this.contacts = contacts; staticFriction = new float[contacts.Length]; dynamicFriction = new float[contacts.Length];
+            for (int i = 0; i < contacts.Length; i++) staticFriction[i] = dynamicFriction[i] = Physics.Friction;
         }
         public int colliderInstanceID { get; }
         public int otherColliderInstanceID { get; }
@@ -346,6 +348,7 @@ namespace UnityEngine
         public Vector3 GetNormal(int i) => contacts[i].normal;
         public void SetStaticFriction(int i, float friction) => staticFriction[i] = friction;
         public void SetDynamicFriction(int i, float friction) => dynamicFriction[i] = friction;
+        internal float GetDynamicFriction(int i) => dynamicFriction[i];
     }
 
     public static class Physics
@@ -459,7 +462,7 @@ namespace UnityEngine
         }
 
         // --- the fixed step (EngineLoop runs it after FixedUpdate) ---
-        const float Friction = 0.6f;
+        internal const float Friction = 0.6f;
         // The pairs (collider, or a body without one, and the collider it touches) that touched at the last step.
         static HashSet<(int, int)> touching = new HashSet<(int, int)>();
 
@@ -510,10 +513,11 @@ namespace UnityEngine
             Func<Collider, bool> solid = c => c.attachedRigidbody != body && !shapes.Exists(s => s.own != null && GetIgnoreCollision(s.own, c));
             void Touch(Collider own, Collider other, Vector3 point, Vector3 normal, float separation)
             {
-                v = Stop(v, normal);
+                var contact = new ContactPoint { point = point, normal = normal, separation = separation };
+                v = Stop(v, normal, ContactFriction(body, own, other, contact));
                 int key = own != null ? own.GetInstanceID() : body.GetInstanceID(), otherKey = other.GetInstanceID();
                 if (!contacts.ContainsKey((otherKey, key)))
-                    contacts[(key, otherKey)] = (body, own, other, new ContactPoint { point = point, normal = normal, separation = separation }, before);
+                    contacts[(key, otherKey)] = (body, own, other, contact, before);
             }
             PhysicsShape Now(PhysicsShape at) { at.c += body.position - start; return at; }
 
@@ -534,12 +538,24 @@ namespace UnityEngine
             body.linearVelocity = v;
         }
 
-        static Vector3 Stop(Vector3 v, Vector3 normal)
+        // The contact's friction: the default, or what ContactModifyEvent's handlers set when either collider asks
+        // for modifiable contacts.
+        static float ContactFriction(Rigidbody body, Collider own, Collider other, ContactPoint contact)
+        {
+            if (ContactModifyEvent == null || !(own != null && own.hasModifiableContacts || other.hasModifiableContacts)) return Friction;
+            Rigidbody otherBody = other.attachedRigidbody;
+            var pair = new ModifiableContactPair(own != null ? own.GetInstanceID() : 0, other.GetInstanceID(), body.GetInstanceID(),
+                otherBody != null ? otherBody.GetInstanceID() : 0, new[] { contact });
+            ContactModifyEvent(default, new NativeArray<ModifiableContactPair>(new[] { pair }));
+            return pair.GetDynamicFriction(0);
+        }
+
+        static Vector3 Stop(Vector3 v, Vector3 normal, float friction)
         {
             float into = -Vector3.Dot(v, normal);
             if (into <= 0f) return v;
             Vector3 along = v + normal * into;
-            return along - along.normalized * Mathf.Min(along.magnitude, Friction * into);
+            return along - along.normalized * Mathf.Min(along.magnitude, friction * into);
         }
 
         static Vector3 Free(Vector3 v, RigidbodyConstraints frozen)
