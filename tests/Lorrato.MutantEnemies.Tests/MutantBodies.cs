@@ -13,6 +13,15 @@ namespace Lorrato.MutantEnemies.Tests {
             StandInLevel.Start(0);
         }
 
+        // The one local player stands at a point facing a way: the game moves its controller, which the avatar follows.
+        internal static PlayerAvatar Stand(Vector3 at, Vector3 facing) {
+            PlayerAvatar player = World.Players[0];
+            player.transform.SetPositionAndRotation(at, Quaternion.LookRotation(facing));
+            PlayerController.instance.transform.position = at;
+            PlayerController.instance.rb.position = at;
+            return player;
+        }
+
         // The player's visible model as the game's player prefab has it (blank art): an animated rig with one mesh,
         // which a counterfeit player copies.
         internal static void PlayerModel(PlayerAvatar player) {

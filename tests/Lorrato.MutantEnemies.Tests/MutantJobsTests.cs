@@ -11,7 +11,7 @@ namespace Lorrato.MutantEnemies.Tests {
     public class MutantJobsTests {
         public MutantJobsTests(PluginFixture fixture) { }
 
-        private static int Hp(PlayerAvatar player) => Traverse.Create(player.playerHealth).Field("health").GetValue<int>();
+        internal static int Hp(PlayerAvatar player) => Traverse.Create(player.playerHealth).Field("health").GetValue<int>();
 
         private static void Send(Mutation mutation, int kind, Vector3[] points, int[] ids = null, float[] values = null)
             => Traverse.Create(mutation).Method("Broadcast", new[] { typeof(int), typeof(Vector3[]), typeof(int[]), typeof(float[]) }).GetValue(kind, points, ids, values);
@@ -162,6 +162,64 @@ namespace Lorrato.MutantEnemies.Tests {
             EngineLoop.Run(5);
             Assert.False(echo.Retired);
             Assert.True(echo.GetComponent<EnemyParent>().EnableObject.activeInHierarchy);
+        }
+        [Fact]
+        public void HeartbreakPlantsItsGardenOnTheFloorAroundIt() {
+            MutantBodies.Level();
+            Heartbreak heart = MutantBodies.Build<Heartbreak>(typeof(EnemyHeartHugger));
+            EngineLoop.Run(60);
+            heart.transform.position = new Vector3(5f, 0f, 0f);
+            heart.GetComponent<EnemyHeartHugger>().headCenterTransform.localPosition = Vector3.up;
+            EngineLoop.Run(240);
+            Assert.Equal(4, heart.Flowers.Count);
+            Assert.All(heart.Flowers.Values, flower => Assert.Equal(0.01f, flower.transform.position.y, 3));
+        }
+
+        // The Loom walks into Module 1 and raises its mirror; its swing at the mirror hits the player behind it.
+        [Fact]
+        public void MirrorboundsReflectedSwingHurtsThePlayerBehindTheMirror() {
+            MutantBodies.Level();
+            Mirrorbound mirror = MutantBodies.Build<Mirrorbound>(typeof(EnemyShadow));
+            EngineLoop.Run(120);
+            EnemyShadow loom = mirror.GetComponent<EnemyShadow>();
+            foreach (float x in new[] { 4f, 10f, 14f }) { loom.transform.position = new Vector3(x, 0f, 0f); EngineLoop.Run(20); }
+            Assert.NotNull(mirror.Gate);
+            loom.transform.position = new Vector3(21.5f, 0f, 0f);
+            PlayerAvatar player = MutantBodies.Stand(new Vector3(26.8f, 0f, 0f), Vector3.left);
+            EngineLoop.Run(5);
+            Traverse.Create(loom).Method("UpdateState", EnemyShadow.State.Attack).GetValue();
+            EngineLoop.Run(25);
+            // The prefab's hurt area swings at the stuck-attack target the mutation aimed.
+            GameObject area = loom.hurtCollider;
+            HurtCollider hurt = area.GetComponent<HurtCollider>() ?? area.AddComponent<HurtCollider>();
+            hurt.playerDamage = 30;
+            BoxCollider box = area.GetComponent<BoxCollider>() ?? area.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = Vector3.one * 1.5f;
+            area.transform.position = Traverse.Create(loom).Field("stuckAttackTarget").GetValue<Vector3>();
+            area.SetActive(true);
+            EngineLoop.Run(30);
+            Assert.Equal(70, Hp(player));
+        }
+
+        // Two rooms on from the player, out of sight, the grabber walks to a dead duck's orb, takes it and revives the duck.
+        [Fact]
+        public void GravekeeperStealsAnOrbAndRevivesItsEnemy() {
+            try {
+                EnemyParent grabber = MutantBodies.Mutant("Gravekeeper", "Quackback");
+                EnemyParent duck = StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck").GetComponent<EnemyParent>();
+                EngineLoop.Run(120);
+                Gravekeeper keeper = grabber.GetComponentInChildren<Gravekeeper>(true);
+                keeper.transform.position = new Vector3(32f, 0f, 5f);
+                duck.GetComponentInChildren<Enemy>(true).transform.position = new Vector3(36f, 0f, 5.3f);
+                EngineLoop.Run(2);
+                duck.GetComponentInChildren<EnemyHealth>(true).Hurt(10000, Vector3.forward);   // the player kills it: it drops an orb
+                EngineLoop.Run(60 * 25);
+                Assert.Equal(1, keeper.RevivalsCompleted);
+                Assert.True(Traverse.Create(duck).Field("Spawned").GetValue<bool>());
+            } finally {
+                MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");
+            }
         }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq;
 using HarmonyLib;
 using Lorrato.MutantEnemies.Core;
 using Lorrato.MutantEnemies.Mutations;
@@ -38,6 +39,20 @@ namespace Lorrato.MutantEnemies.Tests {
             EngineLoop.Run(90);
             Assert.NotEqual(EnemyBeamer.State.MeleeStart, beamer.currentState);
             Assert.NotEqual(EnemyBeamer.State.Melee, beamer.currentState);
+        }
+        // Roaming with no player near, the Clown plants a snare on the floor beside it.
+        [Fact]
+        public void ARoamingClownPlantsASnareOnTheFloor() {
+            // The snare's template is made once per process; a reset world has destroyed any earlier one.
+            Traverse.Create(typeof(ClownSnare)).Field("_prefab").SetValue(null);
+            Traverse.Create(typeof(REPOLib.Modules.NetworkPrefabs)).Field("prefabs").Method("Remove", ClownSnare.PrefabId).GetValue();
+            MutantBodies.Level();
+            Ringmaster clown = MutantBodies.Build<Ringmaster>(typeof(EnemyBeamer));
+            EngineLoop.Run(120);
+            clown.transform.position = new Vector3(29f, 0f, 0f);
+            EngineLoop.Run(60 * 13);   // the first plant comes after 7 to 12 s
+            ClownSnare snare = Object.FindObjectsByType<ClownSnare>(FindObjectsSortMode.None).Single();
+            Assert.Equal(0f, snare.transform.position.y, 3);
         }
     }
 }

@@ -1,8 +1,16 @@
+using System;
+using HarmonyLib;
 using Lorrato.MutantEnemies.Core;
+using Lorrato.MutantEnemies.Mutations;
+using UnityEngine;
 using Xunit;
 
 namespace Lorrato.MutantEnemies.Tests {
-    public class SkullblasterTests {
+    [Collection("plugin")]
+    public class SkullblasterTests : IDisposable {
+        public SkullblasterTests(PluginFixture fixture) { }
+        public void Dispose() => MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");
+
         [Theory]
         [InlineData(float.NaN, 0f)]
         [InlineData(1f, 0f)]
@@ -34,6 +42,22 @@ namespace Lorrato.MutantEnemies.Tests {
         [InlineData(8.2, 0.0, 0.0, false, 9.7)]      // 2 m off the preferred 6.2
         public void StandoffSpotsScoreDistanceTravelAndAFreshAngle(double distance, double travel, double dot, bool previous, double score) {
             Assert.Equal(score, SkullblasterRules.ScoreStandoff(distance, travel, dot, previous), 3);
+        }
+        // A player 7 m off in sight: the spewer picks its standoff goal on the floor, on one of its rings round the player.
+        [Fact]
+        public void ItsStandoffGoalLiesOnTheFloorOnARingRoundThePlayer() {
+            EnemyParent parent = MutantBodies.Mutant("Skullblaster");
+            EngineLoop.Run(120);
+            Skullblaster skull = parent.GetComponentInChildren<Skullblaster>(true);
+            skull.GetComponent<Enemy>().EnemyTeleported(new Vector3(6f, 0f, 0f));
+            PlayerAvatar player = MutantBodies.Stand(new Vector3(-1f, 0f, 0f), Vector3.right);
+            Traverse goal = Traverse.Create(skull).Field("_standoffGoal");
+            Vector3 old = goal.GetValue<Vector3>();   // it may have picked one round the player's spawn point
+            for (int f = 0; f < 300 && goal.GetValue<Vector3>() == old; f++) EngineLoop.Step();
+            Vector3 picked = goal.GetValue<Vector3>();
+            Assert.Equal(0f, picked.y, 3);
+            float distance = Vector3.Distance(picked, player.transform.position);
+            Assert.Contains(new[] { 4.8f, 6.2f, 7.8f }, ring => Mathf.Abs(ring - distance) < 0.05f);
         }
     }
 }
