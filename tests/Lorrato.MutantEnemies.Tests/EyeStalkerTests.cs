@@ -1,8 +1,16 @@
+using System;
+using HarmonyLib;
 using Lorrato.MutantEnemies.Core;
+using Lorrato.MutantEnemies.Mutations;
+using UnityEngine;
 using Xunit;
 
 namespace Lorrato.MutantEnemies.Tests {
-    public class EyeStalkerTests {
+    [Collection("plugin")]
+    public class EyeStalkerTests : IDisposable {
+        public EyeStalkerTests(PluginFixture fixture) { }
+        public void Dispose() => MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");
+
         [Theory]
         [InlineData(50f, 2, 0f, false, 2f, 81f)]              // two watchers: 8.5 + 7 a second
         [InlineData(50f, 5, 0f, false, 1f, 86f)]              // five would be 36.5, capped at 36
@@ -44,6 +52,32 @@ namespace Lorrato.MutantEnemies.Tests {
         [InlineData(false, false, 60f, false)]  // shown from 60
         public void AuraShowsInAnAmbushOrFromSixtyPercent(bool dormant, bool ambushing, float stalk, bool suppressed) {
             Assert.Equal(suppressed, EyeStalkerRules.ShouldSuppressAura(dormant, ambushing, stalk));
+        }
+        // On the start room's ceiling, a player standing 13.5 m off in sight fills the meter while the eye clings there;
+        // it moves on to another ceiling and ambushes the player who then comes within 3 m of its spot.
+        [Fact]
+        public void APlayerInSightFillsTheMeterAndTheEyeAmbushesThem() {
+            EnemyParent parent = MutantBodies.Mutant("Eye-Stalker");
+            EngineLoop.Run(120);
+            EyeStalker stalker = parent.GetComponentInChildren<EyeStalker>(true);
+            stalker.transform.SetPositionAndRotation(new Vector3(6f, 5.3f, 0f), Quaternion.LookRotation(Vector3.down, Vector3.forward));
+            PlayerAvatar player = MutantBodies.Stand(new Vector3(-7f, 0f, 0f), Vector3.right);
+            float lowest = 5.3f;
+            for (int f = 0; f < 900 && stalker.transform.position.x < 7f; f++) {
+                lowest = Mathf.Min(lowest, stalker.transform.position.y);
+                Step(parent);
+            }
+            Assert.True(lowest > 4.9f);   // clung below the 5.5 m ceiling
+            Assert.True(stalker.transform.position.y > 5f);
+            Vector3 anchor = Traverse.Create(stalker).Field("_floorAnchor").GetValue<Vector3>();
+            MutantBodies.Stand(anchor + new Vector3(-3f, 0f, 0f), Vector3.right);
+            for (int f = 0; f < 600; f++) Step(parent);
+            Assert.True(MutantJobsTests.Hp(player) < 100);
+        }
+
+        private static void Step(EnemyParent parent) {
+            parent.SpawnedTimerPause(0.5f);   // the game keeps a watched enemy from despawning
+            EngineLoop.Step();
         }
     }
 }

@@ -1,10 +1,14 @@
 using HarmonyLib;
 using Lorrato.MutantEnemies.Core;
+using Lorrato.MutantEnemies.Mutations;
 using UnityEngine;
 using Xunit;
 
 namespace Lorrato.MutantEnemies.Tests {
+    [Collection("plugin")]
     public class SwitchbladeTests {
+        public SwitchbladeTests(PluginFixture fixture) { }
+
         [Theory]
         [InlineData(7.4f, 15.5f, 7.4f / 15.5f)]
         [InlineData(2.4f, 15.5f, 0.18f)]   // 0.155 s rises to 0.18
@@ -73,6 +77,20 @@ namespace Lorrato.MutantEnemies.Tests {
 
         private static void Near(Vector3 expected, Vector3 actual) {
             Assert.True((expected - actual).magnitude < 1e-3f, $"expected {expected}, got {actual}");
+        }
+        // Chasing a player 6 m off in sight, the chef draws a cut, dashes along it and hurts them.
+        [Fact]
+        public void ADashCutHurtsTheChasedPlayer() {
+            MutantBodies.Level();
+            Switchblade blade = MutantBodies.Build<Switchblade>(typeof(EnemyTumbler));
+            EngineLoop.Run(120);
+            blade.GetComponent<Enemy>().EnemyTeleported(new Vector3(4f, 0f, 3f));
+            PlayerAvatar player = MutantBodies.Stand(new Vector3(-2f, 0f, 3f), Vector3.right);
+            Traverse chef = Traverse.Create(blade.GetComponent<EnemyTumbler>());
+            chef.Field("targetPlayer").SetValue(player);
+            chef.Method("UpdateState", EnemyTumbler.State.Chase).GetValue();
+            EngineLoop.Run(240);
+            Assert.True(MutantJobsTests.Hp(player) < 100);
         }
     }
 }
