@@ -55,6 +55,8 @@ public static class StandInCatalogue
 			("Item Grenade Duct Taped", typeof(ItemGrenadeDuctTaped), 1f, 60), ("Item Grenade Human", typeof(ItemGrenadeHuman), 0.5f, 30) })
 		{
 			GameObject grenade = Item(name, typeof(ItemToggle), typeof(ItemGrenade));
+			// Its solid shape, which a thrower's grenade sets to pass through the enemies' bodies (IgnoreCollision).
+			grenade.AddComponent<SphereCollider>().radius = 0.1f;
 			Explosive(grenade);
 			GrenadeBlast blast = grenade.AddComponent<GrenadeBlast>();
 			blast.size = size;

@@ -107,6 +107,28 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.Equal(hp0 - BoomdayExplosion.Damage, Hp(player));
         }
 
+        // Boomday Boy, hunting the player 7 m away, throws a grenade at them: it flies past its thrower's body, lands at
+        // the player and its blast hurts them.
+        [Fact]
+        public void BoomdaysThrownGrenadeHurtsThePlayerItHunts() {
+            NativeGrenade();
+            MutantBodies.Level();
+            BoomdayBoy boomday = MutantBodies.Build<BoomdayBoy>(typeof(EnemyBirthdayBoy));
+            EngineLoop.Run(60);
+            EnemyBirthdayBoy boy = boomday.Controller;
+            PlayerAvatar player = World.Players[0];   // at x = -2
+            boy.transform.position = new Vector3(5f, 0f, 0f);
+            boy.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            int hp0 = Hp(player);
+            for (int i = 0; i < 60 * 9; i++) {
+                boy.playerTarget = player;   // the game's AI keeps hunting
+                if (boy.currentState != EnemyBirthdayBoy.State.TargetPlayer) boy.UpdateState(EnemyBirthdayBoy.State.TargetPlayer);
+                EngineLoop.Step();
+            }
+            Assert.True(boomday.Throws > 0);
+            Assert.True(Hp(player) < hp0);
+        }
+
         [Fact]
         public void BigBangsBombDetonatesAtItsFuseAndHurtsAPlayerBesideIt() {
             NativeGrenade();
