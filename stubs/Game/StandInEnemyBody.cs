@@ -118,6 +118,8 @@ public static class StandInEnemyBody
 				head.AddComponent<PhysGrabObject>();
 				// It explodes with the game's explosion script.
 				StandInCatalogue.Explosive(head);
+				// It grows, and is launched from, on top of the body (clear of the body's collider).
+				thrower.headSpawnTransform.localPosition = Vector3.up * 2.3f;
 				break;
 			case EnemySlowWalker walker:
 				// The attack part under the animated model, with its impact effect (dust).

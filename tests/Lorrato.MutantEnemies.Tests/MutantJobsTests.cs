@@ -142,13 +142,17 @@ namespace Lorrato.MutantEnemies.Tests {
         }
 
         [Fact]
-        public void BlastCrewLaunchesTwoExtraHeadsPerVolleyAndTheyExplode() {
+        public void BlastCrewLaunchesTwoExtraHeadsPerVolleyAndTheirBlastsHurtThePlayer() {
             // The extra head prefab is made once per process; a reset world has destroyed any earlier one.
             Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_meltdownHeadBuilt").SetValue(false);
             Traverse.Create(typeof(REPOLib.Modules.NetworkPrefabs)).Field("prefabs").Method("Remove", "Lorrato/MeltdownExtraHead").GetValue();
             MutantBodies.Level();
             EnemyBombThrower crew = StandInEnemyBody.Build(typeof(EnemyBombThrower), "EnemyBombThrower").GetComponentInChildren<EnemyBombThrower>(true);
             EngineLoop.Run(5);
+            crew.transform.position = new Vector3(4f, 0f, 0f);   // 6 m from the player
+            crew.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            PlayerAvatar player = World.Players[0];
+            int hp0 = Hp(player);
             if (crew.GetComponent<Lorrato.MergedEnemyMod.CleanupCrewFusion>() == null) crew.gameObject.AddComponent<Lorrato.MergedEnemyMod.CleanupCrewFusion>();
             EngineLoop.Run(2);
             crew.head.UpdateState(EnemyBombThrowerHead.State.Spawn);   // the body launches its head
@@ -156,6 +160,7 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.Equal(2, Object.FindObjectsByType<Lorrato.MergedEnemyMod.MeltdownExtraHead>(FindObjectsSortMode.None).Length);
             EngineLoop.Run((int)(Lorrato.MergedEnemyMod.Plugin.MeltdownHeadFlightSeconds.Value * 60f) + 30);
             Assert.Equal(2, Object.FindObjectsByType<ParticlePrefabExplosion>(FindObjectsSortMode.None).Length);
+            Assert.True(Hp(player) < hp0);
         }
 
         [Fact]
