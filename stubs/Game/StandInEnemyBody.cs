@@ -36,7 +36,8 @@ public static class StandInEnemyBody
 		body.AddComponent<Rigidbody>();
 		// The body's collider, on its rigidbody, with its foot on the floor: weapons and blasts find the enemy by it.
 		BoxCollider box = body.AddComponent<BoxCollider>();
-		box.center = Vector3.up;
+		// The ceiling eye's hangs from the ceiling it sits on.
+		box.center = controllerType == typeof(EnemyCeilingEye) ? Vector3.down : Vector3.up;
 		box.size = new Vector3(1f, 2f, 1f);
 		body.AddComponent<PhysGrabObject>();
 		body.AddComponent<NavMeshAgent>();

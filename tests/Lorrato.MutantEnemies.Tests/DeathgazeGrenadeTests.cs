@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using HarmonyLib;
 using Lorrato.MutantEnemies.Mutations;
 using UnityEngine;
 using Xunit;
@@ -25,6 +26,21 @@ namespace Lorrato.MutantEnemies.Tests {
             grenade.onDetonate.AddListener(() => blastHeight = grenade.transform.position.y);
             EngineLoop.Run(300);
             Assert.InRange(blastHeight, 0f, 0.3f);
+        }
+
+        // A Deathgaze that has hung on the ceiling a while, killed above the player's side, drops its grenade; it lands
+        // beside the player and the blast hurts them.
+        [Fact]
+        public void TheDeathGrenadeOfAnEyeOnTheCeilingHurtsThePlayerBelow() {
+            EnemyParent eye = MutantBodies.Mutant("Deathgaze");
+            EngineLoop.Run(60);
+            PlayerAvatar player = GameDirector.instance.PlayerList[0];   // at x = -2
+            eye.GetComponentInChildren<Enemy>(true).transform.position = new Vector3(-1f, 5.2f, 0f);
+            EngineLoop.Run(60);
+            int hp0 = Traverse.Create(player.playerHealth).Field("health").GetValue<int>();
+            eye.GetComponentInChildren<EnemyHealth>(true).Hurt(100000, Vector3.down);
+            EngineLoop.Run(300);
+            Assert.True(Traverse.Create(player.playerHealth).Field("health").GetValue<int>() < hp0);
         }
     }
 }
