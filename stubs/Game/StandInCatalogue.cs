@@ -109,7 +109,11 @@ public static class StandInCatalogue
 			// The hurt volume waits, switched off, until the explosion has its damage (ParticlePrefabExplosion.Start).
 			GameObject hurt = Child(explosion, "Hurt Collider");
 			hurt.SetActive(false);
-			hurt.AddComponent<SphereCollider>().isTrigger = true;
+			// A blast of size 1 reaches 1 m, as the mod's callers take it (a nova's blasts of size .95 stand 1.9 m apart
+			// in a row; "the explosion radius is fixed at 0.7" for a size of 0.7).
+			SphereCollider reach = hurt.AddComponent<SphereCollider>();
+			reach.isTrigger = true;
+			reach.radius = 1f;
 			blast.HurtCollider = hurt.AddComponent<HurtCollider>();
 			blast.light = Child(explosion, "Light").AddComponent<Light>();
 			blast.particleFire = Child(explosion, "Particle Fire").AddComponent<ParticleSystem>();
