@@ -107,6 +107,28 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.Equal(hp0 - BoomdayExplosion.Damage, Hp(player));
         }
 
+        // Boomday Boy, hunting the player 7 m away, throws a grenade at them: it flies past its thrower's body, lands at
+        // the player and its blast hurts them.
+        [Fact]
+        public void BoomdaysThrownGrenadeHurtsThePlayerItHunts() {
+            NativeGrenade();
+            MutantBodies.Level();
+            BoomdayBoy boomday = MutantBodies.Build<BoomdayBoy>(typeof(EnemyBirthdayBoy));
+            EngineLoop.Run(60);
+            EnemyBirthdayBoy boy = boomday.Controller;
+            PlayerAvatar player = World.Players[0];   // at x = -2
+            boy.transform.position = new Vector3(5f, 0f, 0f);
+            boy.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            int hp0 = Hp(player);
+            for (int i = 0; i < 60 * 9; i++) {
+                boy.playerTarget = player;   // the game's AI keeps hunting
+                if (boy.currentState != EnemyBirthdayBoy.State.TargetPlayer) boy.UpdateState(EnemyBirthdayBoy.State.TargetPlayer);
+                EngineLoop.Step();
+            }
+            Assert.True(boomday.Throws > 0);
+            Assert.True(Hp(player) < hp0);
+        }
+
         [Fact]
         public void BigBangsBombDetonatesAtItsFuseAndHurtsAPlayerBesideIt() {
             NativeGrenade();
@@ -120,13 +142,17 @@ namespace Lorrato.MutantEnemies.Tests {
         }
 
         [Fact]
-        public void BlastCrewLaunchesTwoExtraHeadsPerVolleyAndTheyExplode() {
+        public void BlastCrewLaunchesTwoExtraHeadsPerVolleyAndTheirBlastsHurtThePlayer() {
             // The extra head prefab is made once per process; a reset world has destroyed any earlier one.
             Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_meltdownHeadBuilt").SetValue(false);
             Traverse.Create(typeof(REPOLib.Modules.NetworkPrefabs)).Field("prefabs").Method("Remove", "Lorrato/MeltdownExtraHead").GetValue();
             MutantBodies.Level();
             EnemyBombThrower crew = StandInEnemyBody.Build(typeof(EnemyBombThrower), "EnemyBombThrower").GetComponentInChildren<EnemyBombThrower>(true);
             EngineLoop.Run(5);
+            crew.transform.position = new Vector3(4f, 0f, 0f);   // 6 m from the player
+            crew.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            PlayerAvatar player = World.Players[0];
+            int hp0 = Hp(player);
             if (crew.GetComponent<Lorrato.MergedEnemyMod.CleanupCrewFusion>() == null) crew.gameObject.AddComponent<Lorrato.MergedEnemyMod.CleanupCrewFusion>();
             EngineLoop.Run(2);
             crew.head.UpdateState(EnemyBombThrowerHead.State.Spawn);   // the body launches its head
@@ -134,6 +160,7 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.Equal(2, Object.FindObjectsByType<Lorrato.MergedEnemyMod.MeltdownExtraHead>(FindObjectsSortMode.None).Length);
             EngineLoop.Run((int)(Lorrato.MergedEnemyMod.Plugin.MeltdownHeadFlightSeconds.Value * 60f) + 30);
             Assert.Equal(2, Object.FindObjectsByType<ParticlePrefabExplosion>(FindObjectsSortMode.None).Length);
+            Assert.True(Hp(player) < hp0);
         }
 
         [Fact]
