@@ -248,5 +248,26 @@ namespace Lorrato.MutantEnemies.Tests {
                 MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");
             }
         }
+
+        // An empty-handed Railgun with a player 7 m off and no loot about runs to a floor point farther from them.
+        [Fact]
+        public void AnEmptyHandedRailgunFleesFromANearPlayer() {
+            try {
+                EnemyParent parent = MutantBodies.Mutant("Railgun");
+                EngineLoop.Run(120);
+                Railgun railgun = parent.GetComponentInChildren<Railgun>(true);
+                EnemyValuableThrower thrower = railgun.GetComponent<EnemyValuableThrower>();
+                railgun.GetComponent<Enemy>().EnemyTeleported(new Vector3(5f, 0f, 0f));
+                PlayerAvatar player = MutantBodies.Stand(new Vector3(-2f, 0f, 0f), Vector3.right);
+                Traverse.Create(thrower).Method("UpdateStateRPC", EnemyValuableThrower.State.GetValuable).GetValue();   // the game's AI asks for a valuable
+                EngineLoop.Run(60);
+                Vector3 goal = Traverse.Create(railgun).Field("_fleeGoal").GetValue<Vector3>();
+                Assert.NotEqual(Vector3.zero, goal);
+                Assert.True(Vector3.Distance(goal, player.transform.position) > 7f);
+                Assert.True(Vector3.Distance(railgun.transform.position, player.transform.position) > 10f);   // it ran there
+            } finally {
+                MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");
+            }
+        }
     }
 }
