@@ -202,6 +202,30 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.All(heart.Flowers.Values, flower => Assert.Equal(0.01f, flower.transform.position.y, 3));
         }
 
+        // While the heart looks at a player its gas is live: a puff from its mouth that reaches a loose prop charms it.
+        [Fact]
+        public void HeartbreaksGasCharmsALooseProp() {
+            MutantBodies.Level();
+            Heartbreak heart = MutantBodies.Build<Heartbreak>(typeof(EnemyHeartHugger));
+            EngineLoop.Run(60);
+            EnemyHeartHugger hugger = heart.GetComponent<EnemyHeartHugger>();
+            hugger.transform.SetPositionAndRotation(new Vector3(5f, 0f, 0f), Quaternion.LookRotation(Vector3.left));
+            GameObject vase = new GameObject("vase") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+            vase.transform.position = new Vector3(3.5f, 0.2f, 0f);
+            vase.AddComponent<Rigidbody>();
+            vase.AddComponent<BoxCollider>().size = Vector3.one * 0.4f;
+            vase.AddComponent<ValuableObject>();
+            vase.AddComponent<PhysGrabObject>();
+            hugger.StateSet(EnemyHeartHugger.State.LookAtPlayer);   // the game's AI has seen the player
+            EngineLoop.Run(2);
+            GameObject puff = Object.Instantiate(hugger.gasChecker, vase.transform.position, Quaternion.identity);
+            Traverse.Create(puff.GetComponent<EnemyHeartHuggerGasChecker>()).Field("enemyHeartHugger").SetValue(hugger);
+            puff.transform.localScale = Vector3.one;
+            puff.SetActive(true);
+            EngineLoop.Run(20);
+            Assert.Equal(1, heart.Charmed.Count);
+        }
+
         // The Loom walks into Module 1 and raises its mirror; its swing at the mirror hits the player behind it.
         [Fact]
         public void MirrorboundsReflectedSwingHurtsThePlayerBehindTheMirror() {
