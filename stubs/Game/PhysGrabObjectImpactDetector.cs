@@ -67,7 +67,7 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
 		Destroy(gameObject);
 	}
 
-	// Collisions are not simulated here; the engine would call this on contact.
+	// The engine calls this while the object touches something.
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	private void OnCollisionStay(Collision collision)
 	{

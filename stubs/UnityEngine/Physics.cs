@@ -2,7 +2,7 @@
 // collisions and contact modification; the engine is not available here). The queries test the live colliders'
 // shapes (box, sphere, capsule; any other by its bounds) in world space. Forces change velocity directly; each
 // fixed step a non-kinematic body moves by its velocity under gravity (no turning), stops against the solid
-// colliders it meets (a body without a collider of its own, as the stand-ins' prefabs are, is a 0.1 m ball
+// colliders it meets (a body without a collider of its own, as many of the stand-ins' parts are, is a 0.1 m ball
 // resting on its origin), is pushed out of what it overlaps, and slides with friction 0.6 (or what the handlers of
 // ContactModifyEvent set, where a collider asks for modifiable contacts); it and what it touches get OnCollisionEnter,
 // then OnCollisionStay (no OnCollisionExit, no trigger messages, no joints).
