@@ -43,7 +43,13 @@ public class PhysGrabObject : MonoBehaviour
 		centerPoint = transform.position + midPointOffset;
 	}
 
-	private void Start() { spawned = true; }
+	// The object lists where its colliders are, as its prefab does.
+	private void Start()
+	{
+		spawned = true;
+		foreach (Collider collider in GetComponentsInChildren<Collider>(true))
+			if (!colliders.Contains(collider.transform)) colliders.Add(collider.transform);
+	}
 
 	private void Update()
 	{

@@ -93,6 +93,23 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.True(Hp(player) < hp0);
         }
 
+        // Walking at a player 8 m off, the walker leaps and lands beside them.
+        [Fact]
+        public void RuptureLeapsAtAPlayerItWalksTo() {
+            MutantBodies.Level();
+            Faultline rupture = MutantBodies.Build<Faultline>(typeof(EnemySlowWalker));
+            EngineLoop.Run(120);
+            EnemySlowWalker walker = rupture.GetComponent<EnemySlowWalker>();
+            PlayerAvatar player = World.Players[0];   // at x = -2
+            walker.transform.position = new Vector3(6f, 0f, 0f);
+            Traverse.Create(walker).Field("targetPlayer").SetValue(player);
+            Traverse.Create(walker).Field("currentState").SetValue(EnemySlowWalker.State.GoToPlayer);
+            int stage = 0;
+            for (int f = 0; f < 400; f++) { EngineLoop.Step(); stage = Mathf.Max(stage, rupture.LeapStage); }
+            Assert.True(stage == 2, rupture.LeapRejection);   // airborne
+            Assert.True(Vector3.Distance(walker.transform.position, player.transform.position) < 2f);
+        }
+
         // The native grenade is looked up once per process; a reset world has destroyed the one found before.
         private static void NativeGrenade() => Traverse.Create(typeof(Lorrato.MergedEnemyMod.Plugin)).Field("_grenadeSearched").SetValue(false);
 
