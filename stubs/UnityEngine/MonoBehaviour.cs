@@ -73,17 +73,17 @@ namespace UnityEngine
 	// Calls a script's message method (usually private) by name; looked up once per type.
 	internal static class Messages
 	{
-		static readonly Dictionary<(Type, string), MethodInfo> cache = new Dictionary<(Type, string), MethodInfo>();
+		static readonly Dictionary<(Type, string, Type), MethodInfo> cache = new Dictionary<(Type, string, Type), MethodInfo>();
 
 		internal static bool Has(MonoBehaviour mb, string message) => Find(mb.GetType(), message) != null;
 
 		static MethodInfo Find(Type type, string message, Type argument = null)
 		{
-			if (cache.TryGetValue((type, message + argument), out MethodInfo m)) return m;
+			if (cache.TryGetValue((type, message, argument), out MethodInfo m)) return m;
 			Type[] parameters = argument == null ? Type.EmptyTypes : new[] { argument };
 			for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
 				m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, parameters, null);
-			return cache[(type, message + argument)] = m;
+			return cache[(type, message, argument)] = m;
 		}
 
 		// A message with an argument (a collision, say) goes to the method that takes it, else to one that takes none.
