@@ -471,7 +471,7 @@ namespace UnityEngine
             var contacts = new Dictionary<(int, int), (Rigidbody body, Collider own, Collider other, ContactPoint contact, Vector3 velocity)>();
             Rigidbody.Made.RemoveAll(b => b.destroyed);
             foreach (Rigidbody body in Rigidbody.Made.ToArray())
-                if (!body.destroyed && !body.isKinematic && body.gameObject.activeInHierarchy) Move(body, dt, contacts);
+                if (!body.isKinematic && body.gameObject.activeInHierarchy) Move(body, dt, contacts);
             var now = new HashSet<(int, int)>();
             foreach (var pair in contacts)
             {
