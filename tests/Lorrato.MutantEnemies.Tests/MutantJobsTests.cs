@@ -8,8 +8,9 @@ using Xunit;
 namespace Lorrato.MutantEnemies.Tests {
     // Mutant jobs played on the stand-in level as the game joins them: what hits the player, what the mutant spawns.
     [Collection("plugin")]
-    public class MutantJobsTests {
+    public class MutantJobsTests : System.IDisposable {
         public MutantJobsTests(PluginFixture fixture) { }
+        public void Dispose() => MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");   // MutantBodies.Mutant turned mutants off
 
         internal static int Hp(PlayerAvatar player) => Traverse.Create(player.playerHealth).Field("health").GetValue<int>();
 
@@ -273,42 +274,34 @@ namespace Lorrato.MutantEnemies.Tests {
         // Two rooms on from the player, out of sight, the grabber walks to a dead duck's orb, takes it and revives the duck.
         [Fact]
         public void GravekeeperStealsAnOrbAndRevivesItsEnemy() {
-            try {
-                EnemyParent grabber = MutantBodies.Mutant("Gravekeeper", "Quackback");
-                EnemyParent duck = StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck").GetComponent<EnemyParent>();
-                EngineLoop.Run(120);
-                Gravekeeper keeper = grabber.GetComponentInChildren<Gravekeeper>(true);
-                keeper.transform.position = new Vector3(32f, 0f, 5f);
-                duck.GetComponentInChildren<Enemy>(true).transform.position = new Vector3(36f, 0f, 5.3f);
-                EngineLoop.Run(2);
-                duck.GetComponentInChildren<EnemyHealth>(true).Hurt(10000, Vector3.forward);   // the player kills it: it drops an orb
-                EngineLoop.Run(60 * 25);
-                Assert.Equal(1, keeper.RevivalsCompleted);
-                Assert.True(Traverse.Create(duck).Field("Spawned").GetValue<bool>());
-            } finally {
-                MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");
-            }
+            EnemyParent grabber = MutantBodies.Mutant("Gravekeeper", "Quackback");
+            EnemyParent duck = StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck").GetComponent<EnemyParent>();
+            EngineLoop.Run(120);
+            Gravekeeper keeper = grabber.GetComponentInChildren<Gravekeeper>(true);
+            keeper.transform.position = new Vector3(32f, 0f, 5f);
+            duck.GetComponentInChildren<Enemy>(true).transform.position = new Vector3(36f, 0f, 5.3f);
+            EngineLoop.Run(2);
+            duck.GetComponentInChildren<EnemyHealth>(true).Hurt(10000, Vector3.forward);   // the player kills it: it drops an orb
+            EngineLoop.Run(60 * 25);
+            Assert.Equal(1, keeper.RevivalsCompleted);
+            Assert.True(Traverse.Create(duck).Field("Spawned").GetValue<bool>());
         }
 
         // An empty-handed Railgun with a player 7 m off and no loot about runs to a floor point farther from them.
         [Fact]
         public void AnEmptyHandedRailgunFleesFromANearPlayer() {
-            try {
-                EnemyParent parent = MutantBodies.Mutant("Railgun");
-                EngineLoop.Run(120);
-                Railgun railgun = parent.GetComponentInChildren<Railgun>(true);
-                EnemyValuableThrower thrower = railgun.GetComponent<EnemyValuableThrower>();
-                railgun.GetComponent<Enemy>().EnemyTeleported(new Vector3(5f, 0f, 0f));
-                PlayerAvatar player = MutantBodies.Stand(new Vector3(-2f, 0f, 0f), Vector3.right);
-                Traverse.Create(thrower).Method("UpdateStateRPC", EnemyValuableThrower.State.GetValuable).GetValue();   // the game's AI asks for a valuable
-                EngineLoop.Run(60);
-                Vector3 goal = Traverse.Create(railgun).Field("_fleeGoal").GetValue<Vector3>();
-                Assert.NotEqual(Vector3.zero, goal);
-                Assert.True(Vector3.Distance(goal, player.transform.position) > 7f);
-                Assert.True(Vector3.Distance(railgun.transform.position, player.transform.position) > 10f);   // it ran there
-            } finally {
-                MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");
-            }
+            EnemyParent parent = MutantBodies.Mutant("Railgun");
+            EngineLoop.Run(120);
+            Railgun railgun = parent.GetComponentInChildren<Railgun>(true);
+            EnemyValuableThrower thrower = railgun.GetComponent<EnemyValuableThrower>();
+            railgun.GetComponent<Enemy>().EnemyTeleported(new Vector3(5f, 0f, 0f));
+            PlayerAvatar player = MutantBodies.Stand(new Vector3(-2f, 0f, 0f), Vector3.right);
+            Traverse.Create(thrower).Method("UpdateStateRPC", EnemyValuableThrower.State.GetValuable).GetValue();   // the game's AI asks for a valuable
+            EngineLoop.Run(60);
+            Vector3 goal = Traverse.Create(railgun).Field("_fleeGoal").GetValue<Vector3>();
+            Assert.NotEqual(Vector3.zero, goal);
+            Assert.True(Vector3.Distance(goal, player.transform.position) > 7f);
+            Assert.True(Vector3.Distance(railgun.transform.position, player.transform.position) > 10f);   // it ran there
         }
     }
 }
