@@ -287,6 +287,37 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.True(Traverse.Create(duck).Field("Spawned").GetValue<bool>());
         }
 
+        // A Railgun throws the vase it holds at a player 6 m off; its shield scan falls in the frame after the launch and leaves the shot alone.
+        [Fact]
+        public void ARailgunsShotInFlightIsNotTakenAsItsShield() {
+            EnemyParent parent = MutantBodies.Mutant("Railgun");
+            EngineLoop.Run(120);
+            Railgun railgun = parent.GetComponentInChildren<Railgun>(true);
+            EnemyValuableThrower thrower = railgun.GetComponent<EnemyValuableThrower>();
+            railgun.GetComponent<Enemy>().EnemyTeleported(new Vector3(5f, 0f, 0f));
+            railgun.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            PlayerAvatar player = MutantBodies.Stand(new Vector3(-1f, 0f, 0f), Vector3.right);
+            GameObject vase = new GameObject("vase") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+            vase.transform.position = railgun.Center + Vector3.left * 1.3f;
+            vase.AddComponent<Rigidbody>().mass = 0.5f;
+            vase.AddComponent<BoxCollider>().size = Vector3.one * 0.5f;
+            vase.AddComponent<ValuableObject>().volumeType = ValuableVolume.Type.Medium;
+            PhysGrabObject shot = vase.AddComponent<PhysGrabObject>();
+            Traverse rail = Traverse.Create(railgun);
+            rail.Method("SetAmmo", shot).GetValue();
+            Traverse.Create(thrower).Field("playerTarget").SetValue(player);
+            Traverse.Create(thrower).Method("UpdateStateRPC", EnemyValuableThrower.State.TargetPlayer).GetValue();
+            int hp0 = Hp(player);
+            railgun.RequestThrow();
+            bool launched = false;
+            for (int i = 0; i < 180; i++) {
+                EngineLoop.Step();
+                if (!launched && vase.GetComponent<RailgunProjectile>()?.Armed == true) { launched = true; rail.Field("_nextThreat").SetValue(0.0); }
+            }
+            Assert.True(launched);
+            Assert.True(Hp(player) < hp0);
+        }
+
         // An empty-handed Railgun with a player 7 m off and no loot about runs to a floor point farther from them.
         [Fact]
         public void AnEmptyHandedRailgunFleesFromANearPlayer() {

@@ -614,7 +614,8 @@ namespace Lorrato.MutantEnemies.Mutations
                 if (collider == null) continue;
                 var obj = collider.GetComponentInParent<PhysGrabObject>();
                 var valuable = obj?.GetComponent<ValuableObject>();
-                if (!RailgunPhysics.Movable(obj) || obj == Ammunition || valuable == null) continue;
+                if (!RailgunPhysics.Movable(obj) || obj == Ammunition || valuable == null
+                    || obj.GetComponent<RailgunProjectile>()?.Armed == true) continue;
                 double failedAt;
                 if (_failed.TryGetValue(obj.GetInstanceID(), out failedAt) && failedAt > World.Now) continue;
                 // Only Medium or larger valuables that no player holds become shields.
