@@ -525,7 +525,19 @@ namespace UnityEngine
                 foreach (var (other, otherShape) in Live(-1, QueryTriggerInteraction.Ignore))
                     if (solid(other) && PhysicsShape.Penetration(Now(at), otherShape, out Vector3 normal, out float depth))
                     {
-                        body.position += Free(normal * depth, body.constraints);
+                        Vector3 push = Free(normal * depth, body.constraints);
+                        // Out of another body, a push slides along the static colliders that the shape touches and stops
+                        // at the first one on its way.
+                        Func<Collider, bool> still = c => c.attachedRigidbody == null && solid(c);
+                        if (other.attachedRigidbody != null)
+                        {
+                            foreach (var (wall, wallShape) in Live(-1, QueryTriggerInteraction.Ignore))
+                                if (still(wall) && PhysicsShape.Penetration(Now(at), wallShape, out Vector3 away, out _))
+                                    push -= away * Mathf.Min(0f, Vector3.Dot(push, away));
+                            foreach (RaycastHit hit in Sweep(Now(at), push, push.magnitude, -1, QueryTriggerInteraction.Ignore, false, still))
+                                push = Vector3.ClampMagnitude(push, hit.distance);
+                        }
+                        body.position += push;
                         Touch(own, other, otherShape.Closest(Now(at).c), normal, -depth);
                     }
 
@@ -533,9 +545,19 @@ namespace UnityEngine
             float travel = move.magnitude;
             foreach (var (own, at) in shapes)
                 foreach (RaycastHit hit in Sweep(Now(at), move, travel, -1, QueryTriggerInteraction.Ignore, false, solid))
-                    if (hit.distance < travel) { travel = hit.distance; Touch(own, hit.collider, hit.point, hit.normal, 0f); }
+                    if (hit.distance < travel && !Joint(Now(at), hit, move, travel))
+                    { travel = hit.distance; Touch(own, hit.collider, hit.point, hit.normal, 0f); }
             if (travel > 0f) body.position += move.normalized * travel;
             body.linearVelocity = v;
+        }
+
+        // A side face whose top stands less than the contact offset (1 cm) above the moving shape's underside, as at
+        // the joint of two level floors: the shape passes over it, and the next step lifts it out onto the top.
+        static bool Joint(PhysicsShape shape, RaycastHit hit, Vector3 move, float travel)
+        {
+            if (hit.normal.y > 0.5f) return false;
+            shape.c += Vector3.up * 0.01f;
+            return !Sweep(shape, move, travel, -1, QueryTriggerInteraction.Ignore, false, c => c == hit.collider).Exists(h => h.distance < travel);
         }
 
         // The contact's friction: the default, or what ContactModifyEvent's handlers set when either collider asks

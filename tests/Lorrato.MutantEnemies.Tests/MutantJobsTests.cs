@@ -287,6 +287,52 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.True(Traverse.Create(duck).Field("Spawned").GetValue<bool>());
         }
 
+        // The Hidden takes a cart 3.6 m off in Module 1 and pulls it over the floor joint into the start room.
+        [Fact]
+        public void AHijackerPullsACartIntoTheNextRoom() {
+            EnemyParent parent = MutantBodies.Mutant("Hijacker");
+            EngineLoop.Run(120);
+            EnemyHidden hidden = parent.GetComponentInChildren<EnemyHidden>(true);
+            MutantBodies.Stand(new Vector3(-4f, 0f, 0f), Vector3.right);
+            GameObject cart = new GameObject("Cart") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+            cart.SetActive(false);
+            cart.transform.position = new Vector3(32f, 0.4f, 2f);
+            cart.AddComponent<Photon.Pun.PhotonView>();
+            cart.AddComponent<Rigidbody>().mass = 4f;
+            cart.AddComponent<BoxCollider>().size = new Vector3(1f, 0.8f, 1.4f);
+            cart.AddComponent<PhysGrabObject>();
+            cart.AddComponent<PhysGrabCart>();
+            cart.SetActive(true);
+            hidden.GetComponent<Enemy>().EnemyTeleported(new Vector3(29f, 0f, 0f));
+            for (int i = 0, noticed = 0; i < 60 * 14; i++) {
+                noticed = hidden.currentState == EnemyHidden.State.PlayerNotice ? noticed + 1 : 0;
+                if (noticed > 30) Traverse.Create(hidden).Method("UpdateState", EnemyHidden.State.PlayerGoTo).GetValue();   // the game's AI ends its notice
+                EngineLoop.Step();
+            }
+            Assert.True(cart.transform.position.x < 24f, cart.transform.position.ToString());
+        }
+
+        // A Ronin charges a player 1.5 m in front of the start room's end wall: its body pins them to the wall, and its trail then hurts them.
+        [Fact]
+        public void ARoninsTrailHurtsAPlayerPinnedAgainstAWall() {
+            MutationRollTests.LobbyRules(0.05f, 0.5f, 0, 1, "");
+            EnemyRunner runner = MutationRollTests.Spawn(0, typeof(EnemyRunner), 1).Single().GetComponentInChildren<EnemyRunner>(true);
+            Lorrato.MergedEnemyMod.RedlineFusion ronin = runner.GetComponent<Lorrato.MergedEnemyMod.RedlineFusion>();
+            runner.GetComponent<Enemy>().transform.position = new Vector3(5f, 0f, 0f);
+            runner.GetComponentInParent<EnemyParent>().GetComponentInChildren<EnemyRigidbody>(true).GetComponent<Rigidbody>().position = new Vector3(5f, 0.5f, 0f);
+            runner.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            PlayerAvatar player = MutantBodies.Stand(new Vector3(-2f, 0f, 0f), Vector3.right);
+            Traverse.Create(runner).Field("targetPlayer").SetValue(player);
+            int afterDash = -1;
+            for (int i = 0; i < 60 * 10 && !(afterDash >= 0 && ronin.ChargePhase == 0); i++) {
+                runner.currentState = EnemyRunner.State.Chase;   // the game's AI keeps chasing
+                EngineLoop.Step();
+                if (ronin.ChargePhase == 3 && afterDash < 0) afterDash = Hp(player);
+            }
+            Assert.True(afterDash > 0);
+            Assert.True(Hp(player) < afterDash);
+        }
+
         // A Railgun throws the vase it holds at a player 6 m off; its shield scan falls in the frame after the launch and leaves the shot alone.
         [Fact]
         public void ARailgunsShotInFlightIsNotTakenAsItsShield() {
