@@ -511,6 +511,7 @@ namespace UnityEngine
             v = Free(v, body.constraints);
             var shapes = Shapes(body);
             Func<Collider, bool> solid = c => c.attachedRigidbody != body && !shapes.Exists(s => s.own != null && GetIgnoreCollision(s.own, c));
+            Func<Collider, bool> still = c => c.attachedRigidbody == null && solid(c);
             void Touch(Collider own, Collider other, Vector3 point, Vector3 normal, float separation)
             {
                 var contact = new ContactPoint { point = point, normal = normal, separation = separation };
@@ -528,7 +529,6 @@ namespace UnityEngine
                         Vector3 push = Free(normal * depth, body.constraints);
                         // Out of another body, a push slides along the static colliders that the shape touches and stops
                         // at the first one on its way.
-                        Func<Collider, bool> still = c => c.attachedRigidbody == null && solid(c);
                         if (other.attachedRigidbody != null)
                         {
                             foreach (var (wall, wallShape) in Live(-1, QueryTriggerInteraction.Ignore))
