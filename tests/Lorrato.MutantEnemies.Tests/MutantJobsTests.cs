@@ -287,7 +287,7 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.True(Traverse.Create(duck).Field("Spawned").GetValue<bool>());
         }
 
-        // The Hidden takes a cart 3.6 m off in Module 1 and pulls it over the floor joint into the start room.
+        // The Hidden takes a cart 3.6 m off in Module 2 and pulls it over the floor joint at x = 24 into a room nearer the truck.
         [Fact]
         public void AHijackerPullsACartIntoTheNextRoom() {
             EnemyParent parent = MutantBodies.Mutant("Hijacker");
