@@ -557,7 +557,7 @@ namespace UnityEngine
         {
             if (hit.normal.y > 0.5f) return false;
             shape.c += Vector3.up * 0.01f;
-            return !Sweep(shape, move, travel, -1, QueryTriggerInteraction.Ignore, false, c => c == hit.collider).Exists(h => h.distance < travel);
+            return !(hit.collider.Shape().Grown(shape).Ray(shape.c, move.normalized, travel, out float t, out _) && t < travel);
         }
 
         // The contact's friction: the default, or what ContactModifyEvent's handlers set when either collider asks
