@@ -84,6 +84,7 @@ internal sealed class ClownChainModel
                 }
             }
         }
+        _mesh.Clear();
         _mesh.SetVertices(_vertices);
         _mesh.SetNormals(_normals);
         _mesh.SetTriangles(_triangles, 0, true);
