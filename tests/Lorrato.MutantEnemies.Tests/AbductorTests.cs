@@ -22,6 +22,8 @@ namespace Lorrato.MutantEnemies.Tests {
             double Share(CarryGoal goal) => goals.Count(g => g == goal) / 1000d;
             Assert.Equal(0.4, Share(CarryGoal.Enemy), 3);
             Assert.Equal(0.2, Share(CarryGoal.Isolation), 3);
+            // The last living player goes to an enemy a quarter of the time.
+            Assert.Equal(0.25, Enumerable.Range(0, 1000).Count(i => DeathlightRules.Choose(1, i / 1000d) == CarryGoal.Enemy) / 1000d, 3);
         }
 
         [Fact]

@@ -44,7 +44,7 @@ namespace Lorrato.MutantEnemies.Core
             if (double.IsNaN(roll) || roll < 0 || roll >= 1) throw new ArgumentOutOfRangeException(nameof(roll));
             if (living >= 2)
                 return roll < .4 ? CarryGoal.Enemy : roll < .6 ? CarryGoal.Pit : roll < .8 ? CarryGoal.Truck : CarryGoal.Isolation;
-            return roll < .5 ? CarryGoal.Enemy : roll < .75 ? CarryGoal.Pit : CarryGoal.Truck;
+            return roll < .25 ? CarryGoal.Enemy : roll < .625 ? CarryGoal.Pit : CarryGoal.Truck;
         }
 
         // The road a failed handoff declines to: with another enemy still
