@@ -17,7 +17,7 @@ internal sealed class EyeStalkerModelRig
     private readonly Transform[] _lensNodes = new Transform[LensCount];
     private readonly System.Collections.Generic.List<Renderer> _renderers = new();
     private readonly MaterialPropertyBlock _block = new();
-    private float _phase, _hingeDeg = 52f, _orbitSpeed = 24f;
+    private float _phase, _hingeDeg = 52f, _orbitSpeed = 24f, _orbitAngle;
     private float _lensRadius = 1.06f, _lensScale = 0.95f;
     private bool _attached;
 
@@ -115,21 +115,21 @@ internal sealed class EyeStalkerModelRig
             _petalPivots[i].localRotation = Quaternion.Euler(0f, 0f, i * 60f) * Quaternion.Euler(0f, _hingeDeg + offset, 0f);
         }
 
-        // The orbit angle is phase × current speed. A change in speed therefore rotates the whole
-        // ring at once, not just its future motion.
+        // The orbit angle accumulates current speed × dt. A change in speed therefore alters only
+        // the ring's future motion.
         var targetOrbit = ambushing ? 135f : dormant ? 10f : Mathf.Lerp(24f, 88f, stalkNormalized);
         _orbitSpeed = Mathf.MoveTowards(_orbitSpeed, targetOrbit, dt * 180f + (dt <= 0f ? 1000f : 0f));
         var targetRadius = dormant ? 0.94f : ambushing ? 1.28f : Mathf.Lerp(1.04f, 1.16f, stalkNormalized);
         var targetLensScale = dormant ? 0.72f : ambushing ? 1.12f : Mathf.Lerp(0.9f, 1.05f, stalkNormalized);
         _lensRadius = Mathf.MoveTowards(_lensRadius, targetRadius, dt * 0.9f + (dt <= 0f ? 10f : 0f));
         _lensScale = Mathf.MoveTowards(_lensScale, targetLensScale, dt * 1.6f + (dt <= 0f ? 10f : 0f));
-        var orbit = _phase * (_orbitSpeed * Mathf.Deg2Rad);
+        _orbitAngle = Mathf.Repeat(_orbitAngle + dt * _orbitSpeed * Mathf.Deg2Rad, Mathf.PI * 2f);
         var lensHeight = dormant ? 0.48f : ambushing ? 0.96f : 0.78f;
         for (var i = 0; i < LensCount; i++)
         {
             var lens = _lensNodes[i];
             if (lens == null) continue;
-            var angle = orbit + i * (Mathf.PI / 2f);
+            var angle = _orbitAngle + i * (Mathf.PI / 2f);
             var sway = dormant ? 0f : Mathf.Sin(_phase * 3.8f + i * 1.5f) * 0.055f;
             lens.localPosition = new Vector3(Mathf.Cos(angle) * _lensRadius, Mathf.Sin(angle) * _lensRadius, lensHeight + sway);
             lens.localRotation = Quaternion.Euler(0f, 0f, angle * Mathf.Rad2Deg)
