@@ -27,7 +27,7 @@ internal static HerculesThrownMonster BeginCarry(Lorrato.MutantEnemies.Mutations
     if(phys==null||rb==null||rb.isKinematic)return null;
     // Aborting the old claim first puts gravity and collision mode back, so this claim records the
     // body's own values.
-    if(ActiveMonsters.TryGetValue(monster,out var existing)&&existing!=null)existing.AbortCarry();
+    if(ActiveMonsters.TryGetValue(monster,out var existing)&&existing!=null){existing.AbortCarry();DestroyImmediate(existing);}
     var claim=rig.gameObject.GetComponent<HerculesThrownMonster>()??rig.gameObject.AddComponent<HerculesThrownMonster>();
     claim.InitCarry(owner,monster,rig,phys,rb);
     return claim;
