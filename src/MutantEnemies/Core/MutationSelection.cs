@@ -120,7 +120,9 @@ public sealed class MutationSelection : MonoBehaviour
     {
         // The pool shares one chance roll, made with the first enabled definition; only the pick
         // among the pool uses the hash.
-        if (RollSingle(enabled[0]) == 0) return 0;
+        var first = RollSingle(enabled[0]);
+        // A held-back pack member stays suppressed, and a claimed Big Bang slot keeps Big Bang.
+        if (first <= 0 || first == 16) return first;
         var id = GetComponent<PhotonView>()?.ViewID ?? 0;
         // Without a network id there is no shared seed, so the pick is plain random.
         if (id == 0) return enabled[UnityEngine.Random.Range(0, enabled.Length)].Id;
