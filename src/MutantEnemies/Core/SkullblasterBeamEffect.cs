@@ -415,6 +415,12 @@ namespace Lorrato.MutantEnemies.Core
                 SetFireObjectsActive(false);
                 return;
             }
+            if (!_innerBeam.gameObject.activeSelf)
+            {
+                SetFireObjectsActive(true);
+                if (!_muzzleParticles.isPlaying) _muzzleParticles.Play();
+                if (!_impactParticles.isPlaying) _impactParticles.Play();
+            }
             Vector3 direction = segment / length;
             Quaternion rotation = Quaternion.LookRotation(direction, Vector3.up);
             // Every size and light intensity below is scaled by this envelope over fire progress.
