@@ -148,7 +148,7 @@ namespace Lorrato.MutantEnemies.Core
                 var incoming = Vector3.ProjectOnPlane(corners[i] - corners[i - 1], Vector3.up).normalized;
                 var outgoing = Vector3.ProjectOnPlane(corners[i + 1] - corners[i], Vector3.up).normalized;
                 if (Vector3.Dot(incoming, outgoing) > 0.95f) continue;
-                var handedness = (outgoing - incoming).normalized;
+                var handedness = (incoming - outgoing).normalized;
                 foreach (var widen in new[] { 0.4f, 0.7f, 1f, 1.3f })
                 {
                     if (!Floor(corners[i] + handedness * widen, owner, out var candidate)) continue;
