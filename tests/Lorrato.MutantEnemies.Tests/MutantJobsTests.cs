@@ -289,6 +289,23 @@ namespace Lorrato.MutantEnemies.Tests {
 
         // The Hidden takes a cart 3.6 m off in Module 2 and pulls it over the floor joint at x = 24 into a room nearer the truck.
         [Fact]
+        public void AGravekeeperWhoseOrbIsGoneStopsApproachingIt() {
+            EnemyParent grabber = MutantBodies.Mutant("Gravekeeper", "Quackback");
+            EnemyParent duck = StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck").GetComponent<EnemyParent>();
+            EngineLoop.Run(120);
+            Gravekeeper keeper = grabber.GetComponentInChildren<Gravekeeper>(true);
+            keeper.transform.position = new Vector3(24f, 0f, 5f);
+            duck.GetComponentInChildren<Enemy>(true).transform.position = new Vector3(36f, 0f, 5.3f);
+            EngineLoop.Run(2);
+            duck.GetComponentInChildren<EnemyHealth>(true).Hurt(10000, Vector3.forward);   // the player kills it: it drops an orb
+            for (int i = 0; i < 120 && keeper.Mode != GravekeeperMode.ApproachOrb; i++) EngineLoop.Step();
+            Assert.Equal(GravekeeperMode.ApproachOrb, keeper.Mode);
+            Object.Destroy(Traverse.Create(keeper).Field("_targetOrb").GetValue<Component>().gameObject);   // a player takes it away
+            EngineLoop.Run(60);
+            Assert.Equal(GravekeeperMode.Stalk, keeper.Mode);
+        }
+
+        [Fact]
         public void AHijackerPullsACartIntoTheNextRoom() {
             EnemyParent parent = MutantBodies.Mutant("Hijacker");
             EngineLoop.Run(120);

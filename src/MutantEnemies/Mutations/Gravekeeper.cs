@@ -199,9 +199,9 @@ public sealed class Gravekeeper : Mutation
             }
         }
 
-        // Scans only while empty-handed and past the 14 s revival cooldown. The mode switches only
-        // from Stalk or HideFreeze; in other modes the target is updated and picked up by the next
-        // decision.
+        // Scans only while empty-handed and past the 14 s revival cooldown. The mode switches to
+        // ApproachOrb only from Stalk or HideFreeze, and from ApproachOrb back to Stalk when no orb
+        // is found; in other modes the target is updated and picked up by the next decision.
         if (now >= _nextOrbScanAt && _carriedOrb == null && now >= _nextRevivalAt)
         {
             _nextOrbScanAt = now + .55;
@@ -210,6 +210,8 @@ public sealed class Gravekeeper : Mutation
             if (_targetOrb != null && _reviveSource != null
                 && Mode is GravekeeperMode.Stalk or GravekeeperMode.HideFreeze)
                 SetMode(GravekeeperMode.ApproachOrb);
+            else if (_targetOrb == null && Mode == GravekeeperMode.ApproachOrb)
+                SetMode(GravekeeperMode.Stalk);
         }
 
         if (now < _nextDecisionAt)
