@@ -370,6 +370,7 @@ namespace Lorrato.MutantEnemies.Mutations
                 _corner = 1;
                 _progressAt = World.Now;
                 if (_route == null) { FinishCart(); return; }
+                _bestRemaining = Remaining();
             }
             // Steps at most 1.7 m toward the next corner, measured flat. Example: a corner 5 m
             // away gives a 1.7 m step, and one 1 m away gives 1 m.
