@@ -74,6 +74,28 @@ namespace Lorrato.MutantEnemies.Tests {
         }
 
         [Fact]
+        public void WranglerSprintsAfterATrippedPlayerAndCastsAVolleyAtThem() {
+            MutantBodies.Level();
+            Wrangler wrangler = MutantBodies.Build<Wrangler>(typeof(EnemySnatcher));
+            EngineLoop.Run(120);
+            EnemySnatcher pony = wrangler.GetComponent<EnemySnatcher>();
+            PlayerAvatar player = World.Players[0];   // on the floor at x = -2, not her target
+            pony.transform.position = new Vector3(12f, 0f, 0f);
+            pony.transform.rotation = Quaternion.LookRotation(Vector3.left);
+            pony.mouthTransform.localPosition = new Vector3(0f, 1.2f, 0.4f);
+            EngineLoop.Run(2);
+            Send(wrangler, 7, new[] { new Vector3(-2f, 0.3f, -1f), new Vector3(-2f, 0.3f, 1f) }, new[] { 41 });   // her strand
+            Send(wrangler, 8, new[] { player.transform.position }, new[] { 41, World.Id(player) });                 // the player trips on it
+            var cables = Traverse.Create(wrangler).Field("_cables").GetValue<System.Collections.Generic.List<WranglerCable>>();
+            bool cast = false;
+            for (int i = 0; i < 90 && !cast; i++) {   // she runs in and casts at her quarry before she reaches them
+                EngineLoop.Step();
+                cast = cables.Any(c => c.CanCatch);
+            }
+            Assert.True(cast);
+        }
+
+        [Fact]
         public void RupturesWaveHurtsThePlayerOnItsLine() {
             MutantBodies.Level();
             Faultline rupture = MutantBodies.Build<Faultline>(typeof(EnemySlowWalker));

@@ -358,6 +358,14 @@ namespace Lorrato.MutantEnemies.Mutations
                 && ClearSpan(Mouth, Grip(player));
         }
 
+        private bool CanAimQuarry(PlayerAvatar player)
+        {
+            return player != null && player == _quarry && World.Now < _sprintUntil && Living(player)
+                && Visible(_pony, player)
+                && (Mouth - Grip(player)).sqrMagnitude <= Reach * Reach
+                && ClearSpan(Mouth, Grip(player));
+        }
+
         /// <summary>
         /// Called by the authority's cable before it decides whose turn it is.
         /// This volley wins the same frame rather than one frame later, but it
@@ -418,7 +426,7 @@ namespace Lorrato.MutantEnemies.Mutations
                 {
                     // If the aim is lost during the warning, the volley is stopped and retried
                     // 0.55 s later.
-                    if (!CanAim(_focus)) { _nextVolley = now + 0.55; Broadcast(StopEvent, null, null); }
+                    if (!CanAim(_focus) && !CanAimQuarry(_focus)) { _nextVolley = now + 0.55; Broadcast(StopEvent, null, null); }
                     else if (now >= _fireAt) Fire();
                 }
             }
