@@ -65,7 +65,7 @@ private static bool HasFreeCeiling(Vector3 floor)
 internal static EnemyParent Create(SummonChoice choice,Vector3 point,Quaternion rotation)
 {
     if(!Ready||!World.Host||LevelGenerator.Instance==null||!LevelGenerator.Instance.Generated)return null;
-    if(choice.Definition.Id==16&&BigBangPopulation.Occupied)return null;
+    if(choice.Definition.Id==BigBangPopulation.Id&&BigBangPopulation.Occupied)return null;
     EnemySetup setup=choice.Setup;
     System.Type controller=choice.Definition.Controller;
     // Gnomes and bangs need their director, which is spawned from the setup's own prefab if none

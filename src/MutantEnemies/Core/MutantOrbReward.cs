@@ -28,7 +28,7 @@ namespace Lorrato.MutantEnemies.Core
         /// </summary>
         internal static float MultiplierFor(int mutationId)
         {
-            return mutationId == 16 ? RaidBossValueMultiplier : ValueMultiplier;
+            return mutationId == BigBangPopulation.Id ? RaidBossValueMultiplier : ValueMultiplier;
         }
 
         /// <summary>

@@ -90,7 +90,7 @@ internal static class MutationCatalog
         foreach (var entry in Definitions)
         {
             if (!Supported(entry)) continue;
-            if (entry.Id == 16 && BigBangPopulation.Occupied) continue;
+            if (entry.Id == BigBangPopulation.Id && BigBangPopulation.Occupied) continue;
             // Reused only while both Unity objects are alive. A destroyed setup or prefab compares
             // equal to null and forces a fresh search.
             if (SummonCache.TryGetValue(entry.Id, out var cached) && cached.Setup != null && cached.Prefab != null)

@@ -39,7 +39,7 @@ public sealed class MutationSelection : MonoBehaviour
         _summonedChoice = definition.Id;
         // The Big Bang slot must be claimed first; if the claim fails, the summon mark is cleared
         // so Spawned rolls normally.
-        if (definition.Id == 16 && !BigBangPopulation.Claim(parent))
+        if (definition.Id == BigBangPopulation.Id && !BigBangPopulation.Claim(parent))
         {
             _summonedChoice = 0;
             return false;
@@ -77,12 +77,12 @@ public sealed class MutationSelection : MonoBehaviour
         if (!World.Host || definitions is null || definitions.Length == 0) return;
         if (GetComponent<BigBangPackSuppressed>() != null)
         {
-            Publish(-16, false);
+            Publish(BigBangPopulation.Suppressed, false);
             return;
         }
         // A Big Bang already chosen that can no longer claim its slot is removed rather than left
         // unmutated.
-        if (definitions.Any(d => d.Id == 16) && _choice == 16 && !BigBangPopulation.Claim(GetComponent<EnemyParent>()))
+        if (definitions.Any(d => d.Id == BigBangPopulation.Id) && _choice == BigBangPopulation.Id && !BigBangPopulation.Claim(GetComponent<EnemyParent>()))
         {
             GetComponent<EnemyParent>().Despawn();
             return;
@@ -111,7 +111,7 @@ public sealed class MutationSelection : MonoBehaviour
         if (!definition.UsesLegacyAbility)
         {
             if (definition.Id == 15) return GnomeGroupChoice(definition);
-            return definition.Id == 16 ? BigBangGroupChoice(definition) : Roll(definition);
+            return definition.Id == BigBangPopulation.Id ? BigBangGroupChoice(definition) : Roll(definition);
         }
         return LegacyMutations.Roll(definition, GetComponent<EnemyParent>()) ? definition.Id : 0;
     }
@@ -122,7 +122,7 @@ public sealed class MutationSelection : MonoBehaviour
         // among the pool uses the hash.
         var first = RollSingle(enabled[0]);
         // A held-back pack member stays suppressed, and a claimed Big Bang slot keeps Big Bang.
-        if (first <= 0 || first == 16) return first;
+        if (first <= 0 || first == BigBangPopulation.Id) return first;
         var id = GetComponent<PhotonView>()?.ViewID ?? 0;
         // Without a network id there is no shared seed, so the pick is plain random.
         if (id == 0) return enabled[UnityEngine.Random.Range(0, enabled.Length)].Id;
@@ -166,7 +166,7 @@ public sealed class MutationSelection : MonoBehaviour
         if (selection._bigGroupChoice < 0) selection._bigGroupChoice = !BigBangPopulation.Occupied && selection.Roll(definition) == definition.Id && BigBangPopulation.Claim(selection.GetComponent<EnemyParent>()) ? definition.Id : 0;
         if (selection._bigGroupChoice == 0) return 0;
         // Only the pack leader mutates; the other members get -16 and are suppressed.
-        return selection == this ? definition.Id : -16;
+        return selection == this ? definition.Id : BigBangPopulation.Suppressed;
     }
 
     private void Publish(int choice, bool forced)
@@ -192,7 +192,7 @@ public sealed class MutationSelection : MonoBehaviour
 
     private void Apply(int choice, bool forced)
     {
-        if (choice == -16 && GetComponentInChildren<EnemyBang>(true) != null)
+        if (choice == BigBangPopulation.Suppressed && GetComponentInChildren<EnemyBang>(true) != null)
         {
             _choice = choice;
             BigBangPopulation.Suppress(GetComponent<EnemyParent>());
