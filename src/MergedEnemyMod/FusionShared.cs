@@ -583,7 +583,7 @@ namespace Lorrato.MergedEnemyMod
                 line.receiveShadows = false;
                 for (int i = 0; i < line.positionCount; i++)
                 {
-                    float a = (float)i / 48f * Mathf.PI * 2f;
+                    float a = i / 48f * Mathf.PI * 2f;
                     // These points lie on a unit circle in local space, so the transform's x/z
                     // scale is the ring's radius.
                     line.SetPosition(i, new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)));

@@ -237,7 +237,7 @@ namespace Lorrato.MergedEnemyMod
             // RPC; singleplayer calls it directly with a default PhotonMessageInfo.
             if (SemiFunc.IsMultiplayer() && _pv != null)
             {
-                _pv.RPC("BellWaveRPC", RpcTarget.All, (object)origin, delay, radius, damage, echo);
+                _pv.RPC("BellWaveRPC", RpcTarget.All, origin, delay, radius, damage, echo);
             }
             else
             {
@@ -457,7 +457,7 @@ namespace Lorrato.MergedEnemyMod
                 {
                     // A null field value reads as spawned. A grenade without a PhysGrabObject
                     // makes GetValue throw, and the catch leaves spawned true.
-                    spawned = _pgoSpawnedField == null || (bool)(_pgoSpawnedField.GetValue(pgo) ?? (object)true);
+                    spawned = _pgoSpawnedField == null || (bool)(_pgoSpawnedField.GetValue(pgo) ?? true);
                 }
                 catch
                 {

@@ -222,7 +222,7 @@ namespace Lorrato.MutantEnemies.Core
                         int hash = (p * 73856093) ^ (x * 19349663) ^ (y * 83492791);
                         int m = (hash ^ (int)((uint)hash >> 13)) * 1540483477;
                         // The low 8 bits map the noise into -0.5..0.5.
-                        float noise = (float)((uint)((m ^ (m >> 15)) & 255)) / 255f - 0.5f;
+                        float noise = ((uint)((m ^ (m >> 15)) & 255)) / 255f - 0.5f;
                         if (isEmission) {
                             // Emission strength ranges from 0.725 to 0.975.
                             float em = emitStripe ? 0.85f + 0.25f * noise : 0.0f;

@@ -54,7 +54,7 @@ public sealed class BoomdayGrenade : MonoBehaviour
     {
         deathSector = 0;
         var view = component.GetComponentInParent<PhotonView>();
-        var data = view != null ? view.InstantiationData as object[] : null;
+        var data = view != null ? view.InstantiationData : null;
         // Only a room view carrying exactly [Tag, int 0–8] counts. Any other shape leaves
         // deathSector 0 and returns false.
         if (view == null || !view.IsRoomView || data == null || data.Length != 2 ||

@@ -230,7 +230,7 @@ namespace Lorrato.MutantEnemies.Core
                     h = (h ^ (h >>> 13)) * 1540483477; h = h ^ (h >>> 15);
                     // n lies in [-0.5, 0.5]. That gives albedo scales from 0.95 to 1.05 and
                     // emission scales from 0.74 to 0.96.
-                    float n = (float)((uint)h & 255) / 255f - .5f;
+                    float n = ((uint)h & 255) / 255f - .5f;
                     if (emitMap) px[y * w + piece * 24 + x] = glows ? c * (.85f + .22f * n) : Color.black;
                     else { float v = 1f + n * .10f; px[y * w + piece * 24 + x] = new Color(Mathf.Clamp01(c.r * v), Mathf.Clamp01(c.g * v), Mathf.Clamp01(c.b * v), 1f); }
                 }

@@ -122,7 +122,7 @@ namespace Lorrato.MutantEnemies.Core
             }
             // The cast makes != use Unity's equality, so a destroyed robeAnim counts as null. The
             // ?. operator alone does not.
-            if ((UnityEngine.Object)liveRobe?.robeAnim != null && _bead != null)
+            if (liveRobe?.robeAnim != null && _bead != null)
             {
                 foreach (var renderer in liveRobe.robeAnim.GetComponentsInChildren<ParticleSystemRenderer>(true))
                 {

@@ -17,7 +17,7 @@ internal static class MeltdownDeathHeads
     private static Transform _templates;
     internal static void Install()
     {
-        SceneManager.sceneLoaded += (UnityAction<Scene, LoadSceneMode>)((scene, _) =>
+        SceneManager.sceneLoaded += ((scene, _) =>
         {
             // Preparation is only attempted while no prefab is known, and again on every scene
             // load until one is.

@@ -9,7 +9,7 @@ namespace Lorrato.MutantEnemies.Core;
 internal sealed class MindwardDomeVisual : MonoBehaviour
 {
     private static readonly int MainTexStId = Shader.PropertyToID("_MainTex_ST");
-    private static readonly LayerMask GroundMask = (LayerMask)(int)Layers.Default;
+    private static readonly LayerMask GroundMask = (LayerMask)Layers.Default;
 
     private MeshRenderer _outerRenderer;
     private MeshRenderer _innerRenderer;

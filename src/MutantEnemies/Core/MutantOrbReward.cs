@@ -257,7 +257,7 @@ namespace Lorrato.MutantEnemies.Core
         private static void Prefix(EnemyValuable __instance)
         {
             var view = __instance.GetComponent<PhotonView>();
-            if (view != null && view.IsRoomView) MutantOrbReward.ApplyData(__instance.gameObject, view.InstantiationData as object[]);
+            if (view != null && view.IsRoomView) MutantOrbReward.ApplyData(__instance.gameObject, view.InstantiationData);
         }
     }
 

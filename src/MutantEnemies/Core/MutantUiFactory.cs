@@ -115,7 +115,7 @@ namespace Lorrato.MutantEnemies.Core
             var field = AccessTools.Field(typeof(T), memberName);
             return field != null
                 ? (T obj) => (TResult)field.GetValue(obj)
-                : (Func<T, TResult>)null;
+                : null;
         }
 
         internal static bool IsHovering(MenuElementHover hover)

@@ -152,7 +152,7 @@ internal static class Native
     /// shake would ever fire. The instance method becomes an open delegate whose single argument is
     /// the EnemyRigidbody to shake. It stays null when the method lookup failed.
     /// </summary>
-    private static readonly Action<EnemyRigidbody>? RigGrabReleaseShakeCall = RigGrabReleaseShake == null ? null : (Action<EnemyRigidbody>)AccessTools.MethodDelegate<Action<EnemyRigidbody>>(RigGrabReleaseShake);
+    private static readonly Action<EnemyRigidbody>? RigGrabReleaseShakeCall = RigGrabReleaseShake == null ? null : AccessTools.MethodDelegate<Action<EnemyRigidbody>>(RigGrabReleaseShake);
     internal static readonly FieldInfo EnemyHealthCurrent = AccessTools.Field(typeof(EnemyHealth), "healthCurrent");
     internal static readonly MethodInfo HeadGrabberUpdateState = AccessTools.Method(typeof(EnemyHeadGrabber), "UpdateState");
     internal static readonly FieldInfo HeadGrabberRotationTarget = AccessTools.Field(typeof(EnemyHeadGrabber), "horizontalRotationTarget");

@@ -280,7 +280,7 @@ namespace Lorrato.MutantEnemies.Core
                 if (web != null && web._bound && double.IsPositiveInfinity(web._tornAt) && web.Owner == owner)
                 { current++; if (oldest == null || web._born < oldest._born) oldest = web; }
             int ownerView = owner.GetComponent<PhotonView>().ViewID; double born = World.Now;
-            SilkWeb spawned = NetworkPrefabs.SpawnNetworkPrefab(_prefab, point, facing, (byte)0,
+            SilkWeb spawned = NetworkPrefabs.SpawnNetworkPrefab(_prefab, point, facing, 0,
                 new object[] { PrefabId, ownerView, born })?.GetComponent<SilkWeb>();
             // Outside multiplayer the web is bound here directly, with the owner reference set
             // instead of looked up by view id.

@@ -150,7 +150,7 @@ namespace Lorrato.MutantEnemies.Core
                     if (directorState == null || directorTarget == null)
                         missing.Add(aggregate.Name + " state/target missing");
                     else director = species.Type == "EnemyGnome"
-                        ? (Func<object>)(() => EnemyGnomeDirector.instance)
+                        ? (() => EnemyGnomeDirector.instance)
                         : (() => EnemyBangDirector.instance);
                 }
                 Loaded.Add(new SpeciesInfo(species.Type, type, state, target, generic, director, directorState, directorTarget));

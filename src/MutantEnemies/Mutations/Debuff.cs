@@ -87,7 +87,7 @@ public sealed class PowerLeech : Mutation
 
     private void Absorb()
     {
-        int scene = (int)UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
+        int scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
         // Resetting the static _refreshAt (as NewLife does) forces a rescan for every leech on its
         // next Absorb.
         if (scene != _batteryScene || Time.time >= _refreshAt) { _batteryScene = scene; _refreshAt = Time.time + .4f; _batteries = Object.FindObjectsByType<ItemBattery>(FindObjectsSortMode.None); }

@@ -43,7 +43,7 @@ public sealed class HouseEdge : Mutation
     protected override void Setup()
     {
         _spinny = GetComponent<EnemySpinny>();
-        if ((UnityEngine.Object)_spinny.spinnyWheel == (UnityEngine.Object)null || (UnityEngine.Object)_spinny.playerLockPoint == (UnityEngine.Object)null
+        if (_spinny.spinnyWheel == null || _spinny.playerLockPoint == null
             || _spinny.pieces == null || _spinny.pieces.Length != _spinny.SliceColours.Length
             || !HouseEdgeSummon.Ready || Native.SpinnySelect == null || Native.SpinnyEffectDone == null
             || Native.SpinnyJinglePlayed == null || Native.SpinnyMoneyPending == null)

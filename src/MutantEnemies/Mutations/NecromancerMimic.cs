@@ -58,7 +58,7 @@ internal sealed class NecromancerMimic : MonoBehaviour
     internal Vector3 Destination => _destination;
     internal Vector3 HandPoint => Hand;
     // The current navigation corner. Null between legs.
-    internal Vector3? NextCornerPoint => _corner >= 0 && _corner < _corners.Length ? (Vector3?)_corners[_corner] : null;
+    internal Vector3? NextCornerPoint => _corner >= 0 && _corner < _corners.Length ? _corners[_corner] : null;
 
     internal int LootId
     {
@@ -654,10 +654,10 @@ internal sealed class NecromancerMimic : MonoBehaviour
             _stepAt = World.Now + (Crouched ? 0.65f : _revealed ? 0.28f : runCue ? 0.31f : 0.44f);
             _appearance.Footstep(Crouched ? Materials.SoundType.Light : Materials.SoundType.Medium, transform.position);
         }
-        Vector3? aim = Carried != null ? Carried.centerPoint : Bot.ActiveDoor != null ? Bot.DoorAimPoint : heldCargo != null ? heldCargo.centerPoint : (Vector3?)null;
+        Vector3? aim = Carried != null ? Carried.centerPoint : Bot.ActiveDoor != null ? Bot.DoorAimPoint : heldCargo != null ? heldCargo.centerPoint : null;
         if (_beam != null)
         {
-            Model.Arm(aim ?? (_victim != null && (State == MimicState.Tell || World.Now < _strikeVisualUntil) ? World.Chest(_victim) : (Vector3?)null));
+            Model.Arm(aim ?? (_victim != null && (State == MimicState.Tell || World.Now < _strikeVisualUntil) ? World.Chest(_victim) : null));
             _beam.enabled = aim != null;
             if (aim != null) { _beam.SetPosition(0, Model.HandPosition ?? Hand); _beam.SetPosition(1, aim.Value); }
         }

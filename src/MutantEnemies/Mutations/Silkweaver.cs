@@ -591,7 +591,7 @@ namespace Lorrato.MutantEnemies.Mutations
                     _currentBolt = 0;
                     _projectile?.Remove();
                     _projectile = null;
-                    if (e.Ids[1] != 0 && World.Player((int)e.Ids[1]) is { } target)
+                    if (e.Ids[1] != 0 && World.Player(e.Ids[1]) is { } target)
                     {
                         World.Hurt(target, SpitDamage, Enemy);
                         SilkStatus.Apply(target, e.Time + 3, false);
@@ -605,7 +605,7 @@ namespace Lorrato.MutantEnemies.Mutations
                             () => _animal.enemyAnimalAnim.landSound, 1.68f, 0.55f), e.Points[0]);
                     break;
                 case BindEvent when e.Ids.Length == 1 &&
-                                    World.Player((int)e.Ids[0]) is { } victim &&
+                                    World.Player(e.Ids[0]) is { } victim &&
                                     World.Alive(victim):
                     RemoveTell();
                     Unwrap();
