@@ -51,7 +51,7 @@ public static class StandInCatalogue
 		BlankMesh(Child(crystal, "Power Crystal Mesh"), "power crystal");
 
 		// Each grenade's detonation spawns its explosion; the duct-taped one also throws out the small (human) ones.
-		foreach (var (name, kind, size, damage) in new[] { ("Item Grenade Explosive", (Type)null, 1f, 60),
+		foreach (var (name, kind, size, damage) in new[] { ("Item Grenade Explosive", null, 1f, 60),
 			("Item Grenade Duct Taped", typeof(ItemGrenadeDuctTaped), 1f, 60), ("Item Grenade Human", typeof(ItemGrenadeHuman), 0.5f, 30) })
 		{
 			GameObject grenade = Item(name, typeof(ItemToggle), typeof(ItemGrenade));
