@@ -191,11 +191,11 @@ public sealed class HeartVine : MonoBehaviour
             var cut = new GameObject("Cuttable vine segment"); cut.transform.SetParent(transform, false);
             cut.layer = LayerMask.NameToLayer("PhysGrabObject");
             // Each segment takes 15 hit points.
-            var target2 = cut.AddComponent<ReworkTarget>(); target2.HitPoints = 15; target2.Radius = 0.4f; target2.Broken = source.BreakVine;
-            var sphere = cut.AddComponent<SphereCollider>(); sphere.radius = 0.12f; target2.Hitbox = sphere;
+            var vineTarget = cut.AddComponent<ReworkTarget>(); vineTarget.HitPoints = 15; vineTarget.Radius = 0.4f; vineTarget.Broken = source.BreakVine;
+            var sphere = cut.AddComponent<SphereCollider>(); sphere.radius = 0.12f; vineTarget.Hitbox = sphere;
             // Kinematic, so segments are placed by transform each frame and not moved by physics.
             var body = cut.AddComponent<Rigidbody>(); body.isKinematic = true; body.useGravity = false;
-            _cuts.Add(target2);
+            _cuts.Add(vineTarget);
         }
     }
 

@@ -332,7 +332,7 @@ internal static class DeathlightRoute
         }
         var outing = TruckFive(from, self);
         // Prefers plans of at least 3.5 m when any exist.
-        if (outing.Count > 0) { var long5 = outing.Where(p => p.Length >= 3.5f).ToList(); var source = long5.Count > 0 ? long5 : outing; return source[UnityEngine.Random.Range(0, source.Count)]; }
+        if (outing.Count > 0) { var longOutings = outing.Where(p => p.Length >= 3.5f).ToList(); var source = longOutings.Count > 0 ? longOutings : outing; return source[UnityEngine.Random.Range(0, source.Count)]; }
         // Last resort: the longest reachable site path, or null if none.
         return Sites.Select(p => Path(from, p, self, CarryGoal.Truck)).Where(p => p != null && p.Length >= 1f).OrderByDescending(p => p.Length).FirstOrDefault();
     }

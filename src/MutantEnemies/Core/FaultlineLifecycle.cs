@@ -70,7 +70,7 @@ namespace Lorrato.MutantEnemies.Core {
 		}
 
 		internal void DrawTiles(float age) {
-			for (int index = 0; index < _teeth.Count; index++) { FaultlinePooledTooth tooth = _teeth[index]; float time2 = 0.08f + Mathf.Clamp01(age / 0.85f) * 0.35f; tooth.Root.localScale = new Vector3(0.85f, time2, 0.85f); FaultlineArt.Glow(tooth.Renderer, 0.2f + Mathf.Abs(Mathf.Sin(age * 8f)) * 0.5f); }
+			for (int index = 0; index < _teeth.Count; index++) { FaultlinePooledTooth tooth = _teeth[index]; float height = 0.08f + Mathf.Clamp01(age / 0.85f) * 0.35f; tooth.Root.localScale = new Vector3(0.85f, height, 0.85f); FaultlineArt.Glow(tooth.Renderer, 0.2f + Mathf.Abs(Mathf.Sin(age * 8f)) * 0.5f); }
 			for (int index = 0; index < _tileList.Count; index++) {
 				FaultlineTile tile = _tileList[index];
 				// t counts from this tile's own delay. Before firing it is -1.

@@ -212,9 +212,9 @@ namespace Lorrato.MutantEnemies.Mutations
             // In Idle/Look, a scale changed by someone else is rescaled ×1.38 from its new value.
             // Other states force base ×1.38, for example 1 → 1.38.
             if(_visuals!=null){var state=_mouth.currentState;if(state==EnemySlowMouth.State.Idle||state==EnemySlowMouth.State.Look){if((_visuals.localScale-_lastAppliedScale).sqrMagnitude>0.0001f)_lastAppliedScale=_visuals.localScale*1.38f;_visuals.localScale=_lastAppliedScale;}else{_lastAppliedScale=_baseVisualScale*1.38f;_visuals.localScale=_lastAppliedScale;}}
-            var state2=_mouth.currentState;
-            var hurrying=state2==EnemySlowMouth.State.Return||state2==EnemySlowMouth.State.ReturnOver||state2==EnemySlowMouth.State.AttachedEnd||state2==EnemySlowMouth.State.Leave;
-            var latched=state2==EnemySlowMouth.State.AttachedChew||state2==EnemySlowMouth.State.Attack;
+            var mouthState=_mouth.currentState;
+            var hurrying=mouthState==EnemySlowMouth.State.Return||mouthState==EnemySlowMouth.State.ReturnOver||mouthState==EnemySlowMouth.State.AttachedEnd||mouthState==EnemySlowMouth.State.Leave;
+            var latched=mouthState==EnemySlowMouth.State.AttachedChew||mouthState==EnemySlowMouth.State.Attack;
             var interval=BroodspitterRules.PathInterval(hurrying);
             _modelRig?.Pulse(Mathf.Clamp01(_pathTimer/Mathf.Max(0.2f,interval)),latched);
         });}

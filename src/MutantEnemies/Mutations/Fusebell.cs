@@ -222,10 +222,10 @@ public sealed class Fusebell : Mutation
             // their own timer anyway.
             if (now - charge.Planted < .85 || charge.Due - now <= .93F ||
                 !Clear(Origin, charge.Plan[0] + Vector3.up * .36F, Root)) continue;
-            bool now0 = FusebellCross.Hits(charge.Plan, chest, Root, out _);
-            bool now1 = FusebellCross.Hits(charge.Plan, future, Root, out _);
-            if (!now0 && !now1) continue;
-            float value = now1 ? 2 : 0;
+            bool hitsNow = FusebellCross.Hits(charge.Plan, chest, Root, out _);
+            bool hitsAhead = FusebellCross.Hits(charge.Plan, future, Root, out _);
+            if (!hitsNow && !hitsAhead) continue;
+            float value = hitsAhead ? 2 : 0;
             foreach (Charge other in _charges)
                 if (!ReferenceEquals(other, charge) && other.Due > now + BellWarning + .52F &&
                     FusebellCross.Hits(charge.Plan, other.Plan[0] + Vector3.up * .35F, Root, out _))
