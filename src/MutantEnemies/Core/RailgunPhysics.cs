@@ -2,10 +2,6 @@ using System.Collections.Generic;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
-using HM = UnityEngine.HingeJoint;
-using PP = UnityEngine.FindObjectsSortMode;
-using SM = UnityEngine.ForceMode;
-using ST = UnityEngine.Physics;
 
 namespace Lorrato.MutantEnemies.Core;
 
@@ -32,7 +28,7 @@ internal static class RailgunPhysics {
         // rescan every PhysGrabObject each frame.
         if(id == 0) return null; float now = Time.unscaledTime;
         if(Misses.TryGetValue(id, out float memo) && now < memo) return null;
-        foreach(var a in Object.FindObjectsByType<PhysGrabObject>(PP.None)) if(Id(a) == id) { Misses.Remove(id); return a; }
+        foreach(var a in Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None)) if(Id(a) == id) { Misses.Remove(id); return a; }
         // The miss cache is cleared wholesale once it passes 256 entries, rather than trimmed.
         if(Misses.Count > 256) Misses.Clear(); Misses[id] = now + 1f; return null;
     }
@@ -49,7 +45,7 @@ internal static class RailgunPhysics {
         if(hinge == null || Native.Get(Native.HingeDead, hinge)) return false;
         // A door counts as detached only while its hinge is not dead, and either it is flagged
         // broken or its joint is gone.
-        return Native.Get(Native.HingeBroken, hinge) || Native.Read<HM>(Native.HingeJoint, hinge) == null;
+        return Native.Get(Native.HingeBroken, hinge) || Native.Read<HingeJoint>(Native.HingeJoint, hinge) == null;
     }
     internal static bool CanCarry(PhysGrabObject obj) => Movable(obj) || IsDetachedDoor(obj);
     internal static Bounds Bounds(PhysGrabObject obj) {
@@ -65,7 +61,7 @@ internal static class RailgunPhysics {
     }
     internal static bool Clear(Vector3 from, Vector3 to, Transform owner, PhysGrabObject obj = null, PhysGrabObject heldShield = null, PhysGrabObject heldAmmo = null) {
         Vector3 delta = to - from; float d = delta.magnitude; if(d < 0.05f) return true;
-        int n = ST.RaycastNonAlloc(from, delta / d, Hits, d, Layers.DefaultProps, QueryTriggerInteraction.Ignore);
+        int n = Physics.RaycastNonAlloc(from, delta / d, Hits, d, Layers.DefaultProps, QueryTriggerInteraction.Ignore);
         if(n >= Hits.Length) return false;
         for(int i = 0; i < n; i++) {
             // Hits within 0.05 of the start or 0.06 of the end are ignored, so surfaces touching
@@ -124,7 +120,7 @@ internal static class RailgunPhysics {
             foreach(var hit in obj.rb.SweepTestAll(force.normalized, distance, QueryTriggerInteraction.Ignore)) {
                 if(hit.collider == null || hit.distance < 0.015f || hit.collider.transform.IsChildOf(owner)) continue; int layer = hit.collider.gameObject.layer;
                 if(layer != LayerMask.NameToLayer("Default") && layer != LayerMask.NameToLayer("PhysGrabObject")) continue;
-                obj.rb.AddForce(-obj.rb.linearVelocity * 12f * Time.deltaTime, SM.VelocityChange); return false;
+                obj.rb.AddForce(-obj.rb.linearVelocity * 12f * Time.deltaTime, ForceMode.VelocityChange); return false;
             }
         }
         // Zero gravity lasts only 0.15 s, so Hold must be called every frame to keep the object
@@ -133,9 +129,9 @@ internal static class RailgunPhysics {
         // Target velocity is 6× the offset, capped at 7. For example, 0.5 off gives 3. Each frame
         // closes 18·dt of the gap.
         Vector3 desired = Vector3.ClampMagnitude(force * 6f, 7f);
-        obj.rb.AddForce((desired - obj.rb.linearVelocity) * (18f * Time.deltaTime), SM.VelocityChange);
+        obj.rb.AddForce((desired - obj.rb.linearVelocity) * (18f * Time.deltaTime), ForceMode.VelocityChange);
         Vector3 torque = SemiFunc.PhysFollowRotation(obj.transform, rotation, obj.rb, 0.45f);
-        obj.rb.AddTorque(Vector3.ClampMagnitude(torque, 25f) * (8f * Time.deltaTime), SM.VelocityChange);
+        obj.rb.AddTorque(Vector3.ClampMagnitude(torque, 25f) * (8f * Time.deltaTime), ForceMode.VelocityChange);
         return true;
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using SU = UnityEngine.Rigidbody;
 
 namespace Lorrato.MutantEnemies.Core;
 
@@ -54,7 +53,7 @@ public sealed class RailgunProjectile : MonoBehaviour {
         // old role.
         if(_source == null || !_source.ShotLive || _object == null || _object.dead || _object.rb == null || World.Now >= _expires || _object.playerGrabbing.Count != 0 || _wasHost != World.Host) { End(); return; }
         if(!World.Host) return;
-        SU body = _object.rb;
+        Rigidbody body = _object.rb;
         // Boosting waits for at least 0.5 speed so a direction exists. For example, 10 × 1.5 gives
         // 15, capped at 40.
         if(!_boosted && body.linearVelocity.sqrMagnitude >= 0.25f) {
