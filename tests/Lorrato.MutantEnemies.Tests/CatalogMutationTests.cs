@@ -11,7 +11,7 @@ namespace Lorrato.MutantEnemies.Tests {
     public class CatalogMutationTests {
         public CatalogMutationTests(PluginFixture fixture) { }
 
-        // M1–M34: on a surge level without a cap a native enemy spawns, becomes its catalogue mutant, is renamed,
+        // Every mutant: on a surge level without a cap a native enemy spawns, becomes its catalogue mutant, is renamed,
         // gets more health, and its mutation runs a few hundred frames without faulting.
         [Theory]
         [InlineData("Power Leech")] [InlineData("Deathgaze")] [InlineData("Eye-Stalker")] [InlineData("Fenrir")]

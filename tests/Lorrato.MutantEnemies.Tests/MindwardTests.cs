@@ -95,7 +95,7 @@ namespace Lorrato.MutantEnemies.Tests {
     public class MindwardWardTests {
         public MindwardWardTests(PluginFixture fixture) { }
 
-        // M11: a roaming floater's personal ward refuses a hit; once stunned the ward has collapsed and it lands.
+        // A roaming floater's personal ward refuses a hit; once stunned the ward has collapsed and it lands.
         [Fact]
         public void AStunnedMindwardTakesTheHitItsWardRefusedWhileRoaming() {
             MutantBodies.Level();
