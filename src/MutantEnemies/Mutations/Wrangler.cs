@@ -398,9 +398,7 @@ namespace Lorrato.MutantEnemies.Mutations
                     _nav.SetDestination(_quarry.transform.position);
                     // This aims without CanAim's Target and Phase checks, so the sprint can open a
                     // volley on the quarry directly.
-                    if (!VolleyActive && now >= _nextVolley && Living(_quarry) && Visible(_pony, _quarry)
-                        && (Mouth - Grip(_quarry)).sqrMagnitude <= Reach * Reach
-                        && ClearSpan(Mouth, Grip(_quarry)))
+                    if (!VolleyActive && now >= _nextVolley && CanAimQuarry(_quarry))
                         Warn(_quarry);
                 }
                 else if (now >= _sprintUntil) _quarry = null;
