@@ -55,17 +55,23 @@ namespace Lorrato.MutantEnemies.Tests {
 
         private static Component[] Waves(string name) => Object.FindObjectsByType<QuackbackWave>(FindObjectsSortMode.None).Where(w => w.gameObject.name == name).ToArray<Component>();
 
-        [Fact]
-        public void WranglersVolleyReachesAPlayerStandingOnTheFloor() {
+        // A Wrangler on the floor at x, facing the player on the floor at x = -2.
+        private static Wrangler WranglerFacingThePlayer(float x, out EnemySnatcher pony) {
             MutantBodies.Level();
             Wrangler wrangler = MutantBodies.Build<Wrangler>(typeof(EnemySnatcher));
             EngineLoop.Run(120);
-            EnemySnatcher pony = wrangler.GetComponent<EnemySnatcher>();
-            PlayerAvatar player = World.Players[0];   // on the floor at x = -2
-            pony.transform.position = new Vector3(5f, 0f, 0f);
+            pony = wrangler.GetComponent<EnemySnatcher>();
+            pony.transform.position = new Vector3(x, 0f, 0f);
             pony.transform.rotation = Quaternion.LookRotation(Vector3.left);
             pony.mouthTransform.localPosition = new Vector3(0f, 1.2f, 0.4f);
             EngineLoop.Run(2);
+            return wrangler;
+        }
+
+        [Fact]
+        public void WranglersVolleyReachesAPlayerStandingOnTheFloor() {
+            WranglerFacingThePlayer(5f, out EnemySnatcher pony);
+            PlayerAvatar player = World.Players[0];
             int hp0 = Hp(player);
             Traverse.Create(pony).Field("playerTarget").SetValue(player);
             pony.currentState = EnemySnatcher.State.Chase;
@@ -75,15 +81,8 @@ namespace Lorrato.MutantEnemies.Tests {
 
         [Fact]
         public void WranglerSprintsAfterATrippedPlayerAndCastsAVolleyAtThem() {
-            MutantBodies.Level();
-            Wrangler wrangler = MutantBodies.Build<Wrangler>(typeof(EnemySnatcher));
-            EngineLoop.Run(120);
-            EnemySnatcher pony = wrangler.GetComponent<EnemySnatcher>();
-            PlayerAvatar player = World.Players[0];   // on the floor at x = -2, not her target
-            pony.transform.position = new Vector3(12f, 0f, 0f);
-            pony.transform.rotation = Quaternion.LookRotation(Vector3.left);
-            pony.mouthTransform.localPosition = new Vector3(0f, 1.2f, 0.4f);
-            EngineLoop.Run(2);
+            Wrangler wrangler = WranglerFacingThePlayer(12f, out _);
+            PlayerAvatar player = World.Players[0];   // not her target
             Send(wrangler, 7, new[] { new Vector3(-2f, 0.3f, -1f), new Vector3(-2f, 0.3f, 1f) }, new[] { 41 });   // her strand
             Send(wrangler, 8, new[] { player.transform.position }, new[] { 41, World.Id(player) });                 // the player trips on it
             var cables = Traverse.Create(wrangler).Field("_cables").GetValue<System.Collections.Generic.List<WranglerCable>>();
@@ -293,33 +292,31 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.Equal(70, Hp(player));
         }
 
+        // A Gravekeeper at x on the floor of the far rooms, and a duck at x = 36 that the player kills: it drops an orb.
+        private static Gravekeeper GravekeeperAndADeadDuck(float x, out EnemyParent duck) {
+            EnemyParent grabber = MutantBodies.Mutant("Gravekeeper", "Quackback");
+            duck = StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck").GetComponent<EnemyParent>();
+            EngineLoop.Run(120);
+            Gravekeeper keeper = grabber.GetComponentInChildren<Gravekeeper>(true);
+            keeper.transform.position = new Vector3(x, 0f, 5f);
+            duck.GetComponentInChildren<Enemy>(true).transform.position = new Vector3(36f, 0f, 5.3f);
+            EngineLoop.Run(2);
+            duck.GetComponentInChildren<EnemyHealth>(true).Hurt(10000, Vector3.forward);
+            return keeper;
+        }
+
         // Two rooms on from the player, out of sight, the grabber walks to a dead duck's orb, takes it and revives the duck.
         [Fact]
         public void GravekeeperStealsAnOrbAndRevivesItsEnemy() {
-            EnemyParent grabber = MutantBodies.Mutant("Gravekeeper", "Quackback");
-            EnemyParent duck = StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck").GetComponent<EnemyParent>();
-            EngineLoop.Run(120);
-            Gravekeeper keeper = grabber.GetComponentInChildren<Gravekeeper>(true);
-            keeper.transform.position = new Vector3(32f, 0f, 5f);
-            duck.GetComponentInChildren<Enemy>(true).transform.position = new Vector3(36f, 0f, 5.3f);
-            EngineLoop.Run(2);
-            duck.GetComponentInChildren<EnemyHealth>(true).Hurt(10000, Vector3.forward);   // the player kills it: it drops an orb
+            Gravekeeper keeper = GravekeeperAndADeadDuck(32f, out EnemyParent duck);
             EngineLoop.Run(60 * 25);
             Assert.Equal(1, keeper.RevivalsCompleted);
             Assert.True(Traverse.Create(duck).Field("Spawned").GetValue<bool>());
         }
 
-        // The Hidden takes a cart 3.6 m off in Module 2 and pulls it over the floor joint at x = 24 into a room nearer the truck.
         [Fact]
         public void AGravekeeperWhoseOrbIsGoneStopsApproachingIt() {
-            EnemyParent grabber = MutantBodies.Mutant("Gravekeeper", "Quackback");
-            EnemyParent duck = StandInEnemyBody.Build(typeof(EnemyDuck), "EnemyDuck").GetComponent<EnemyParent>();
-            EngineLoop.Run(120);
-            Gravekeeper keeper = grabber.GetComponentInChildren<Gravekeeper>(true);
-            keeper.transform.position = new Vector3(24f, 0f, 5f);
-            duck.GetComponentInChildren<Enemy>(true).transform.position = new Vector3(36f, 0f, 5.3f);
-            EngineLoop.Run(2);
-            duck.GetComponentInChildren<EnemyHealth>(true).Hurt(10000, Vector3.forward);   // the player kills it: it drops an orb
+            Gravekeeper keeper = GravekeeperAndADeadDuck(24f, out _);
             for (int i = 0; i < 120 && keeper.Mode != GravekeeperMode.ApproachOrb; i++) EngineLoop.Step();
             Assert.Equal(GravekeeperMode.ApproachOrb, keeper.Mode);
             Object.Destroy(Traverse.Create(keeper).Field("_targetOrb").GetValue<Component>().gameObject);   // a player takes it away
@@ -327,6 +324,7 @@ namespace Lorrato.MutantEnemies.Tests {
             Assert.Equal(GravekeeperMode.Stalk, keeper.Mode);
         }
 
+        // The Hidden takes a cart 3.6 m off in Module 2 and pulls it over the floor joint at x = 24 into a room nearer the truck.
         [Fact]
         public void AHijackerPullsACartIntoTheNextRoom() {
             EnemyParent parent = MutantBodies.Mutant("Hijacker");
